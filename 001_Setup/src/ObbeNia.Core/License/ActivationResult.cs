@@ -1,0 +1,9 @@
+using Evralin.Runtime.Common.Contracts;
+using Evralin.Runtime.Common.Totem;
+
+namespace ObbeNia.Core.License;
+
+/// <summary>
+/// Ergebnis eines Aktivierungsversuchs (§12.3).
+/// </summary>
+public sealed record ActivationResult(ActivationStatus Status, string? ActivationToken, string? ActivatedAt, string? Reason, string? LicenseDocument = null);

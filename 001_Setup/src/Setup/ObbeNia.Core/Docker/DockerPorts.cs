@@ -1,0 +1,12 @@
+namespace ObbeNia.Core.Docker
+{
+    public interface IDockerCli { bool IsInstalled { get; } Task<DockerRun> RunAsync(IReadOnlyList<string> args, CancellationToken ct); Task<DockerRun> ExecAsync(string container, string shellScript, DockerSecrets secrets, Stream stdoutTarget, CancellationToken ct); }
+    public interface IScheduledTasks { bool? IsEnabled(string name); void Disable(string name); void Enable(string name); }
+    public enum JournalEntryKind
+    {
+        ContainerStarted,
+        ContainerStopped,
+        RestartPolicyChanged,
+        TaskDisabled
+    }
+}

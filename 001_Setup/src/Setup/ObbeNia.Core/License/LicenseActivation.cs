@@ -1,0 +1,7 @@
+using Evralin.Runtime.Crypto;
+
+
+namespace ObbeNia.Core.License
+{
+    public enum ActivationStatus { Activated, Rejected, Unreachable }
+}

@@ -1,0 +1,10 @@
+using Evralin.Runtime.Crypto;
+
+namespace ObbeNia.Core.Windows;
+
+public interface IDelayedRemoval
+{
+    public bool TryScheduleOnReboot(string path);
+
+    public int CancelScheduledUnder(string root);
+}

@@ -1,0 +1,10 @@
+using Evralin.Runtime.Crypto;
+
+namespace ObbeNia.Core.Windows;
+
+public interface IMachineIdentity
+{
+    public string GetMachineGuid();
+
+    public string GetHostname();
+}

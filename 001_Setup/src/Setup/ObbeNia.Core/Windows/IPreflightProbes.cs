@@ -1,0 +1,16 @@
+using System.Collections.Immutable;
+
+namespace ObbeNia.Core.Windows;
+
+public interface IPreflightProbes
+{
+    public bool IsWindowsVersionSupported(out string detail);
+    
+    public bool IsAdministrator();
+    
+    public bool IsPort443Free(int port, out string conflictHint);
+    
+    public long GetFreeBytes(string root);
+    
+    public bool ServiceExists(string name);
+}

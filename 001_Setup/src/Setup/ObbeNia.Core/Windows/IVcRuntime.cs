@@ -1,0 +1,10 @@
+using Evralin.Runtime.Crypto;
+
+namespace ObbeNia.Core.Windows;
+
+public interface IVcRuntime
+{
+    public Version InstalledVersion();
+
+    public int? RunInstaller(string path, TimeSpan timeout);
+}

@@ -1,0 +1,12 @@
+namespace ObbeNia.Core;
+
+public enum WizardPage
+{
+    Welcome,
+    License,
+    Settings,
+    DockerMigration,
+    Summary,
+    Progress,
+    Result,
+}
