@@ -55,8 +55,8 @@ namespace Evralin.Runtime.Common.Contracts
         int    SchemaVersion,
         string RequestId,
         string Action,
-        string Version,
-        string ExpiresAt,
+        string? Version,
+        string? ExpiresAt,
         /// <summary>
         /// Optional free text naming the season / occasion the pin is for.
         /// </summary>

@@ -9,7 +9,6 @@ namespace Switch
     using Evralin.Runtime.Common.Cli;
     using Evralin.Runtime.Common.Contracts;
     using Evralin.Runtime.Common.Files;
-    using Evralin.Runtime.Common.Paths;
     using Evralin.Runtime.Common.Slots;
     using Evralin.Runtime.Common.Versions;
     using Updater;
@@ -55,18 +54,18 @@ namespace Switch
                 env.Err.WriteLine($"switch: {parseError}.");
                 env.Err.WriteLine(UsageText);
                 env.Err.WriteLine("Mehr mit --help.");
-                return SwitchExitCodes.UsageError;
+                return SwitchExitCodes.Usage;
             }
             if (!env.IsAdministrator())
             {
                 env.Err.WriteLine("switch: Administratorrechte erforderlich (state\\ ist SYSTEM und Administratoren vorbehalten) — Eingabeaufforderung „Als Administrator ausführen“.");
-                return SwitchExitCodes.NotAdministrator;
+                return SwitchExitCodes.NotAdmin;
             }
             if (!SwitchRoots.TryResolve(env.ExePath, opts.InstallRoot, opts.DataRoot,
                     out var installRoot, out var dataRoot, out var rootsError))
             {
                 env.Err.WriteLine($"switch: {rootsError}");
-                return SwitchExitCodes.StateMissing;
+                return SwitchExitCodes.RootsUnknown;
             }
             var paths = new UpdaterPaths(dataRoot, installRoot);
             try
@@ -82,7 +81,7 @@ namespace Switch
             catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
             {
                 env.Err.WriteLine($"switch: Zugriff auf Zustandsdateien fehlgeschlagen: {ex.Message}");
-                return SwitchExitCodes.StateMissing;
+                return SwitchExitCodes.RootsUnknown;
             }
         }
 
@@ -93,12 +92,12 @@ namespace Switch
             if (!File.Exists(paths.SlotReadyFile))
             {
                 env.Out.WriteLine("Keine Umschaltung vorgemerkt — nichts zurückzunehmen.");
-                return SwitchExitCodes.Success;
+                return SwitchExitCodes.Ok;
             }
             if (!AtomicFile.TryReadJson<SlotReady>(paths.SlotReadyFile, out var ready) || ready is null)
             {
                 env.Err.WriteLine("switch: slot-ready.json ist unlesbar — nichts geändert.");
-                return SwitchExitCodes.StateMissing;
+                return SwitchExitCodes.RootsUnknown;
             }
             if (ready.Source != "local")
             {
@@ -107,7 +106,7 @@ namespace Switch
             }
             File.Delete(paths.SlotReadyFile);
             env.Out.WriteLine($"Vormerkung auf {ready.Slot} zurückgenommen.");
-            return SwitchExitCodes.Success;
+            return SwitchExitCodes.Ok;
         }
 
         private static int To(UpdaterPaths paths, SwitchOptions opts, SwitchEnvironment env)
@@ -116,7 +115,7 @@ namespace Switch
             LauncherState? launcher;
             if (!TryReadLauncher(paths, env, out launcher, out active))
             {
-                return SwitchExitCodes.StateMissing;
+                return SwitchExitCodes.RootsUnknown;
             }
             PinState? mirror = ReadMirror(paths);
             var available = SwitchTargets.Available(paths.VersionsDir);
@@ -133,10 +132,10 @@ namespace Switch
                 if (!opts.Pin)
                 {
                     env.Out.WriteLine($"{target} ist bereits aktiv — nichts zu tun.");
-                    return SwitchExitCodes.Success;
+                    return SwitchExitCodes.Ok;
                 }
                 WritePinRequest(paths, opts, target.ToString(), mirror, env);
-                return SwitchExitCodes.Success;
+                return SwitchExitCodes.Ok;
             }
 
             string targetDir = paths.SlotDir(target.ToString());
@@ -171,7 +170,7 @@ namespace Switch
                     env.Out.WriteLine($"Hinweis: {target} wird erst geladen — --wait wartet darauf nicht; Fortschritt mit " +
                                       "switch --list bzw. im Updater-Log.");
                 }
-                return SwitchExitCodes.Success;
+                return SwitchExitCodes.Ok;
             }
             if (!AtomicFile.TryReadJson<SlotManifest>(Path.Combine(paths.SlotDir(active.ToString()), "slot.json"), out var current)
                 || current is null)
@@ -210,7 +209,7 @@ namespace Switch
                         env.Err.WriteLine($"switch: ohne Update-Fenster nur mit --now (Update-Modus „{config.Mode}“" +
                                           (config.Mode == "auto-nightly" ? " ohne Fenster" : "") +
                                           ") — der Host schaltet eine lokale Vormerkung sonst nie um.");
-                        return SwitchExitCodes.UsageError;
+                        return SwitchExitCodes.Usage;
                     }
                     window = $"{config.NightlyWindow.Start}–{config.NightlyWindow.End}";
                 }
@@ -229,7 +228,7 @@ namespace Switch
             }
             if (!opts.Wait)
             {
-                return SwitchExitCodes.Success;
+                return SwitchExitCodes.Ok;
             }
             return Wait(paths, target.ToString(), env);
         }
@@ -283,7 +282,7 @@ namespace Switch
                 error = $"slot.json nennt Version {manifest.Version}";
                 return null;
             }
-            env.Out.WriteLine($"prüfe {version} …");
+            if (printProgress) env.Out.WriteLine($"prüfe {version} …");
             var lastLine = DateTimeOffset.MinValue;
             long total = 0, lastDone = -1;
             var deviations = SlotHashVerifier.VerifyDetailed(slotDir, manifest, true, (done, t) =>
@@ -322,7 +321,7 @@ namespace Switch
                 ExpiresAt: expiresAt is null ? null : Iso(expiresAt.Value),
                 Reason: opts.Reason,
                 Immediate: opts.Now,
-                KnownSeq: mirror?.Seq ?? 0,
+                BasedOnSeq: mirror?.Seq ?? 0,
                 CreatedAt: Iso(now));
             AtomicFile.WriteJson(paths.PinRequestFile, request);
             env.Out.WriteLine($"Festlegungsantrag auf {version}" +
@@ -338,7 +337,7 @@ namespace Switch
                 opts.Reason, false, mirror?.Seq ?? 0, Iso(now));
             AtomicFile.WriteJson(paths.PinRequestFile, request);
             env.Out.WriteLine("Antrag „Festlegung aufheben“ gestellt — lokal sofort wirksam, der Updater meldet ihn beim nächsten Zyklus an den Lizenzserver.");
-            return SwitchExitCodes.Success;
+            return SwitchExitCodes.Ok;
         }
 
         private static int Wait(UpdaterPaths paths, string target, SwitchEnvironment env)
@@ -357,7 +356,7 @@ namespace Switch
                     if (!hasFlip && state.LastFlipConfirmed)
                     {
                         env.Out.WriteLine($"{target} ist aktiv und bestätigt.");
-                        return SwitchExitCodes.Success;
+                        return SwitchExitCodes.Ok;
                     }
                     continue;
                 }
@@ -383,7 +382,7 @@ namespace Switch
         {
             if (!TryReadLauncher(paths, env, out var launcher, out var active))
             {
-                return SwitchExitCodes.StateMissing;
+                return SwitchExitCodes.RootsUnknown;
             }
             var mirror = ReadMirror(paths);
             var slots = SwitchTargets.Available(paths.VersionsDir);
@@ -438,7 +437,7 @@ namespace Switch
             {
                 env.Out.WriteLine("Vorgemerkte Umschaltung: keine");
             }
-            return SwitchExitCodes.Success;
+            return SwitchExitCodes.Ok;
         }
 
         private static bool TryReadLauncher(UpdaterPaths paths, SwitchEnvironment env, out LauncherState launcher, out EvralinVersion active)

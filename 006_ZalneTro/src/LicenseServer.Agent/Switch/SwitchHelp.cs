@@ -24,9 +24,9 @@ namespace Switch
                   Zu jeder Form optional: --root <DataRoot> --install-root <InstallRoot>
 
                 Voraussetzungen:
-                  Eingabeaufforderung „Als Administrator ausführen“ — sonst Exit {SwitchExitCodes.NotAdministrator}.
+                  Eingabeaufforderung „Als Administrator ausführen“ — sonst Exit {SwitchExitCodes.NotAdmin}.
                   Die Wurzeln findet switch selbst (Pfad der Exe, launcher\launcher-config.json); nur wenn
-                  das scheitert (Exit {SwitchExitCodes.StateMissing}), --root und --install-root angeben.
+                  das scheitert (Exit {SwitchExitCodes.RootsUnknown}), --root und --install-root angeben.
                   Umgeschaltet wird immer über den Host: Sicherung, Prüfung und Health-Fenster laufen immer.
 
                 Optionen:
@@ -36,7 +36,7 @@ namespace Switch
                                               (z. B. 1.1.0) oder ein Schlüsselwort (s. u.).
                   --now                       sofort umschalten. Ohne --now schaltet der Host im nächsten
                                               Update-Fenster um — das geht nur, wenn eines konfiguriert ist
-                                              (Update-Modus „automatisch nachts“), sonst Exit {SwitchExitCodes.UsageError}.
+                                              (Update-Modus „automatisch nachts“), sonst Exit {SwitchExitCodes.Usage}.
                                               Eine Vormerkung, die 24 h nicht ausgeführt wurde, verwirft der Updater.
                   --pin [<dauer>]             zusätzlich auf die Zielversion festlegen (Antrag an den Lizenzserver,
                                               lokal sofort wirksam). <dauer> = Zahl + d (Tage) oder h (Stunden),

@@ -19,6 +19,14 @@ namespace Updater;
 /// </summary>
 public sealed record PinSendResult(PinSendOutcome Outcome, PinState? State, string? Reason);
 
+public enum PinSendOutcome
+{
+    Applied,
+    Superseded,
+    Rejected,
+    Failed,
+}
+
 /// <summary>
 /// Festlegungsantrag-HTTP-Client (pin.(K3)): sendet <c>POST /api/update/pin</c> mit den Headern des Lizenzindex 2B
 /// (<c>X-License-Key</c> + <c>X-Machine-Id</c>, update.(K3)) und Content-Type application/json.

@@ -12,5 +12,5 @@ public enum ServiceStart
     /// <summary>
     /// Automatic (Delayed Start) - the product services' standard.
     /// </summary>
-    AutomaticDelayed = 1,
+    Automatic = 1,
 }
