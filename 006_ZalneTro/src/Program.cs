@@ -14,9 +14,12 @@ public static class Program
 
     public static int Main(string[] args)
     {
-        if (args.Length > 0 && args[0] == "switch")
+        switch (args.FirstOrDefault())
         {
-            return Switch.SwitchCommand.Run(args[1..]);
+            case "switch":
+                return Switch.SwitchCommand.Run(args[1..]);
+            case "updater":
+                return Updater.UpdaterRole.Run(args[1..]);
         }
         bool help = args.Length > 0 && Evralin.Runtime.Common.Cli.CliHelp.IsHelpSwitch(args[0]);
         (help ? Console.Out : Console.Error).WriteLine(Usage);

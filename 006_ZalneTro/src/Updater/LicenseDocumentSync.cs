@@ -6,7 +6,6 @@ using Evralin.Runtime.Common.Contracts;
 using Evralin.Runtime.Common.Files;
 using Evralin.Runtime.Common.Time;
 using Evralin.Runtime.Crypto;
-using Reporting = Evralin.Runtime.Common.Reporting;
 
 namespace Updater;
 
@@ -238,7 +237,7 @@ public sealed class LicenseDocumentSync
         var check = identity is null
             ? LicenseDocumentValidator.CheckSignature(raw, _licenseKeys)
             : LicenseDocumentValidator.Check(raw, identity.MachineGuid, identity.LicenseKey,
-                                             _licenseKeys, previous: null);
+                                             _licenseKeys, current: null);
 
         if (check.Ok)
             _current = check.Document;

@@ -606,7 +606,7 @@ public sealed class SlotBuilder
 
             // Ein Ende vor der angekündigten Größe (Verbindungsabbruch ohne Fehler, §10.1 Fehlerfall 4) zählt als Transfer.
             var length = File.Exists(packageFile) ? new FileInfo(packageFile).Length : 0L;
-            if (download == TransferResult.Success && length < pkg.Size && length > have)
+            if (download == TransferResult.Complete && length < pkg.Size && length > have)
             {
                 Log($"Download {label} endete vor der angekündigten Größe ({length} von {pkg.Size} Bytes) — " +
                     "Teildatei bleibt für Fortsetzung erhalten (§14.3).");
@@ -621,7 +621,7 @@ public sealed class SlotBuilder
                 DiscardAfterContentFailure(pkg, partialDir, packageFile);
                 return BuildResult.Content;
             }
-            if (download != TransferResult.Success)
+            if (download != TransferResult.Complete)
             {
                 if (download == TransferResult.FailedStatus)
                 {
@@ -754,7 +754,7 @@ public sealed class SlotBuilder
                 {
                     var hash = item.Kind switch
                     {
-                        PackageEntryKind.Object => item.Sha256,
+                        PackageEntryKind.File => item.Sha256,
                         PackageEntryKind.Patch => item.To,
                         _ => null,
                     };
@@ -784,7 +784,7 @@ public sealed class SlotBuilder
 
                         break;
                     }
-                    case PackageEntryKind.Object:
+                    case PackageEntryKind.File:
                     {
                         var expectedSize = sizeByHash[entry.Sha256!];
                         if (entry.Size != expectedSize)

@@ -26,7 +26,9 @@ public enum ManifestFetchStatus
     /// <summary>TLS des Lizenzserverpfads zurückgewiesen.</summary>
     TlsRejected,
     /// <summary>Manifest wegen Lizenzsperre abgewiesen.</summary>
-    RevocationDenied
+    RevocationDenied,
+    /// <summary>Kein Update für diese Maschine (HTTP 204).</summary>
+    NoUpdate
 }
 
 public sealed record ManifestFetchResult(ManifestFetchStatus Status, UpdateOffer? Offer,
@@ -77,6 +79,82 @@ public sealed class ManifestClient : IDisposable
     public void ForgetETag()
     {
         _etag = _etagScope = null;
+    }
+
+    /// <summary>
+    /// Fragt das Angebot ab (<c>?version=&lt;channel&gt;</c>: die aktive Version, für Sprungpakete). Der ETag geht nur
+    /// mit, wenn er für denselben <paramref name="channel"/> gilt und <paramref name="knownOffer"/> noch gültige
+    /// Links hat — sonst kämen abgelaufene Links nie neu.
+    /// </summary>
+    public async Task<ManifestFetchResult> FetchAsync(string? channel, UpdateOffer? knownOffer, DateTimeOffset now,
+                                                      CancellationToken ct)
+    {
+        if (!_httpAllowed)
+        {
+            _log($"Manifest-Abruf verweigert ({_url}): nur HTTPS erlaubt (außer Loopback-Testserver), §10.1.");
+            return new ManifestFetchResult(ManifestFetchStatus.TlsRejected, null);
+        }
+
+        var identity = _identity.Read();
+        if (identity is null)
+        {
+            if (!_identityMissingLogged)
+            {
+                _identityMissingLogged = true;
+                _log("WARNUNG: Lizenzschlüssel oder MachineGuid fehlen — kein Manifest-Abruf.");
+            }
+            return new ManifestFetchResult(ManifestFetchStatus.Unreachable, null);
+        }
+        _identityMissingLogged = false;
+
+        try
+        {
+            var url = channel is null ? _url : _url + "?version=" + Uri.EscapeDataString(channel);
+            using var request = new HttpRequestMessage(HttpMethod.Get, url);
+            identity.ApplyTo(request);
+            if (_etag is not null && _etagScope == channel && knownOffer is not null && !knownOffer.LinksExpired(now))
+                request.Headers.TryAddWithoutValidation("If-None-Match", _etag);
+
+            using var response = await _http.SendAsync(request, ct).ConfigureAwait(false);
+            var pin = ReadPinHeader(response);
+            switch (response.StatusCode)
+            {
+                case System.Net.HttpStatusCode.NotModified:
+                    return new ManifestFetchResult(ManifestFetchStatus.NotModified, null, pin);
+                case System.Net.HttpStatusCode.NoContent:
+                    ForgetETag();
+                    return new ManifestFetchResult(ManifestFetchStatus.NoUpdate, null, pin);
+                case System.Net.HttpStatusCode.Forbidden:
+                    _log($"Manifest-Abruf vom Lizenzserver abgewiesen ({_url}): Status 403 (Lizenzsperre).");
+                    return new ManifestFetchResult(ManifestFetchStatus.RevocationDenied, null, pin);
+                case System.Net.HttpStatusCode.OK:
+                    break;
+                default:
+                    _log($"Manifest-Abruf fehlgeschlagen ({_url}): Status {(int)response.StatusCode}.");
+                    return new ManifestFetchResult(ManifestFetchStatus.Unreachable, null, pin);
+            }
+
+            var json = await response.Content.ReadAsStringAsync(ct).ConfigureAwait(false);
+            if (!UpdateOffer.TryParse(json, out var offer, out var error))
+            {
+                _log($"WARNUNG: Angebot des Lizenzservers verworfen: {error}.");
+                ForgetETag();
+                return new ManifestFetchResult(ManifestFetchStatus.Unresolvable, null, pin);
+            }
+            _etag = response.Headers.TryGetValues("ETag", out var etags) ? System.Linq.Enumerable.FirstOrDefault(etags) : null;
+            _etagScope = channel;
+            return new ManifestFetchResult(ManifestFetchStatus.Success, offer, pin);
+        }
+        catch (HttpRequestException ex) when (ex.InnerException is System.Security.Authentication.AuthenticationException)
+        {
+            _log($"TLS des Lizenzservers zurückgewiesen ({_url}): {ex.Message}.");
+            return new ManifestFetchResult(ManifestFetchStatus.TlsRejected, null);
+        }
+        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException or OperationCanceledException or System.IO.IOException)
+        {
+            _log($"Lizenzserver für das Manifest nicht erreichbar ({_url}): {ex.Message}.");
+            return new ManifestFetchResult(ManifestFetchStatus.Unreachable, null);
+        }
     }
 
     /// <summary>

@@ -11,8 +11,8 @@ namespace Evralin.Runtime.Common.Contracts;
 /// </param>
 public sealed record PinState(
     int Seq,
-    PinInfo Pin,
-    string RingVersion,
+    PinInfo? Pin,
+    string? RingVersion,
     [property: JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
     string? NotApplicableReported = null)
 {

@@ -92,7 +92,7 @@ public sealed class RangeDownloader
                         this.log($"Content-Range der 206-Antwort für {what} passt nicht zum angeforderten " +
                             $"Offset {offset} ({(contentRange is null ? "Header fehlt" : $"from={contentRange.From}")}) " +
                             "— Bestand wird verworfen und neu geladen.");
-                        offset = 0;
+                        return TransferResult.RangeNotSatisfiable;
                     }
                 }
                 else if (resp.StatusCode == HttpStatusCode.RequestedRangeNotSatisfiable)

@@ -9,6 +9,13 @@ using Evralin.Runtime.Common.Net;
 
 namespace Updater;
 
+public enum CatalogFetchStatus
+{
+    NewContent,
+    NotModified,
+    Failed,
+}
+
 public sealed record CatalogFetchResult(CatalogFetchStatus Status, VersionsAvailable? Catalog);
 
 /// <summary>

@@ -662,7 +662,7 @@ public static class UpdaterRole
 
                     switch (fetchResult.Status)
                     {
-                        case ManifestFetchStatus.NewContent:
+                        case ManifestFetchStatus.Success:
                             ProcessFresherOffer(fetchResult.Offer!, activeVersion, last, now);
                             break;
                         case ManifestFetchStatus.NoUpdate:
