@@ -139,6 +139,12 @@ internal sealed class UpdateWorld : IDisposable
         return (result.Offer!, JsonSerializer.Deserialize<UpdateManifest>(result.Offer!.ManifestRaw, JsonDefaults.Options)!);
     }
 
+    public SlotManifest Index(string version)
+    {
+        Assert.True(AtomicFile.TryReadJson<SlotManifest>(Path.Combine(Paths.SlotDir(version), "slot.json"), out var index));
+        return index;
+    }
+
     public IActivationIdentity Identity { get; } =
         new FixedActivationIdentity(new ActivationIdentityValues("ABCDE-FGHIJ-KLMNO-PQRST-UVWXY", "machine-1"));
 

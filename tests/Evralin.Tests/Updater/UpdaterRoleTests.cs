@@ -21,8 +21,7 @@ public class UpdaterRoleTests
         UpdateWorld.WaitFor(() => File.Exists(paths.SlotReadyFile));
         Assert.True(AtomicFile.TryReadJson<SlotReady>(paths.SlotReadyFile, out var ready));
         Assert.Equal("1.1.0", ready.Slot);
-        Assert.True(AtomicFile.TryReadJson<SlotManifest>(Path.Combine(paths.SlotDir("1.1.0"), "slot.json"), out var built));
-        Assert.Empty(SlotHashVerifier.Verify(paths.SlotDir("1.1.0"), built, expectExact: true));
+        Assert.Empty(SlotHashVerifier.Verify(paths.SlotDir("1.1.0"), world.Index("1.1.0"), expectExact: true));
         Assert.True(File.Exists(paths.SlotStatFile("1.1.0")));
         Assert.False(File.Exists(paths.DownloadProgressFile));
         Assert.Contains("\"ringVersion\": \"1.1.0\"", File.ReadAllText(paths.PinStateFile));
