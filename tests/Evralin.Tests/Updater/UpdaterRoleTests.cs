@@ -1,4 +1,3 @@
-using System.Text.Json;
 using Evralin.Runtime.Common.Slots;
 using Evralin.Runtime.Common.Contracts;
 using Evralin.Runtime.Common.Files;
@@ -38,9 +37,8 @@ public class UpdaterRoleTests
         using var tree = new StringWriter();
         var env = new global::Switch.SwitchEnvironment(() => true, "", tree, tree, () => DateTimeOffset.UtcNow, _ => Task.CompletedTask, "h");
         Assert.Equal(0, global::Switch.SwitchCommand.Run(["--to", "1.0.0", "--pin", "--root", world.Data, "--install-root", world.Install], env));
-        UpdateWorld.WaitFor(() => !File.Exists(paths.PinRequestFile));
-        using var pin = JsonDocument.Parse(File.ReadAllText(paths.PinStateFile));
-        Assert.Equal(1, pin.RootElement.GetProperty("seq").GetInt32());
-        Assert.Equal("1.0.0", pin.RootElement.GetProperty("pin").GetProperty("version").GetString());
+        UpdateWorld.WaitFor(() => global::Updater.PinSync.ReadMirror(paths)?.Pin?.Version == "1.0.0");
+        Assert.Equal(1, global::Updater.PinSync.ReadMirror(paths)!.Seq);
+        Assert.False(File.Exists(paths.PinRequestFile));
     }
 }
