@@ -18,6 +18,8 @@ public static class Program
         {
             case "switch":
                 return Switch.SwitchCommand.Run(args[1..]);
+            case "host":
+                return Host.HostRole.Run(args[1..]);
             case "updater":
                 return Updater.UpdaterRole.Run(args[1..]);
         }

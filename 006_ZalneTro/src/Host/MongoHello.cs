@@ -21,6 +21,57 @@ public static class MongoHello
     private const int MaxReplyBytes = 16 * 1024 * 1024;
 
     /// <summary>
+    /// Schickt <c>hello</c> an <c>127.0.0.1:port</c>. Jeder Fehler (kein Listener, Zeitüberschreitung, ungültige
+    /// Antwort) ergibt <c>(false, false)</c>.
+    /// </summary>
+    public static HelloResult Ping(int port, TimeSpan timeout)
+    {
+        var reply = Command(port, timeout, new Dictionary<string, object> { ["hello"] = 1, ["helloOk"] = true, ["$db"] = "admin" });
+        return reply is null || !IsOk(reply)
+            ? new HelloResult(false, false)
+            : new HelloResult(true, reply.TryGetValue("isWritablePrimary", out var primary) && primary is true);
+    }
+
+    /// <summary>Bittet mongod um <c>shutdown</c>; <c>true</c>, wenn er ihn bestätigt oder die Verbindung dabei schließt.</summary>
+    public static bool Shutdown(int port, TimeSpan timeout)
+    {
+        try
+        {
+            var reply = Command(port, timeout, new Dictionary<string, object> { ["shutdown"] = 1, ["$db"] = "admin" }, rethrowIo: true);
+            return reply is not null && IsOk(reply);
+        }
+        catch (IOException)
+        {
+            return true;
+        }
+    }
+
+    private static bool IsOk(Dictionary<string, object?> reply) =>
+        reply.TryGetValue("ok", out var ok) && ok is double d ? d == 1 : ok is 1;
+
+    private static Dictionary<string, object?>? Command(int port, TimeSpan timeout, Dictionary<string, object> doc, bool rethrowIo = false)
+    {
+        try
+        {
+            using var client = new TcpClient();
+            if (!client.ConnectAsync("127.0.0.1", port).Wait(timeout)) return null;
+            client.ReceiveTimeout = client.SendTimeout = (int)timeout.TotalMilliseconds;
+            using var stream = client.GetStream();
+            WriteOpMsg(stream, Environment.TickCount & 0x7fffffff, EncodeBson(doc));
+            return DecodeBsonTopLevel(ReadOpMsgBody(stream));
+        }
+        catch (IOException) when (rethrowIo)
+        {
+            throw;
+        }
+        catch (Exception ex) when (ex is IOException or SocketException or InvalidDataException or AggregateException
+                                       or ObjectDisposedException)
+        {
+            return null;
+        }
+    }
+
+    /// <summary>
     /// Sendet <c>OP_MSG</c> + Body (Section Kind 0 + BSON-Dokument).
     /// </summary>
     private static void WriteOpMsg(Stream stream, int requestId, byte[] body)

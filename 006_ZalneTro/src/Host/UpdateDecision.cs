@@ -68,6 +68,7 @@ public static class UpdateDecision
                                                        DateTimeOffset nowLocal)
     {
         if (window is null || !DateTimeOffset.TryParse(ready.ReadyAt, out var readyAt)) return false;
+        readyAt = readyAt.ToOffset(nowLocal.Offset);
         var endMinutes = MinutesSinceMidnight(window.End);
         var readyMidnight = new DateTimeOffset(readyAt.Year, readyAt.Month, readyAt.Day, 0, 0, 0,
                                                readyAt.Offset);

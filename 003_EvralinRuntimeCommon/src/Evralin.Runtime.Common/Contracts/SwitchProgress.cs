@@ -20,7 +20,7 @@ public sealed record SwitchProgress(
 }
 
 /// <summary>A single step of a slot switch. State is pending, running, done, skipped or failed.</summary>
-public sealed record SwitchStep(string Key, string State, string StartedAt, string FinishedAt, string Detail)
+public sealed record SwitchStep(string Key, string State, string? StartedAt, string? FinishedAt, string? Detail)
 {
     public const string StopServer = "stop-server";
     public const string StopDb = "stop-db";

@@ -4,7 +4,7 @@ namespace Evralin.Runtime.Common.Contracts;
 
 public sealed record NightlyWindow(string Start, string End);
 
-public sealed record UpdateWindowConfig(string Mode, NightlyWindow NightlyWindow);
+public sealed record UpdateWindowConfig(string Mode, NightlyWindow? NightlyWindow);
 
 public sealed record UpdateScheduleCache(string Scheduled, string CheckedAt);
 

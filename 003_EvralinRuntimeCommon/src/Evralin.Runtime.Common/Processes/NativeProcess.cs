@@ -70,7 +70,7 @@ public static class NativeProcess
 
     /// <remarks>Startet das Kind (mit <paramref name="token"/> als dieser Benutzer) und weist es
     /// <paramref name="job"/> zu, bevor es läuft.</remarks>
-    public static StartedChild Start(ChildSpec spec, SafeAccessTokenHandle? token, JobObject job)
+    public static StartedChild Start(ChildSpec spec, SafeAccessTokenHandle? token, JobObject? job)
     {
         var commandLine = new StringBuilder(Win32CommandLine.Build(spec.ExePath, spec.Args));
         // Vollständiger Umgebungsblock als HGLOBAL für CreateProcess

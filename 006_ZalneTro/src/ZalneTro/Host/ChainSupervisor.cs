@@ -451,13 +451,13 @@ public sealed class ChainSupervisor : IDisposable, IChain
             var workingDirectory = _manifest.WorkingDirectory ?? _paths.DataAppDir;
 
             var spec = new ChildSpec(
-                FileName: _paths.NodeExe,
-                Arguments: args,
+                ExePath: _paths.NodeExe,
+                Args: args,
                 WorkingDirectory: workingDirectory,
                 Environment: env,
-                Identity: _options.UseServiceTokens ? RunAsIdentity.Appting : RunAsIdentity.Launcher,
+                Identity: _options.UseServiceTokens ? RunAsIdentity.ServiceToken : RunAsIdentity.Inherit,
                 AppServiceName: _options.AppServiceName,
-                CreateNoWindow: true);
+                RedirectOutput: true);
 
             _nodeChild = ChildProcessFactory.Start(spec, _job);
             _nodeUp = true;

@@ -168,7 +168,7 @@ public sealed class RestoreEngine
         // jede Verzeichnisänderung abgebrochen.
         var inProgress = new RestoreInProgress(
             FromSlot: fromSlot, DataDir: _paths.DataMongoDir, FailedDir: failedDir, BackupDir: anchor,
-            StartedAt: DateTimeOffset.UtcNow.ToString("O"));
+            At: DateTimeOffset.UtcNow.ToString("O"));
         try
         {
             Evralin.Runtime.Common.Files.AtomicFile.WriteJson(_paths.RestoreInProgressFile, inProgress);

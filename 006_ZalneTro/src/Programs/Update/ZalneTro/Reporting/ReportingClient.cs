@@ -23,6 +23,7 @@ namespace Reporting
         private readonly HttpClient http;
         private readonly bool allowed;
         private readonly SemaphoreSlim sending = new(1, 1);
+        private readonly TimeSpan heartbeatInterval;
 
         public ReportingClient(SiteReporting reporting, string siteId, string activeSlot, Outbox outbox,
             Host.HostOptions options, Action<string> log)
@@ -32,6 +33,7 @@ namespace Reporting
             this.activeSlot = activeSlot;
             this.outbox = outbox;
             this.log = log;
+            heartbeatInterval = options.HeartbeatInterval;
             allowed = reporting?.Url is { Length: > 0 } url && HttpsPolicy.IsHttpsOrLoopback(url);
             http = new HttpClient(new SocketsHttpHandler { AllowAutoRedirect = false }) { Timeout = options.ReportSendTimeout };
         }
@@ -87,6 +89,17 @@ namespace Reporting
             finally
             {
                 sending.Release();
+            }
+        }
+
+        /// <summary>Meldet alle <see cref="Host.HostOptions.HeartbeatInterval"/> <c>heartbeat</c> mit frisch gesammelten Details.</summary>
+        public async Task RunHeartbeatAsync(Func<Dictionary<string, string>> collect, CancellationToken ct)
+        {
+            while (!ct.IsCancellationRequested)
+            {
+                Report(ReportEvents.Heartbeat, collect());
+                try { await Task.Delay(heartbeatInterval, ct).ConfigureAwait(false); }
+                catch (OperationCanceledException) { return; }
             }
         }
 

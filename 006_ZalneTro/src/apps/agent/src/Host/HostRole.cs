@@ -64,9 +64,9 @@ public static class HostRole
         string? stopEventName = Environment.GetEnvironmentVariable("EVRALIN_STOP_EVENT");
         if (string.IsNullOrEmpty(stopEventName))
         {
-            Console.Error.WriteLine(
-                "Host: Umgebungsvariable EVRALIN_STOP_EVENT fehlt — Startkontext unvollständig (Spec §8.1).");
-            EventLogWriter("", critical: true);
+            const string missing = "Host: Umgebungsvariable EVRALIN_STOP_EVENT fehlt — Startkontext unvollständig (Spec §8.1).";
+            Console.Error.WriteLine(missing);
+            EventLogWriter(missing, critical: true);
             return 11;
         }
 
@@ -88,8 +88,10 @@ public static class HostRole
         else
         {
             // Nicht-Windows-Host: Event lokal anlegen.
-            stopEvent = new EventWaitHandle(false, EventResetMode.ManualReset, stopEventName);
+            stopEvent = new EventWaitHandle(false, EventResetMode.ManualReset);
         }
+        using var sigterm = OnStopSignal(System.Runtime.InteropServices.PosixSignal.SIGTERM, stopEvent);
+        using var sigint = OnStopSignal(System.Runtime.InteropServices.PosixSignal.SIGINT, stopEvent);
 
         using (stopEvent)
         {
@@ -150,11 +152,11 @@ public static class HostRole
             // zurückgestellt, solange ein Update läuft oder post-apply offen ist.
             var serverEnvWatch = new ServerEnvWatch(paths.ServerEnvFile, () => _updateInProgressFlag || postApplyOpen);
             var placeholderContext = new PlaceholderContext(
-                SlotDir: paths.SlotDir,
+                Slot: paths.SlotDir,
                 DataRoot: paths.DataRoot,
                 WorkDir: paths.WorkDir,
                 ConfigDir: paths.ConfigDir,
-                AppPort: site.App.Port,
+                Port: site.App.Port,
                 MongoUri: mongoAccess.Uri,
                 LocalEnvFile: paths.LocalEnvFile,
                 ServerEnvFile: paths.ServerEnvFile);
@@ -185,7 +187,8 @@ public static class HostRole
 
             string appBase = options.AppBaseUrlOverride ?? $"https://127.0.0.1:{site.App.Port}";
             using var app = new AppApiClient(
-                appBase, site.App.AdminToken, options, paths.UpdateConfigCacheFile, log, paths.UpdateScheduleCacheFile);
+                appBase, site.App.AdminToken, options, paths.UpdateConfigCacheFile, log, paths.UpdateScheduleCacheFile,
+                startManifest.HealthPath);
             var dockerRestore = new DockerRestore(paths, new MongoRestoreTools(paths, options, mongoAccess, log), log, critical);
             using var chain = new ChainSupervisor(paths, options, site, dbDaemon, app, startManifest, new TickClock(), log, critical, dockerRestore);
 
@@ -508,6 +511,14 @@ public static class HostRole
         }
         return (root, slot, null);
     }
+
+    /// <summary>Außerhalb von Windows setzen SIGTERM/SIGINT das lokale Stop-Event.</summary>
+    private static IDisposable? OnStopSignal(System.Runtime.InteropServices.PosixSignal signal, EventWaitHandle stopEvent) =>
+        OperatingSystem.IsWindows() ? null : System.Runtime.InteropServices.PosixSignalRegistration.Create(signal, context =>
+        {
+            context.Cancel = true;
+            stopEvent.Set();
+        });
 
     /// <summary>
     /// Best-effort Windows-Event-Log (source "Evralin") — nur unter
