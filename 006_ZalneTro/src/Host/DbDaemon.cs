@@ -43,6 +43,7 @@ public sealed class DbDaemon(HostPaths paths, HostOptions options, SiteConfig si
 
         Directory.CreateDirectory(paths.DataMongoDir);
         Directory.CreateDirectory(paths.MongoLogDir);
+        Directory.CreateDirectory(paths.WorkDir);
         var args = new List<string>
         {
             "--dbpath", paths.DataMongoDir, "--port", port.ToString(CultureInfo.InvariantCulture), "--bind_ip", "127.0.0.1",

@@ -26,7 +26,7 @@ public sealed record HostOptions
     public TimeSpan SlotReadyPollInterval { get; init; } = TimeSpan.FromSeconds(10);
     public TimeSpan UpdateSettingsRefreshInterval { get; init; } = TimeSpan.FromMinutes(15);
     public TimeSpan DegradedRetryInterval { get; init; } = TimeSpan.FromHours(1);
-    public TimeSpan HealthInterval { get; init; } = TimeSpan.FromSeconds(10);
+    public TimeSpan HealthInterval { get; init; } = TimeSpan.FromSeconds(2);
     public TimeSpan AppRequestTimeout { get; init; } = TimeSpan.FromSeconds(10);
 
     public TimeSpan MongoHelloTimeout { get; init; } = TimeSpan.FromSeconds(2);

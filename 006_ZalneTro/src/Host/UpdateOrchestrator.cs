@@ -76,6 +76,8 @@ public sealed class UpdateOrchestrator : IDisposable
         var target = ready.Slot;
         _log($"Update {_paths.SlotName} → {target} beginnt{(chainRunning ? "" : " (beim Start)")}.");
         _reporter.Report(ReportEvents.UpdateStarted, new Dictionary<string, string> { ["von-slot"] = _paths.SlotName, ["nach-slot"] = target });
+        // Die Update-Id der App, solange der Server noch läuft (für den Abschluss auf dem neuen Slot).
+        var scheduled = await _app.GetScheduledAsync(ct).ConfigureAwait(false);
         using var progress = new SwitchProgressWriter(_paths.SwitchProgressFile, _paths.SlotName, target, _log);
         try
         {
@@ -104,7 +106,6 @@ public sealed class UpdateOrchestrator : IDisposable
             progress.Done(SwitchStep.Reverify);
 
             progress.Start(SwitchStep.RequestFlip);
-            var scheduled = await _app.GetScheduledAsync(ct).ConfigureAwait(false);
             var now = DateTimeOffset.UtcNow.ToString("O");
             AtomicFile.WriteJson(_paths.UpdateInProgressFile, new UpdateInProgress(1, _paths.SlotName, target, scheduled?.Id!, now));
             AtomicFile.WriteJson(_paths.FlipRequestFile, new FlipRequest(target, now, ready.Rollback ? "rollback" : "update"));

@@ -1,0 +1,55 @@
+// Stand-in for mongodump, mongorestore and mongosh (runs and tests only). Each finds the data folder of the
+// running mongod stand-in through getCmdLineOpts and works on its files (<db>/<collection>.json).
+// Archive: gzip of JSON {"<db>": {"<collection>": [documents]}}.
+'use strict';
+const fs = require('fs');
+const path = require('path');
+const vm = require('vm');
+const zlib = require('zlib');
+const { dbPathOf, option } = require('./bson');
+
+const readCollection = file => JSON.parse(fs.readFileSync(file, 'utf8'));
+const collections = dir => fs.existsSync(dir) ? fs.readdirSync(dir).filter(f => f.endsWith('.json')).map(f => f.slice(0, -5)) : [];
+const databases = dbPath => fs.readdirSync(dbPath, { withFileTypes: true }).filter(e => e.isDirectory()).map(e => e.name);
+// "<db>.*" → db name
+const dbOfPattern = ns => ns.endsWith('.*') ? ns.slice(0, -2) : ns;
+
+async function dump(args) {
+  const uri = option(args, '--uri');
+  const dbPath = await dbPathOf(uri);
+  const archive = {};
+  for (const db of databases(dbPath)) {
+    archive[db] = Object.fromEntries(collections(path.join(dbPath, db)).map(c => [c, readCollection(path.join(dbPath, db, c + '.json'))]));
+  }
+  fs.writeFileSync(option(args, '--archive'), zlib.gzipSync(JSON.stringify(archive)));
+}
+
+async function restore(args) {
+  const dbPath = await dbPathOf(option(args, '--uri'));
+  const archive = JSON.parse(zlib.gunzipSync(fs.readFileSync(option(args, '--archive'))));
+  const from = dbOfPattern(option(args, '--nsFrom') || option(args, '--nsInclude'));
+  const to = dbOfPattern(option(args, '--nsTo') || from);
+  const source = archive[from];
+  if (!source) throw new Error(`archive holds no database ${from}`);
+  fs.mkdirSync(path.join(dbPath, to), { recursive: true });
+  for (const [name, documents] of Object.entries(source)) {
+    fs.writeFileSync(path.join(dbPath, to, name + '.json'), JSON.stringify(documents));
+    console.error(`${to}.${name}: ${documents.length} document(s) restored`);
+  }
+}
+
+async function shell(args) {
+  const uri = args.find(a => a.startsWith('mongodb://'));
+  const dbPath = await dbPathOf(uri);
+  const database = name => ({
+    getSiblingDB: database,
+    getCollectionInfos: () => collections(path.join(dbPath, name)).map(c => ({ name: c, type: 'collection' })),
+    getCollection: c => ({ countDocuments: () => readCollection(path.join(dbPath, name, c + '.json')).length }),
+  });
+  const defaultDb = (/^mongodb:\/\/[^/]+\/([^?]+)/.exec(uri) || [])[1] || 'test';
+  const result = vm.runInNewContext(option(args, '--eval'), { db: database(defaultDb), JSON, Object });
+  if (result !== undefined) console.log(typeof result === 'string' ? result : JSON.stringify(result));
+}
+
+module.exports = tool => ({ mongodump: dump, mongorestore: restore, mongosh: shell })[tool](process.argv.slice(2))
+  .catch(err => { console.error(err.message); process.exit(1); });
