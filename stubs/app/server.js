@@ -19,7 +19,7 @@ const server = http.createServer((req, res) => {
     const send = (status, json) => { res.writeHead(status, { 'content-type': 'application/json' }); res.end(JSON.stringify(json)); };
     switch (`${req.method} ${req.url}`) {
       case 'GET /api/health': return send(200, { status: 'ok', version });
-      case 'POST /api/shutdown': send(200, { stopping: true }); return server.close(() => process.exit(0));
+      case 'POST /api/shutdown': res.on('finish', () => process.exit(0)); return send(200, { stopping: true });
       case 'GET /api/update/config': return send(200, readJson('update-config.json', { mode: 'manual', nightlyWindow: null }));
       case 'GET /api/update/scheduled': return send(200, readJson('update-scheduled.json', { _id: `update-${version}`, scheduled: null, applied: false }));
       case 'POST /api/update/apply': case 'POST /api/update/info': return send(200, { ok: true });
