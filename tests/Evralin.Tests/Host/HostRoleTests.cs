@@ -11,7 +11,7 @@ public class HostRoleTests
         var host = world.StartHost();
 
         UpdateWait(() => world.Healthy());
-        var hostLog = Path.Combine(paths.LogsDir, "agent-host.log");
+        var hostLog = Directory.GetFiles(paths.LogsDir, "agent-host-*.log").Single();
         UpdateWait(() => File.ReadAllText(hostLog).Contains("Updater endete mit 0"));
         var mongoLog = File.ReadAllText(Path.Combine(paths.MongoLogDir, "mongod.log"));
         Assert.True(File.GetLastWriteTimeUtc(Path.Combine(paths.DataMongoDir, "mongod.lock"))

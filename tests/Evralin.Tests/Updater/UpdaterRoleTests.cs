@@ -29,7 +29,7 @@ public class UpdaterRoleTests
         Assert.DoesNotContain("full.tar.zst", world.ServerLog);
         UpdateWorld.WaitFor(() => Directory.Exists(world.Reports)
             && Directory.GetFiles(world.Reports).Any(f => File.ReadAllText(f).Contains("Lizenzserver lehnt ab")));
-        Assert.Contains("Lizenzserver lehnt ab", File.ReadAllText(Path.Combine(world.Data, "logs", "agent-updater.log")));
+        Assert.Contains("Lizenzserver lehnt ab", File.ReadAllText(Directory.GetFiles(Path.Combine(world.Data, "logs"), "agent-updater-*.log").Single()));
 
         Assert.Equal(0, world.Run("ZalneTro.dll", args, world.TestEnvironment()));
         Assert.Equal(11, world.Run("ZalneTro.dll", ["updater", "--watch", "--install-root", world.Install]));

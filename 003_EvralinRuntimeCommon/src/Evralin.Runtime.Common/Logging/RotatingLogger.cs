@@ -4,8 +4,8 @@ using System.Text;
 namespace Evralin.Runtime.Common.Logging;
 
 /// <summary>
-/// Zeilenlog <c>&lt;basePath&gt;.log</c> mit Rotation: über <c>maxFileBytes</c> wird die Datei zu
-/// <c>&lt;basePath&gt;.1.log</c> (ältere rücken nach), höchstens <c>maxFiles</c> Dateien bleiben.
+/// Zeilenlog <c>&lt;basePath&gt;-&lt;Zeitstempel&gt;.log</c> mit Rotation: über <c>maxFileBytes</c> beginnt eine neue Datei,
+/// höchstens <c>maxFiles</c> Dateien bleiben (die ältesten fallen weg).
 /// Threadsicher; ein Schreibfehler geht verloren, nie an den Aufrufer.
 /// </summary>
 public sealed class RotatingLogger : IDisposable
@@ -46,30 +46,27 @@ public sealed class RotatingLogger : IDisposable
         }
     }
 
-    private string FileName(int index) => index == 0 ? _basePath + ".log" : $"{_basePath}.{index}.log";
+    private string[] Files() =>
+        Directory.GetFiles(Path.GetDirectoryName(Path.GetFullPath(_basePath))!, Path.GetFileName(_basePath) + "-*.log")
+            .Order(StringComparer.Ordinal).ToArray();
 
     private StreamWriter Open()
     {
-        var directory = Path.GetDirectoryName(Path.GetFullPath(_basePath));
-        if (directory is not null)
-        {
-            Directory.CreateDirectory(directory);
-        }
-        return new StreamWriter(new FileStream(FileName(0), FileMode.Append, FileAccess.Write, FileShare.ReadWrite | FileShare.Delete),
+        Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(_basePath))!);
+        var file = Files().LastOrDefault() is { } newest && new FileInfo(newest).Length < _maxFileBytes
+            ? newest
+            : $"{_basePath}-{DateTime.UtcNow.ToString("yyyyMMdd-HHmmss-fff", CultureInfo.InvariantCulture)}.log";
+        return new StreamWriter(new FileStream(file, FileMode.Append, FileAccess.Write, FileShare.ReadWrite | FileShare.Delete),
             new UTF8Encoding(false));
     }
 
     private void Rotate()
     {
         _writer!.Dispose();
-        _writer = null;
-        File.Delete(FileName(_maxFiles - 1));
-        for (int i = _maxFiles - 2; i >= 0; i--)
+        _writer = Open();
+        foreach (var old in Files().SkipLast(_maxFiles))
         {
-            if (File.Exists(FileName(i)))
-            {
-                File.Move(FileName(i), FileName(i + 1), overwrite: true);
-            }
+            File.Delete(old);
         }
     }
 
