@@ -15,9 +15,10 @@ public sealed class UpdateRetryCooldown(Action<string> log, IMonotonicClock cloc
     public bool ShouldAttempt(string slot)
     {
         if (!_failures.TryGetValue(slot, out var failed)) return true;
-        var wait = BaseDelay * Math.Pow(2, Math.Min(failed.Failures - 1, 3));
-        return TimeSpan.FromMilliseconds(clock.Ticks - failed.AtTicks) >= wait;
+        return TimeSpan.FromMilliseconds(clock.Ticks - failed.AtTicks) >= Wait(failed.Failures);
     }
+
+    private static TimeSpan Wait(int failures) => BaseDelay * Math.Pow(2, Math.Min(failures - 1, 3));
 
     private int Record(string slot)
     {
@@ -30,7 +31,7 @@ public sealed class UpdateRetryCooldown(Action<string> log, IMonotonicClock cloc
     {
         var failures = cooldown.Record(slot);
         log($"Update auf {slot} gescheitert ({failures}. Versuch) — nächster Versuch frühestens in " +
-            $"{BaseDelay * Math.Pow(2, Math.Min(failures - 1, 3))}.");
+            $"{Wait(failures)}.");
         SwitchProgressWriter.RecordFailures(switchProgressFile, slot, failures, log);
     }
 }
