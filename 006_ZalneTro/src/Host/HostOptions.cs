@@ -44,7 +44,4 @@ public sealed record HostOptions
     public int PreUpdateCopyRetries { get; init; } = 3;
     public TimeSpan PreUpdateCopyRetryDelay { get; init; } = TimeSpan.FromSeconds(5);
     public long PreUpdateSpaceReserveBytes { get; init; } = 2L * 1024 * 1024 * 1024;
-
-    /// <summary>Wartezeit, bis ein Fehlversuch eines Updates für dieselbe Version wiederholt wird.</summary>
-    public TimeSpan UpdateRetryCooldown { get; init; } = TimeSpan.FromHours(1);
 }
