@@ -37,7 +37,6 @@ public sealed class HostPaths
     public string LauncherStateFile => Path.Combine(StateDir, "launcher.json");
     public string SlotReadyFile => Path.Combine(StateDir, "slot-ready.json");
     public string FlipRequestFile => Path.Combine(StateDir, "flip-request.json");
-    public string FailedSlotsFile => Path.Combine(StateDir, "failed-slots.json");
     public string SwitchProgressFile => Path.Combine(StateDir, "switch-progress.json");
     public string UpdateConfigCacheFile => Path.Combine(StateDir, "update-config-cache.json");
     public string UpdateScheduleCacheFile => Path.Combine(StateDir, "update-schedule-cache.json");
