@@ -61,14 +61,18 @@ public static class AtomicFile
         WriteAllText(path, JsonSerializer.Serialize(value, JsonDefaults.Options));
 
     /// <summary>Schreibt UTF-8 ohne BOM atomar.</summary>
-    public static void WriteAllText(string path, string content)
+    public static void WriteAllText(string path, string content) =>
+        WriteAllText(path, content, tmp => new FileStream(tmp, FileMode.CreateNew, FileAccess.Write, FileShare.None));
+
+    /// <summary>Wie <see cref="WriteAllText(string,string)"/>; <paramref name="createTemp"/> legt die Temp-Datei an (etwa mit eigener DACL).</summary>
+    internal static void WriteAllText(string path, string content, Func<string, FileStream> createTemp)
     {
         var full = Path.GetFullPath(path);
         Directory.CreateDirectory(Path.GetDirectoryName(full)!);
         var tmp = $"{full}.{Guid.NewGuid():N}.tmp";
         try
         {
-            using (var stream = new FileStream(tmp, FileMode.CreateNew, FileAccess.Write, FileShare.None))
+            using (var stream = createTemp(tmp))
             {
                 var bytes = new UTF8Encoding(false).GetBytes(content);
                 stream.Write(bytes);
