@@ -11,7 +11,7 @@ namespace Evralin.Tests.Host;
 /// </summary>
 internal sealed class HostWorld : IDisposable
 {
-    private readonly List<Process> _processes = [];
+    private readonly ChildProcesses _processes = new();
 
     public HostWorld()
     {
@@ -73,23 +73,9 @@ internal sealed class HostWorld : IDisposable
         [Path.Combine(Repo, "stubs", "launcher", "launcher.js"), "--install-root", Install, "--data-root", Data, "--",
          "dotnet", Path.Combine(AppContext.BaseDirectory, "ZalneTro.dll")]);
 
-    public Process Start(string exe, string[] args)
-    {
-        var info = new ProcessStartInfo(exe, args) { UseShellExecute = false, RedirectStandardOutput = true };
-        foreach (var (key, value) in Environment()) info.Environment[key] = value;
-        var process = Process.Start(info)!;
-        process.OutputDataReceived += (_, _) => { };
-        process.BeginOutputReadLine();
-        _processes.Add(process);
-        return process;
-    }
+    public Process Start(string exe, string[] args) => _processes.Start(exe, args, Environment());
 
-    public int Run(string exe, string[] args)
-    {
-        var process = Start(exe, args);
-        Assert.True(process.WaitForExit(TimeSpan.FromSeconds(60)));
-        return process.ExitCode;
-    }
+    public int Run(string exe, string[] args) => _processes.Run(exe, args, Environment());
 
     public static void Terminate(Process process)
     {
@@ -106,11 +92,7 @@ internal sealed class HostWorld : IDisposable
 
     public void Dispose()
     {
-        foreach (var process in _processes)
-        {
-            if (!process.HasExited) process.Kill(entireProcessTree: true);
-            process.WaitForExit();
-        }
+        _processes.Dispose();
         foreach (var pidFile in new[] { Paths.MongodPidFile, Path.Combine(Paths.DataAppDir, "app.pid") })
         {
             if (int.TryParse(Pid(pidFile), out var pid))

@@ -16,7 +16,7 @@ namespace Evralin.Tests.Updater;
 /// </summary>
 internal sealed class UpdateWorld : IDisposable
 {
-    private readonly List<Process> _processes = [];
+    private readonly ChildProcesses _processes = new();
     private readonly StringBuilder _serverLog = new();
 
     public UpdateWorld()
@@ -87,9 +87,8 @@ internal sealed class UpdateWorld : IDisposable
 
     public void StartServer()
     {
-        var server = Start("UpdateServer.dll", ["serve", "--port", Port.ToString(), "--releases", Releases, "--reports", Reports]);
-        server.OutputDataReceived += (_, e) => { lock (_serverLog) _serverLog.AppendLine(e.Data); };
-        server.BeginOutputReadLine();
+        Start("UpdateServer.dll", ["serve", "--port", Port.ToString(), "--releases", Releases, "--reports", Reports],
+            onOutput: line => { lock (_serverLog) _serverLog.AppendLine(line); });
         WaitFor(() =>
         {
             try { using var client = new TcpClient("127.0.0.1", Port); return true; }
@@ -106,30 +105,13 @@ internal sealed class UpdateWorld : IDisposable
         ["EVRALIN_TEST_MACHINE_GUID"] = "machine-1",
     };
 
-    public Process Start(string dll, string[] args, Dictionary<string, string>? environment = null)
-    {
-        var info = new ProcessStartInfo("dotnet", [Path.Combine(AppContext.BaseDirectory, dll), .. args])
-        {
-            RedirectStandardOutput = true,
-            RedirectStandardError = true,
-            UseShellExecute = false,
-        };
-        foreach (var (key, value) in environment ?? [])
-        {
-            info.Environment[key] = value;
-        }
-        var process = Process.Start(info)!;
-        _processes.Add(process);
-        return process;
-    }
+    private static string[] Dotnet(string dll, string[] args) => [Path.Combine(AppContext.BaseDirectory, dll), .. args];
 
-    public int Run(string dll, string[] args, Dictionary<string, string>? environment = null)
-    {
-        var process = Start(dll, args, environment);
-        process.StandardOutput.ReadToEnd();
-        Assert.True(process.WaitForExit(TimeSpan.FromSeconds(60)));
-        return process.ExitCode;
-    }
+    public Process Start(string dll, string[] args, Dictionary<string, string>? environment = null, Action<string?>? onOutput = null) =>
+        _processes.Start("dotnet", Dotnet(dll, args), environment, onOutput);
+
+    public int Run(string dll, string[] args, Dictionary<string, string>? environment = null) =>
+        _processes.Run("dotnet", Dotnet(dll, args), environment);
 
     public (UpdateOffer Offer, UpdateManifest Manifest) Offer(string active = "1.0.0")
     {
@@ -169,12 +151,7 @@ internal sealed class UpdateWorld : IDisposable
 
     public void Dispose()
     {
-        foreach (var process in _processes)
-        {
-            if (!process.HasExited) process.Kill(entireProcessTree: true);
-            process.WaitForExit();
-            process.Dispose();
-        }
+        _processes.Dispose();
         Directory.Delete(Root, recursive: true);
     }
 }
