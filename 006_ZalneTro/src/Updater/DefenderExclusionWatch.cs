@@ -23,15 +23,12 @@ public sealed class DefenderExclusionWatch(UpdaterPaths paths, UpdaterOptions op
     {
         var now = DateTimeOffset.UtcNow;
         if (now < _nextCheck) return;
-        var path = Path.GetFullPath(paths.VersionsDir);
-        var present = exclusions.TryGetExclusionPaths(out var detail);
-        bool ok = present is not null
-                  && (present.Any(p => string.Equals(Path.TrimEndingDirectorySeparator(p), path, StringComparison.OrdinalIgnoreCase))
-                      || exclusions.TryAddExclusionPath(path, out detail));
+        var result = new SlotPrerequisites(exclusions).EnsureDefenderExclusion(paths.VersionsDir);
+        bool ok = result.Status != PrerequisiteStatus.Failed;
         _nextCheck = now + (ok ? options.PrerequisiteCheckInterval : options.PrerequisiteRetryInterval);
         if (ok || now - _lastWarn < options.PrerequisiteRewarnInterval) return;
         _lastWarn = now;
-        log($"WARNUNG: Defender-Ausschluss für {path} fehlt und ließ sich nicht setzen ({detail}).");
-        reporter.Report(ReportEvents.Degraded, new Dictionary<string, string> { ["grund"] = $"Defender-Ausschluss fehlt: {detail}" });
+        log("WARNUNG: " + result.Message);
+        reporter.Report(ReportEvents.Degraded, new Dictionary<string, string> { ["grund"] = result.Message });
     }
 }

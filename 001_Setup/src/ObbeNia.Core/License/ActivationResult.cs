@@ -1,5 +1,4 @@
 using Evralin.Runtime.Common.Contracts;
-using Evralin.Runtime.Common.Totem;
 
 namespace ObbeNia.Core.License;
 

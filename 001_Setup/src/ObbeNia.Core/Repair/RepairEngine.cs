@@ -139,7 +139,7 @@ public sealed class RepairEngine
     private async Task<(RepairFinding Finding, bool Offen)> RepairVcRuntime(CancellationToken ct)
     {
         var step = new VcRuntimeStep();
-        if (await step.CheckAsync(_ctx, ct) == StepCheckResult.AlreadyDone)
+        if (await step.CheckAsync(_ctx, ct) == StepStatus.Satisfied)
         {
             return (new RepairFinding("VC++-Runtime", $"Microsoft Visual C++ Runtime (x64) {_ctx.VcRuntime!.InstalledVersion()} ist installiert."), false);
         }

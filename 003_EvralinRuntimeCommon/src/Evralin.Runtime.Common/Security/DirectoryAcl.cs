@@ -15,9 +15,16 @@ public static class DirectoryAcl
 
     public static SecurityIdentifier Administrators { get; } = new(WellKnownSidType.BuiltinAdministratorsSid, null);
 
-    /// <summary>SID von <c>NT SERVICE\&lt;name&gt;</c>.</summary>
-    public static SecurityIdentifier ServiceSid(string name) =>
-        (SecurityIdentifier)new NTAccount("NT SERVICE", name).Translate(typeof(SecurityIdentifier));
+    /// <summary>
+    /// SID von <c>NT SERVICE\&lt;name&gt;</c>, wie Windows sie bildet: S-1-5-80- und der SHA-1 des Namens in Großbuchstaben
+    /// (UTF-16), als fünf Little-Endian-Zahlen — auch bevor der Dienst installiert ist.
+    /// </summary>
+    public static SecurityIdentifier ServiceSid(string name)
+    {
+        var hash = System.Security.Cryptography.SHA1.HashData(System.Text.Encoding.Unicode.GetBytes(name.ToUpperInvariant()));
+        var parts = Enumerable.Range(0, 5).Select(i => System.Buffers.Binary.BinaryPrimitives.ReadUInt32LittleEndian(hash.AsSpan(i * 4)));
+        return new SecurityIdentifier("S-1-5-80-" + string.Join("-", parts));
+    }
 
     /// <summary><c>data\mongo</c>: SYSTEM F, Administratoren F, <c>NT SERVICE\evralin-db</c> M — (OI)(CI).</summary>
     public static void ApplyMongoDataDir(string dir) =>

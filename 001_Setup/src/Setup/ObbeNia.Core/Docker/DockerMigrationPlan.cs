@@ -4,4 +4,4 @@ namespace ObbeNia.Core.Docker;
 public sealed record DockerMigrationPlan(DockerSecrets Secrets, bool DbWasRunning, bool ServerWasRunning, long DataSizeBytes, IReadOnlySet<int> DockerOwnedPorts);
 
 /// <summary>Ergebnis der Vorbedingungsprüfung: ein Fehlschlag mit Meldung oder der Plan.</summary>
-public sealed record DockerPreconditionResult(DockerMigrationResult? Failure, string Message, DockerMigrationPlan? Plan);
+public sealed record DockerPreconditionResult(DockerMigrationResult? Failure, string? Message, DockerMigrationPlan? Plan);

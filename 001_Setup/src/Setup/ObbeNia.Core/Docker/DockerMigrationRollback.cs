@@ -148,7 +148,7 @@ public sealed class DockerMigrationRollback : ISetupFailureHandler
             if (!journal.Exists || journal.Load().Completed) return;
 
             var marker = ReadMarker(ctx);
-            if (marker is not null && marker.State == DockerRestoreState.Active)
+            if (marker is not null && marker.State == DockerRestoreState.Done)
             {
                 RollForward(ctx, journal, marker, false);
                 return;
@@ -168,7 +168,7 @@ public sealed class DockerMigrationRollback : ISetupFailureHandler
                 }
 
                 var marker2 = ReadMarker(ctx);
-                if (marker2 is not null && marker2.State == DockerRestoreState.Active)
+                if (marker2 is not null && marker2.State == DockerRestoreState.Done)
                 {
                     RollForward(ctx, journal, marker2, true);
                     return;

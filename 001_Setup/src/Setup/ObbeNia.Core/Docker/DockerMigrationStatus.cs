@@ -13,10 +13,10 @@ public static class DockerMigrationStatusWriter
         if (ctx.Docker is not { } docker) return;
 
         var status = new DockerMigrationStatus(SchemaVersion: 1, Result: result, ExitCode: exitCode,
-            WrittenAt: DateTimeOffset.Now.ToString("yyyy-MM-dd'T'HH:mm:sszzz"), SetupVersion: docker.SetupVersion,
+            Timestamp: DateTimeOffset.Now.ToString("yyyy-MM-dd'T'HH:mm:sszzz"), SetupVersion: docker.SetupVersion,
             ComputerName: docker.ComputerName, Mode: docker.Mode,
             DockerMigration: ctx.Inputs.DockerMigration is { } mode ? DockerMigrationModes.ToWire(mode) : null,
-            FailedStep: failedStep, Message: message, DumpPath: dumpPath, Before: before, After: after);
+            FailedStep: failedStep, Message: message, DumpPath: dumpPath, CountsBefore: before, CountsAfter: after);
         DockerMigrationStatusFile.Write(docker.StatusFilePath, status);
         ctx.DockerStatusWritten = true;
         ctx.Log($"Docker-Übernahme: Statusdatei geschrieben ({result}, Exit {exitCode}).");

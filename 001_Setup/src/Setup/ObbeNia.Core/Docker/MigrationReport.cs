@@ -15,7 +15,7 @@ public sealed record DockerMigrationStatus(
     string SetupVersion,
     string ComputerName,
     string Mode,
-    string DockerMigration,
+    string? DockerMigration,
     string? FailedStep,
     string? Message,
     string? DumpPath,

@@ -12,5 +12,5 @@ public interface IHardeningApplier
 
     public IDefenderExclusions DefenderExclusions { get; }
 
-    public void RestrictSecretFile(string path, string ntServiceReader, Action<string> log);
+    public void RestrictSecretFile(string path, string? ntServiceReader, Action<string> log);
 }

@@ -4,7 +4,7 @@ namespace ObbeNia.Core.Windows;
 
 public interface ILicenseStore
 {
-    public StoredLicense Read();
+    public StoredLicense? Read();
 
     public void Write(StoredLicense license);
 

@@ -4,7 +4,7 @@ namespace ObbeNia.Core.Windows;
 
 public interface IMachineIdentity
 {
-    public string GetMachineGuid();
+    public string? GetMachineGuid();
 
     public string GetHostname();
 }

@@ -65,7 +65,7 @@ public sealed class DockerMigrationPreflightStep : ISetupStep
     /// <summary>Ehrliches Versagen: schreibt Endzustand + Meldung, dann wirft der Schritt mit dem Exit-Code.</summary>
     private static void Abort(SetupContext ctx, DockerMigrationResult result, int exitCode, string message)
     {
-        DockerMigrationStatusWriter.Write(ctx, result, exitCode, step: "Docker-Installation prüfen", info: message);
+        DockerMigrationStatusWriter.Write(ctx, result, exitCode, failedStep: "Docker-Installation prüfen", message: message);
         throw new SetupStepException(message, exitCode);
     }
 }

@@ -31,7 +31,7 @@ public sealed class DockerMigrationStep : ISetupStep
         if (DockerPreconditions.SpaceProblem(ctx.Probes, ctx.Inputs, plan.DataSizeBytes) is { } spaceProblem)
         {
             var message = "Docker-Übernahme: " + spaceProblem;
-            DockerMigrationStatusWriter.Write(ctx, DockerMigrationResult.InsufficientDiskSpace, 7, step: Name, info: message);
+            DockerMigrationStatusWriter.Write(ctx, DockerMigrationResult.InsufficientDiskSpace, 7, failedStep: Name, message: message);
             throw new SetupStepException(message, 7);
         }
 
@@ -105,13 +105,13 @@ public sealed class DockerMigrationStep : ISetupStep
             // 6) Merkdatei für den Restore schreiben.
             var restoreMarkerPath = Path.Combine(ctx.Paths.StateDir, "docker-restore.json");
             AtomicFile.WriteJson(restoreMarkerPath, new DockerRestoreMarker(
-                DockerRestoreState.Success,
-                DumpPath: dumpPath,
-                DumpSha256: sha256,
-                Database: DatabaseName,
-                RestorePrefix: RestorePrefix,
-                SpoolCounts: counts,
-                CompletedAt: DateTimeOffset.Now.ToString("yyyy-MM-dd'T'HH:mm:sszzz")));
+                DockerRestoreState.Pending,
+                Archive: dumpPath,
+                Sha256: sha256,
+                SourceDb: DatabaseName,
+                TargetDb: RestorePrefix,
+                Counts: counts,
+                CreatedAt: DateTimeOffset.Now.ToString("yyyy-MM-dd'T'HH:mm:sszzz")));
             ctx.Log("Docker-Übernahme: Docker stillgelegt, Merkdatei für den Restore geschrieben.");
         }
         catch (Exception ex) when (ex is DockerCommandException or FormatException or JsonException)

@@ -36,7 +36,7 @@ public sealed record SilentConfig(
         return new(LicenseKeyFormat.Normalize(LicenseKey),
                    InstallRoot,
                    DataRoot,
-                   BackupRoot,
+                   string.IsNullOrWhiteSpace(BackupRoot) ? null : BackupRoot.Trim(),
                    LicenseServerUrl,
                    ReportingUrl,
                    AppPort,
@@ -94,23 +94,21 @@ public sealed record SilentConfig(
         Require(cfg.LicenseServerUrl, "licenseServerUrl");
         Require(cfg.ReportingUrl, "reportingUrl");
 
-        if (missing.Count > 0)
-        {
-            return (null, $"Pflichtfelder fehlen in \"{path}\": {string.Join(", ", missing)}");
-        }
-
         // Dieselbe Schlüsselprüfung wie der Wizard, BEVOR etwas installiert wird: ein Tippfehler fällt
         // hier mit Zeichenanzahl und Ursache auf, nicht erst später.
+        // Fehlende Felder zuerst, dann die ungültigen Werte der übrigen — beides in einer Meldung.
         var problems = new List<string>();
-        var keyCheck = LicenseKeyFormat.Check(cfg.LicenseKey, out var normalized);
+        if (missing.Count > 0) problems.Add("Pflichtfelder fehlen: " + string.Join(", ", missing));
+        string normalized = "";
+        var keyCheck = Has("licenseKey") ? LicenseKeyFormat.Check(cfg.LicenseKey, out normalized) : LicenseKeyCheck.Ok;
 
         if (keyCheck != LicenseKeyCheck.Ok)
         {
             problems.Add("licenseKey: " + LicenseKeyFormat.Hint(keyCheck, normalized.Length));
         }
 
-        if (!Path.IsPathRooted(cfg.InstallRoot)) problems.Add("installRoot muss ein absoluter Pfad sein");
-        if (!Path.IsPathRooted(cfg.DataRoot)) problems.Add("dataRoot muss ein absoluter Pfad sein");
+        if (Has("installRoot") && !Path.IsPathRooted(cfg.InstallRoot)) problems.Add("installRoot muss ein absoluter Pfad sein");
+        if (Has("dataRoot") && !Path.IsPathRooted(cfg.DataRoot)) problems.Add("dataRoot muss ein absoluter Pfad sein");
 
         if (!string.IsNullOrEmpty(cfg.BackupRoot) && !Path.IsPathRooted(cfg.BackupRoot))
         {
@@ -124,7 +122,7 @@ public sealed record SilentConfig(
                                                         "licenseServerUrl"),
                                                       (cfg.ReportingUrl, "reportingUrl") })
         {
-            if (!HttpsPolicy.IsHttpsOrLoopback(url)) problems.Add($"{field} erfordert HTTPS (http nur Loopback)");
+            if (Has(field) && !HttpsPolicy.IsHttpsOrLoopback(url)) problems.Add($"{field} erfordert HTTPS (http nur Loopback)");
         }
 
         if (!DockerMigrationModes.TryParse(cfg.DockerMigration, out _))
@@ -135,6 +133,8 @@ public sealed record SilentConfig(
 
         return problems.Count > 0 ? ((SilentConfig?)null, $"Ungültige Werte in \"{path}\": " + string.Join("; ", problems))
              : (cfg, null);
+
+        bool Has(string field) => !missing.Contains(field);
 
         void Require(string? value, string field)
         {

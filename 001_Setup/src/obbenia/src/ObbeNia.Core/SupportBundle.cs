@@ -13,7 +13,7 @@ public static class SupportBundle
     private const int TailLines = 200;
 
     public static string? TryCreate(string besideDir,
-                                    string setupLogPath,
+                                    string? setupLogPath,
                                     string dataRoot,
                                     string failureText,
                                     Action<string> log,

@@ -19,7 +19,7 @@ public sealed class StatusShortcutStep : ISetupStep
     public static string Target(SetupContext ctx) => Path.Combine(ctx.Paths.InstallRoot, "current", "tools", "status", "EvralinStatus.exe");
 
     public Task<StepStatus> CheckAsync(SetupContext ctx, CancellationToken ct) =>
-        Task.FromResult(ctx.Shortcuts is null || ctx.Shortcuts.Exists(ShortcutName) ? StepStatus.Satisfied : StepStatus.Incomplete);
+        Task.FromResult(ctx.Shortcuts is null || ctx.Shortcuts.Exists(ShortcutName) ? StepStatus.Satisfied : StepStatus.Pending);
 
     public Task ApplyAsync(SetupContext ctx, CancellationToken ct)
     {

@@ -19,7 +19,7 @@ public static class VcRuntimeGate
         if (bundled is null ? installed is null : installed is null || installed < bundled)
         {
             if (afterRestart)
-                return new(VcRuntimeGateAction.RebootRequired,
+                return new(VcRuntimeGateAction.StillMissing,
                     "Die Microsoft Visual C++ Runtime (x64) wurde installiert, ist nach dem Neustart des Setups aber nicht " +
                     $"registriert (gefunden: {installed?.ToString() ?? "keine"}, erwartet: {bundled}). Bitte Windows neu starten " +
                     "und das Setup erneut ausführen; hilft das nicht, „VC_redist.x64.exe“ von Microsoft von Hand installieren.");

@@ -28,10 +28,10 @@ public sealed class VcRuntimeStep : ISetupStep
         Version? Installed = ctx.VcRuntime.InstalledVersion();
         VcRuntimeInstaller? Installer = ctx.VcRuntimeInstaller;
         if (Installer is null)
-            return Task.FromResult(Installed is null ? StepStatus.Incomplete : StepStatus.Satisfied);
+            return Task.FromResult(Installed is null ? StepStatus.Pending : StepStatus.Satisfied);
 
         bool Satisfied = Installed is not null && Installed >= Installer.Version;
-        return Task.FromResult(Satisfied ? StepStatus.Satisfied : StepStatus.Incomplete);
+        return Task.FromResult(Satisfied ? StepStatus.Satisfied : StepStatus.Pending);
     }
 
     public Task ApplyAsync(SetupContext ctx, CancellationToken ct)
