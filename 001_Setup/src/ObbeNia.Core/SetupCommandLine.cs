@@ -47,6 +47,7 @@ public static class SetupCommandLine
         }
 
         using var setupLog = SetupLog.Open(Console.Out);
+        setupLog.Write("Setup-Log: " + setupLog.Path);
         using var cts = new CancellationTokenSource();
         ConsoleCancelEventHandler cancel = (_, e) =>
         {
@@ -129,7 +130,7 @@ public static class SetupCommandLine
         return (installRoot, dataRoot);
     }
 
-    private static (SetupEngine Engine, SetupContext Context) Compose(SetupPlatform platform, SetupInputs inputs, string exePath,
+    internal static (SetupEngine Engine, SetupContext Context) Compose(SetupPlatform platform, SetupInputs inputs, string exePath,
         string mode, Action<string> log) =>
         SetupComposition.Compose(inputs, new SetupOptions(), log, platform.LicenseStore, platform.Machine, platform.Probes,
             platform.Hardening, platform.Services, exePath, platform.DelayedRemoval, platform.Shortcuts, platform.Docker?.Invoke(mode),

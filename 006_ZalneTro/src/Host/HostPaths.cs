@@ -48,7 +48,7 @@ public sealed class HostPaths
     public string MongodPidFile => Path.Combine(StateDir, "mongod.pid");
 
     public string StartManifestFile => Path.Combine(SlotDir, "app", "start.json");
-    public string NodeExe => Path.Combine(SlotDir, "node", OperatingSystem.IsWindows() ? "node.exe" : "node");
+    public string NodeExe => Path.Combine(SlotDir, "node", "node.exe");
     public string MongodBinDir => Path.Combine(SlotDir, "mongodb", "bin");
 
     public string BackupDir(SiteBackup backup) => backup.BackupRoot ?? Path.Combine(DataRoot, "backup");

@@ -685,6 +685,15 @@ public sealed class SlotBuilder
             return BuildResult.Content;
         }
 
+        // Das Paket trägt keine Dateirechte; ohne Windows gilt wie dort eine .exe als ausführbar.
+        if (!OperatingSystem.IsWindows())
+        {
+            foreach (var exe in Directory.EnumerateFiles(staging, "*.exe", SearchOption.AllDirectories))
+            {
+                File.SetUnixFileMode(exe, File.GetUnixFileMode(exe) | UnixFileMode.UserExecute | UnixFileMode.GroupExecute);
+            }
+        }
+
         var finalDir = _paths.SlotDir(version);
         if (Directory.Exists(finalDir))
         {

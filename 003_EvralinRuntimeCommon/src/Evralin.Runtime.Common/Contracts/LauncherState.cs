@@ -5,6 +5,6 @@ namespace Evralin.Runtime.Common.Contracts;
 public sealed record LauncherState(
     string ActiveSlot,
     string? PreviousSlot,
-    string LastFlipAt,
+    string? LastFlipAt,
     bool LastFlipConfirmed,
     IReadOnlyList<string>? FlipHistory = null);

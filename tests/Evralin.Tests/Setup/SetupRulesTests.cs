@@ -1,0 +1,161 @@
+using Evralin.Runtime.Common.Contracts;
+using Evralin.Runtime.Common.Files;
+using Evralin.Runtime.Common.Licensing;
+using ObbeNia.Core;
+using ObbeNia.Core.Docker;
+using ObbeNia.Core.Steps;
+using Stubs.SetupHost;
+
+namespace Evralin.Tests.Setup;
+
+public class SetupRulesTests
+{
+    [Fact]
+    public void WizardFlow_ShowsTheDockerPageOnlyWhenFoundAndAcceptsItOnNext()
+    {
+        var flow = new WizardFlow { LicenseKey = "abcde fghij-klmno-pqrst-uvwxy", InstallRoot = "/opt/evralin", DataRoot = "/srv/evralin" };
+        flow.Next();
+        flow.Next();
+        Assert.Equal(WizardPage.Settings, flow.Current);
+        flow.Next();
+        Assert.Equal(WizardPage.Summary, flow.Current);
+        flow.Back();
+        flow.Docker = new WizardDockerInfo(true, null, "");
+        flow.Next();
+        Assert.Equal(WizardPage.DockerMigration, flow.Current);
+        flow.Next();
+        Assert.True(flow.DockerMigrationAccepted);
+        var inputs = flow.BuildInputs();
+        Assert.Equal(("ABCDEFGHIJKLMNOPQRSTUVWXY", null, DockerMigrationMode.Migrate), (inputs.LicenseKey, inputs.BackupRoot, inputs.DockerMigration));
+        flow.Back();
+        Assert.Equal((WizardPage.DockerMigration, false), (flow.Current, flow.DockerMigrationAccepted));
+        flow.Next();
+        flow.Next();
+        Assert.Equal(WizardPage.Progress, flow.Current);
+        Assert.False(flow.CanNext || flow.CanBack);
+    }
+
+    [Fact]
+    public void WizardFlow_HintsBlockNextUntilTheFieldsAreRight()
+    {
+        var flow = new WizardFlow { ExistingInstallation = true };
+        Assert.Contains("bereits installiert", flow.ValidationHint);
+        flow.ExistingInstallation = false;
+        flow.Next();
+        Assert.StartsWith("Bitte den Lizenzschlüssel", flow.ValidationHint);
+        flow.LicenseKey = "ABCDE-FGHIJ";
+        Assert.Contains("zu kurz: 10 statt 25", flow.ValidationHint);
+        flow.LicenseKey = "ABCDE-FGHIJ-KLMNO-PQRST-UVWXY";
+        flow.OnLicenseRejected("gesperrt");
+        Assert.Equal("Lizenz abgelehnt: gesperrt", flow.ValidationHint);
+        flow.ClearLicenseRejection();
+        flow.Next();
+        flow.InstallRoot = flow.DataRoot = "/srv/evralin";
+        Assert.Contains("verschieden", flow.ValidationHint);
+        flow.InstallRoot = "evralin";
+        Assert.Contains("absoluter Pfad", flow.ValidationHint);
+        flow.InstallRoot = "/opt/evralin";
+        flow.MongoPort = 70000;
+        Assert.Contains("Ports", flow.ValidationHint);
+        flow.MongoPort = 27017;
+        flow.LicenseServerUrl = "http://lizenzen.example";
+        Assert.Contains("Lizenzserver-URL erfordert HTTPS", flow.ValidationHint);
+        flow.LicenseServerUrl = "http://127.0.0.1:8080";
+        Assert.Null(flow.ValidationHint);
+    }
+
+    [Fact]
+    public void SilentConfig_RefusesBadValuesAndTurnsABlankBackupRootIntoNone()
+    {
+        var file = Path.GetTempFileName();
+        File.WriteAllText(file, """
+            {"licenseKey":"ABCDE-FGHIJ-KLMNO-PQRST-UVWXYZ","installRoot":"/opt/e","dataRoot":"/srv/e","backupRoot":"backup",
+             "licenseServerUrl":"https://l.example","reportingUrl":"https://l.example/r","appPort":0,"dockerMigration":"bitte"}
+            """);
+        var (config, error) = SilentConfig.Load(file);
+        Assert.Null(config);
+        foreach (var reason in new[] { "zu lang: 26", "backupRoot muss", "appPort muss", "dockerMigration muss" }) Assert.Contains(reason, error);
+
+        File.WriteAllText(file, """
+            {"licenseKey":"ABCDE-FGHIJ-KLMNO-PQRST-UVWXY","installRoot":"/opt/e","dataRoot":"/srv/e","backupRoot":"",
+             "licenseServerUrl":"https://l.example","reportingUrl":"https://l.example/r","dockerMigration":"MIGRATEIFPRESENT"}
+            """);
+        var inputs = SilentConfig.Load(file).Config!.ToInputs();
+        File.Delete(file);
+        Assert.Equal((null, 443, DockerMigrationMode.MigrateIfPresent), (inputs.BackupRoot, inputs.AppPort, inputs.DockerMigration));
+    }
+
+    [Fact]
+    public void LicenseKeyFormat_ChecksTheLengthAndShowsFiveGroups()
+    {
+        Assert.Equal(LicenseKeyCheck.Ok, LicenseKeyFormat.Check(" abcde-fghij klmno-pqrst-uvwxy ", out var normalized));
+        Assert.Equal("ABCDE-FGHIJ-KLMNO-PQRST-UVWXY", LicenseKeyFormat.ToDisplay(normalized));
+        Assert.Equal(LicenseKeyCheck.TooLong, LicenseKeyFormat.Check(normalized + "Z", out _));
+        Assert.Null(LicenseKeyFormat.Hint(LicenseKeyCheck.Ok, 25));
+    }
+
+    private sealed class Step(string name, StepStatus status, Exception? failure = null) : ISetupStep
+    {
+        public string Name => name;
+        public bool Applied { get; private set; }
+        public Task<StepStatus> CheckAsync(SetupContext ctx, CancellationToken ct) => Task.FromResult(status);
+        public Task ApplyAsync(SetupContext ctx, CancellationToken ct) => failure is null ? Task.FromResult(Applied = true) : throw failure;
+    }
+
+    private sealed class Rewrite : ISetupFailureHandler
+    {
+        public Task<SetupResult> HandleAsync(SetupContext ctx, SetupResult failed, CancellationToken ct) =>
+            Task.FromResult(failed with { ExitCode = 8 });
+    }
+
+    [Fact]
+    public async Task Engine_SkipsSatisfiedSteps_StopsAtTheFirstFailure_AndLetsTheHandlersRewriteIt()
+    {
+        var root = Directory.CreateTempSubdirectory("evralin-rules-").FullName;
+        var ctx = Context(root);
+        Step done = new("erfüllt", StepStatus.Satisfied), applied = new("angewandt", StepStatus.Pending),
+             failing = new("scheitert", StepStatus.Pending, new SetupStepException("kaputt", 7)), later = new("danach", StepStatus.Pending);
+        var engine = new SetupEngine([done, applied, failing, later], []);
+        var events = new List<string>();
+        engine.StepSatisfied += step => events.Add("✓" + step.Name);
+        engine.StepStarted += step => events.Add("▶" + step.Name);
+        engine.StepCompleted += step => events.Add("■" + step.Name);
+
+        Assert.Equal(new SetupResult(false, 7, "scheitert", "kaputt"), await engine.RunAsync(ctx));
+        Assert.Equal(["✓erfüllt", "▶angewandt", "■angewandt", "▶scheitert"], events);
+        Assert.True(applied.Applied && !done.Applied && !later.Applied);
+        var other = new SetupEngine([new Step("wirft", StepStatus.Pending, new IOException("Platte voll"))], [new Rewrite()]);
+        Assert.Equal(new SetupResult(false, 8, "wirft", "Platte voll"), await other.RunAsync(ctx));
+        Directory.Delete(root, true);
+    }
+
+    [Fact]
+    public async Task ConfigurationStep_RestartsTheLauncherOnlyWhenMongoJsonIsNewOrChanged_AndKeepsWhatTheInputsDoNotKnow()
+    {
+        var root = Directory.CreateTempSubdirectory("evralin-rules-").FullName;
+        var ctx = Context(root);
+        await new ConfigurationStep().ApplyAsync(ctx, default);
+        Assert.True(ctx.LauncherRestartRequired);
+        Assert.True(AtomicFile.TryReadJson<SiteConfig>(ctx.Paths.SiteConfigFile, out var site));
+        AtomicFile.WriteJson(ctx.Paths.SiteConfigFile, site with { App = site.App with { AdminToken = "geheim" } });
+
+        var again = Context(root);
+        await new ConfigurationStep().ApplyAsync(again, default);
+        Assert.False(again.LauncherRestartRequired);
+        Assert.True(AtomicFile.TryReadJson<SiteConfig>(ctx.Paths.SiteConfigFile, out site));
+        Assert.Equal(("geheim", 18001, "/srv/b"), (site.App.AdminToken, site.App.Port, site.Backup.BackupRoot));
+
+        var moved = Context(root, mongoPort: 28017);
+        await new ConfigurationStep().ApplyAsync(moved, default);
+        Assert.True(moved.LauncherRestartRequired);
+        Assert.True(AtomicFile.TryReadJson<MongoAccess>(Path.Combine(ctx.Paths.ConfigDir, "mongo.json"), out var mongo));
+        Assert.Equal("mongodb://127.0.0.1:28017/evralin", mongo.Uri);
+        Directory.Delete(root, true);
+    }
+
+    private static SetupContext Context(string root, int mongoPort = 27017) => SetupCommandLine.Compose(
+        LinuxMachine.Platform(Path.Combine(root, "machine"), _ => { }),
+        new SetupInputs("ABCDEFGHIJKLMNOPQRSTUVWXY", Path.Combine(root, "I"), Path.Combine(root, "D"), "/srv/b", "https://l.example",
+            "https://l.example/r", 18001, mongoPort, "Praxis", null),
+        Path.Combine(root, "setup.exe"), "silent", _ => { }).Context;
+}

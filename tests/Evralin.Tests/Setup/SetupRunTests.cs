@@ -1,0 +1,89 @@
+using System.Text.RegularExpressions;
+using Evralin.Runtime.Common.Contracts;
+using Evralin.Runtime.Common.Files;
+using Evralin.Runtime.Common.Slots;
+using ObbeNia.Core;
+using ObbeNia.Core.Steps;
+
+namespace Evralin.Tests.Setup;
+
+/// <summary>The setup's command-line jobs on the Windows machine stand-in, against the licence and update server stand-in.</summary>
+public sealed class SetupRunTests
+{
+    [Fact]
+    public void Silent_install_ends_at_the_licence_servers_refusal_with_a_support_bundle()
+    {
+        using var world = new SetupWorld();
+        var (exit, output) = world.SetupHost("/SILENT", world.Config);
+
+        Assert.Equal((int)SetupExitCode.LicenseRejected, exit);
+        Assert.Contains("HINWEIS: \"updateServerUrl\"", output);
+        Assert.Contains("Lizenz abgelehnt: Stand-in", output);
+        var setupLog = Regex.Match(output, "Setup-Log: (.+)").Groups[1].Value.Trim();
+        Assert.Contains("Lizenz abgelehnt: Stand-in", File.ReadAllText(setupLog));
+        Assert.Single(Directory.GetFiles(world.Root, "support-bundle-*.zip"));
+        Assert.False(File.Exists(Path.Combine(world.State, "license.json")));
+    }
+
+    [Fact]
+    public void Silent_answer_file_faults_are_all_named_and_nothing_is_installed()
+    {
+        using var world = new SetupWorld();
+        File.WriteAllText(world.Config, File.ReadAllText(world.Config)
+            .Replace("\"licenseKey\":\"abcde-fghij-klmno-pqrst-uvwxy\",", "")
+            .Replace("http://127.0.0.1", "http://lizenzen.example"));
+        var (exit, output) = world.SetupHost("/SILENT", world.Config);
+
+        Assert.NotEqual(0, exit);
+        Assert.Contains("Pflichtfelder fehlen: licenseKey", output);
+        Assert.Contains("licenseServerUrl erfordert HTTPS", output);
+        Assert.False(Directory.Exists(world.Install) || Directory.Exists(world.Data));
+    }
+
+    [Fact]
+    public async Task Behind_the_licence_check_the_setup_installs_then_repair_mends_and_uninstall_removes()
+    {
+        using var world = new SetupWorld();
+        var inputs = SilentConfig.Load(world.Config).Config!.ToInputs();
+        // Testmodus nur für die Zusammensetzung: die Update-Schlüssel der Stand-in-Veröffentlichung.
+        Environment.SetEnvironmentVariable("EVRALIN_TEST_MODE", "1");
+        Environment.SetEnvironmentVariable("EVRALIN_TEST_UPDATE_KEYS", Path.Combine(world.Releases, "keys.json"));
+        var (engine, ctx) = SetupCommandLine.Compose(world.Platform(), inputs, world.Exe, "silent", world.Write);
+        Environment.SetEnvironmentVariable("EVRALIN_TEST_MODE", null);
+        Environment.SetEnvironmentVariable("EVRALIN_TEST_UPDATE_KEYS", null);
+        var behindLicence = engine.Steps.SkipWhile(step => step is not LicenseActivationStep).Skip(1).ToList();
+
+        var result = await new SetupEngine(behindLicence, engine.FailureHandlers).RunAsync(ctx);
+
+        var paths = ctx.Paths;
+        Assert.True(result.Success, result.Message + string.Join("\n", world.Log));
+        Assert.Equal(paths.SlotDir("1.0.0"), Directory.ResolveLinkTarget(paths.CurrentJunction, true)!.FullName);
+        Assert.True(AtomicFile.TryReadJson<LauncherState>(paths.LauncherStateFile, out var launcher) && launcher.ActiveSlot == "1.0.0");
+        Assert.True(AtomicFile.TryReadJson<SiteConfig>(paths.SiteConfigFile, out var site) && site.App.Port == inputs.AppPort);
+        Assert.True(File.Exists(Path.Combine(paths.ConfigDir, "mongo.json")) && File.Exists(paths.LauncherBootstrapFile));
+        var services = File.ReadAllText(Path.Combine(world.State, "services.json"));
+        Assert.All(new[] { "EvralinLauncher", "evralin-db", "evralin-app" }, name => Assert.Contains(name, services));
+        Assert.Contains("1.0.0", File.ReadAllText(Path.Combine(world.State, "arp.json")));
+        Assert.True(AtomicFile.TryReadJson<HealthStatus>(Path.Combine(paths.StateDir, "health.json"), out var health)
+                    && health.Status == HealthState.Healthy);
+        Assert.Contains("skymedadmin", File.ReadAllText(paths.InitialAccountFile));
+
+        File.Delete(paths.LauncherBootstrapFile);
+        JunctionManager.PointTo(paths.CurrentJunction, Path.Combine(world.Root, "nirgends"));
+        Assert.Equal(0, await SetupCommandLine.RepairAsync(world.Platform(), world.Exe, world.Install, world.Data, world.Write, default));
+        Assert.True(File.Exists(paths.LauncherBootstrapFile));
+        Assert.Equal(paths.SlotDir("1.0.0"), Directory.ResolveLinkTarget(paths.CurrentJunction, true)!.FullName);
+
+        Directory.Move(paths.SlotDir("1.0.0"), paths.SlotDir("1.0.0") + ".weg");
+        Assert.Equal(1, await SetupCommandLine.RepairAsync(world.Platform(), world.Exe, world.Install, world.Data, world.Write, default));
+        Assert.Contains(world.Log, line => line.StartsWith("Junction: current ist defekt"));
+        Directory.Move(paths.SlotDir("1.0.0") + ".weg", paths.SlotDir("1.0.0"));
+
+        Assert.Equal(0, await SetupCommandLine.UninstallAsync(world.Platform(), world.Exe, world.Install, world.Data, false,
+            world.Write, default));
+        Assert.False(Directory.Exists(world.Install));
+        Assert.True(File.Exists(paths.SiteConfigFile));
+        Assert.Equal("{}", File.ReadAllText(Path.Combine(world.State, "services.json")).Trim());
+        Assert.False(File.Exists(Path.Combine(world.State, "arp.json")));
+    }
+}
