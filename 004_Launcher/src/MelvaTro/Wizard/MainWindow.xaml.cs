@@ -46,19 +46,19 @@ public partial class MainWindow : Window
         NextButton.Content = _viewModel.NextLabel;
         NextButton.IsEnabled = _viewModel.CanNext;
         BackButton.IsEnabled = _viewModel.CanBack;
-        var onResult = flow.Current == WizardPage.Fertig;
+        var onResult = flow.Current == WizardPage.Result;
         NextButton.Visibility = onResult ? Visibility.Collapsed : Visibility.Visible;
         BackButton.Visibility = onResult ? Visibility.Collapsed : Visibility.Visible;
         CloseButton.Visibility = onResult ? Visibility.Visible : Visibility.Collapsed;
-        if (flow.Current == WizardPage.DockerUebernahme)
+        if (flow.Current == WizardPage.DockerMigration)
         {
             DockerMigrationText.Text = flow.Docker?.BlockingReason ?? flow.Docker?.Description ?? "";
         }
-        if (flow.Current == WizardPage.Zusammenfassung)
+        if (flow.Current == WizardPage.Summary)
         {
             SummaryText.Text = Summary(flow);
         }
-        if (flow.Current == WizardPage.Fertig)
+        if (flow.Current == WizardPage.Result)
         {
             ResultTitle.Text = _viewModel.ResultIsError ? "Installation fehlgeschlagen" : "Fertig";
             ResultText.Text = _viewModel.ResultText;
@@ -84,15 +84,15 @@ public partial class MainWindow : Window
     {
         var (step, title) = page switch
         {
-            WizardPage.Willkommen => (0, "Willkommen"),
-            WizardPage.Lizenz => (1, "Lizenzschlüssel"),
-            WizardPage.Einstellungen => (2, "Einstellungen"),
-            WizardPage.DockerUebernahme => (2, "Docker-Übernahme"),
-            WizardPage.Zusammenfassung => (3, "Zusammenfassung"),
-            WizardPage.Ausfuehrung => (4, "Installation läuft"),
+            WizardPage.Welcome => (0, "Willkommen"),
+            WizardPage.License => (1, "Lizenzschlüssel"),
+            WizardPage.Settings => (2, "Einstellungen"),
+            WizardPage.DockerMigration => (2, "Docker-Übernahme"),
+            WizardPage.Summary => (3, "Zusammenfassung"),
+            WizardPage.Progress => (4, "Installation läuft"),
             _ => (4, _viewModel.ResultIsError ? "Installation fehlgeschlagen" : "Fertig"),
         };
-        var fertig = page == WizardPage.Fertig;
+        var fertig = page == WizardPage.Result;
         HeaderSubtitle.Text = fertig ? title : $"Schritt {step + 1} von 5 · {title}";
         var steps = new[] { Step0, Step1, Step2, Step3, Step4 };
         var labels = new[] { "Willkommen", "Lizenzschlüssel", "Einstellungen", "Zusammenfassung", "Installation" };
@@ -166,13 +166,13 @@ public partial class MainWindow : Window
     {
         (UIElement element, WizardPage target)[] pages =
         {
-            (WelcomePage, WizardPage.Willkommen),
-            (LicensePage, WizardPage.Lizenz),
-            (SettingsPage, WizardPage.Einstellungen),
-            (DockerMigrationPage, WizardPage.DockerUebernahme),
-            (SummaryPage, WizardPage.Zusammenfassung),
-            (ProgressPage, WizardPage.Ausfuehrung),
-            (ResultPage, WizardPage.Fertig),
+            (WelcomePage, WizardPage.Welcome),
+            (LicensePage, WizardPage.License),
+            (SettingsPage, WizardPage.Settings),
+            (DockerMigrationPage, WizardPage.DockerMigration),
+            (SummaryPage, WizardPage.Summary),
+            (ProgressPage, WizardPage.Progress),
+            (ResultPage, WizardPage.Result),
         };
         foreach (var (element, target) in pages)
         {
@@ -215,7 +215,7 @@ public partial class MainWindow : Window
     {
         if (_closing) { return; }
         _closing = true;
-        var onDockerPage = _viewModel.Flow.Current == WizardPage.DockerUebernahme;
+        var onDockerPage = _viewModel.Flow.Current == WizardPage.DockerMigration;
         DockerCancelButton.IsEnabled = false;
         try
         {

@@ -20,7 +20,7 @@ public partial class PrerequisiteWindow : Window
 
     public PrerequisiteWindow(VcRuntimeGateDecision decision, System.Action install)
     {
-        _install = decision.Action == VcRuntimeGateAction.Beheben ? install : null;
+        _install = decision.Action == VcRuntimeGateAction.OfferInstall ? install : null;
         InitializeComponent();
         MessageText.Text = decision.Message;
         if (_install == null)

@@ -2,15 +2,11 @@ using System.Collections.ObjectModel;
 using System.ComponentModel;
 using System.IO;
 using ObbeNia.Core;
-using ObbeNia.Core.Config;
 using ObbeNia.Core.Docker;
-using ObbeNia.Core.Host;
 using ObbeNia.Core.InitialAccount;
 using ObbeNia.Core.License;
-using ObbeNia.Core.Status;
 using ObbeNia.Core.Steps;
 using ObbeNia.Core.Windows;
-using ObbeNia.Runtime;
 using ObbeNia.Windows;
 
 namespace ObbeNia.Wizard;
@@ -82,7 +78,7 @@ public sealed class WizardViewModel : INotifyPropertyChanged
     public WizardPage CurrentPage => Flow.Current;
     public bool CanNext => Flow.CanNext && !_running;
     public bool CanBack => Flow.CanBack && !_running;
-    public string ValidationHint => Flow.ValidationHint;
+    public string? ValidationHint => Flow.ValidationHint;
     public string NextLabel => Flow.Current == WizardPage.Summary ? "Installieren" : "Weiter";
     public bool ResultIsError { get; private set; }
 
@@ -116,7 +112,7 @@ public sealed class WizardViewModel : INotifyPropertyChanged
             return;
         }
 
-        if (Flow.Current == WizardPage.Docker)
+        if (Flow.Current == WizardPage.Settings)
         {
             _running = true;
             RaiseAll();
@@ -136,7 +132,7 @@ public sealed class WizardViewModel : INotifyPropertyChanged
                 _probedInputs = inputs;
                 Flow.Docker = await WizardDockerProbe.ProbeAsync(
                     _docker, new WindowsPreflightProbes(), inputs,
-                    Path.Combine(inputs.DataRoot, "state"), _log);
+                    Path.Combine(inputs.DataRoot, "state"), _log, CancellationToken.None);
                 }
             }
             catch (Exception exception)
@@ -153,7 +149,7 @@ public sealed class WizardViewModel : INotifyPropertyChanged
 
         Flow.Next();
         RaiseAll();
-        if (Flow.Current == WizardPage.Install)
+        if (Flow.Current == WizardPage.Progress)
         {
             await RunEngineAsync();
         }
