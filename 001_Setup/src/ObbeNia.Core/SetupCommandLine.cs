@@ -120,13 +120,19 @@ public static class SetupCommandLine
         Action<string> log, CancellationToken ct) =>
         new UninstallEngine(ComposeInstalled(platform, exePath, installRoot, dataRoot, log)).RunAsync(purgeLicense, ct);
 
-    /// <summary>Die Wurzeln einer Installation: aus dem Ort der Exe und der Bootstrap-Datei, sonst die Vorgaben.</summary>
+    /// <summary>
+    /// Die Wurzeln einer Installation: aus dem Ort der Exe (<c>&lt;I&gt;\setup</c>) und der Bootstrap-Datei, sonst die Vorgaben
+    /// des Assistenten — liegt die Exe in keiner Installation (etwa im Download), nie der Ordner über ihr, den uninstall löschte.
+    /// </summary>
     public static (string InstallRoot, string DataRoot) InstalledRoots(string exePath, string? installRoot = null, string? dataRoot = null)
     {
-        installRoot ??= Path.GetDirectoryName(Path.GetDirectoryName(Path.GetFullPath(exePath)))!;
+        var defaults = new WizardFlow();
+        var aboveExe = Path.GetDirectoryName(Path.GetDirectoryName(Path.GetFullPath(exePath)))!;
+        installRoot ??= File.Exists(Path.Combine(aboveExe, "launcher", "launcher-config.json"))
+                        || Directory.Exists(Path.Combine(aboveExe, "versions")) ? aboveExe : defaults.InstallRoot;
         dataRoot ??= AtomicFile.TryReadJson<LauncherBootstrap>(Path.Combine(installRoot, "launcher", "launcher-config.json"), out var bootstrap)
             ? bootstrap.DataRoot
-            : new WizardFlow().DataRoot;
+            : defaults.DataRoot;
         return (installRoot, dataRoot);
     }
 

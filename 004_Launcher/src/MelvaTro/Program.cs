@@ -40,19 +40,7 @@ public static class Program
 
         AttachConsole(AttachParentProcess);
         using var utf8 = CliHelp.Utf8Output();
-        return SetupCommandLine.RunAsync(args, exePath, Platform, InstallRootOutside(exePath)).GetAwaiter().GetResult();
-    }
-
-    /// <summary>
-    /// Liegt die Exe in keiner Installation (<c>&lt;I&gt;\setup</c>: daneben <c>launcher\launcher-config.json</c> oder
-    /// <c>versions</c>), etwa im Download, gilt die Vorgabe des Assistenten — nie der Ordner über der Exe, den
-    /// <c>uninstall</c> sonst löschte. <c>null</c> = die Installation der Exe.
-    /// </summary>
-    private static string? InstallRootOutside(string exePath)
-    {
-        var aboveExe = Path.GetDirectoryName(Path.GetDirectoryName(exePath))!;
-        return File.Exists(Path.Combine(aboveExe, "launcher", "launcher-config.json"))
-            || Directory.Exists(Path.Combine(aboveExe, "versions")) ? null : new WizardFlow().InstallRoot;
+        return SetupCommandLine.RunAsync(args, exePath, Platform).GetAwaiter().GetResult();
     }
 
     /// <summary>Die Windows-Nahtstellen des Setups, mit dem Log des Laufs.</summary>
@@ -95,7 +83,7 @@ public static class Program
     private static int Uninstall(string exePath)
     {
         using var setupLog = SetupLog.Open();
-        var (installRoot, dataRoot) = SetupCommandLine.InstalledRoots(exePath, InstallRootOutside(exePath));
+        var (installRoot, dataRoot) = SetupCommandLine.InstalledRoots(exePath);
         var app = new App();
         app.InitializeComponent();
         var window = new UninstallWindow(installRoot, dataRoot, setupLog.Path, (purgeLicense, melden) =>
