@@ -16,18 +16,19 @@ public class SwitchCommandTests
     [Fact]
     public void List_ShowsSlotsKeywordsPinAndPendingSwitch()
     {
-        using var tree = new SwitchTree("1.1.0", "1.0.0").Slot("1.0.0").Slot("1.1.0").Slot("1.2.0");
+        using var tree = new SwitchTree("1.1.0", "1.0.0").Slot("1.0.0").Slot("1.1.0").Slot("1.2.0").Slot("1.3.0");
         File.AppendAllText(Path.Combine(tree.Install, "versions", "1.2.0", "app", "main.js"), "//");
+        File.WriteAllText(Path.Combine(tree.Install, "versions", "1.3.0", "slot.json"), """{"schemaVersion":2,"version":"1.3.0"}""");
         tree.WriteState("pin.json", """{"seq":3,"pin":null,"ringVersion":"1.1.0"}""");
         tree.WriteState("slot-ready.json", """{"slot":"1.0.0","urgency":"normal","readyAt":"2026-12-10T12:00:00Z","source":"local"}""");
 
         Assert.Equal(0, tree.Run("--list"));
 
         var output = tree.Out.ToString();
-        Assert.DoesNotContain("prüfe", output);
         Assert.Contains("1.0.0        ok  (vorherig)", output);
         Assert.Contains("1.1.0        ok  (aktiv)", output);
         Assert.Contains("1.2.0        Prüfung fehlgeschlagen (1 Abweichung(en), z. B. app/main.js: Hash weicht ab)", output);
+        Assert.Contains("1.3.0        Prüfung fehlgeschlagen (2 Abweichung(en), z. B. slot.json: files fehlt)", output);
         Assert.Contains("ring       1.1.0", output);
         Assert.Contains("keine Festlegung — folgt dem Ring (1.1.0)", output);
         Assert.Contains("Vorgemerkte Umschaltung: 1.0.0 (lokal)", output);
@@ -77,6 +78,11 @@ public class SwitchCommandTests
         File.WriteAllText(Path.Combine(tree.Install, "versions", "1.2.0", "app", "extra.js"), "");
         Assert.Equal(4, tree.Run("--to", "1.1.0", "--now"));
         Assert.Equal(4, tree.Run("--to", "1.2.0", "--now"));
+        tree.Slot("1.3.0");
+        File.WriteAllText(Path.Combine(tree.Install, "versions", "1.3.0", "slot.json"), """
+            {"schemaVersion":2,"version":"1.3.0","minimumPreviousVersion":"1.0.0","mongoMajor":"8","files":{"app/main.js":null}}
+            """);
+        Assert.Equal(4, tree.Run("--to", "1.3.0", "--now"));
         Assert.Equal(4, tree.Run("--to", "9.9.9", "--now"));
         Assert.Equal(4, tree.Run("--to", "older", "--now"));
         Assert.False(File.Exists(tree.SlotReady));

@@ -22,10 +22,20 @@ public static partial class SlotHashVerifier
         Action<long, long>? progress = null)
     {
         var deviations = new List<SlotDeviation>();
-        long total = manifest.Files.Values.Sum(f => f.Size), done = 0;
-        foreach (var (rel, expected) in manifest.Files.OrderBy(f => f.Key, StringComparer.Ordinal))
+        var files = manifest.Files ?? new Dictionary<string, SlotFile>();
+        if (manifest.Files is null)
+        {
+            deviations.Add(new SlotDeviation(IndexFileName, "files", Missing, $"{IndexFileName}: files {Missing}"));
+        }
+        long total = files.Values.Sum(f => f?.Size ?? 0), done = 0;
+        foreach (var (rel, expected) in files.OrderBy(f => f.Key, StringComparer.Ordinal))
         {
             var file = Path.Combine(slotDir, rel);
+            if (expected is null)
+            {
+                deviations.Add(new SlotDeviation(rel, "sha256/size", "null", $"{rel}: ungültiger Eintrag (sha256/size)"));
+                continue;
+            }
             if (!File.Exists(file))
             {
                 deviations.Add(new SlotDeviation(rel, expected.Sha256, Missing, $"{rel}: {Missing}"));
@@ -54,7 +64,7 @@ public static partial class SlotHashVerifier
             foreach (var file in Directory.EnumerateFiles(slotDir, "*", SearchOption.AllDirectories))
             {
                 var rel = Path.GetRelativePath(slotDir, file).Replace('\\', '/');
-                if (rel != IndexFileName && !manifest.Files.ContainsKey(rel))
+                if (rel != IndexFileName && !files.ContainsKey(rel))
                 {
                     deviations.Add(new SlotDeviation(rel, Missing, "vorhanden", $"{rel}: nicht im Index"));
                 }

@@ -282,7 +282,7 @@ namespace Switch
                 error = $"slot.json nennt Version {manifest.Version}";
                 return null;
             }
-            if (printProgress) env.Out.WriteLine($"prüfe {version} …");
+            env.Out.WriteLine($"prüfe {version} …");
             var lastLine = DateTimeOffset.MinValue;
             long total = 0, lastDone = -1;
             var deviations = SlotHashVerifier.VerifyDetailed(slotDir, manifest, true, (done, t) =>
