@@ -1,24 +1,21 @@
 using Evralin.Runtime.Common.Time;
+using Evralin.Runtime.Common.Updates;
 
 namespace Host;
 
 /// <summary>
-/// Nach einem gescheiterten Update-Lauf wird dieselbe Version erst nach einer Wartezeit wieder versucht, die mit
-/// jedem Fehlschlag wächst (1, 2, 4 … höchstens 8 × <see cref="BaseDelay"/>).
+/// Nach einem gescheiterten Update-Lauf wird dieselbe Version erst nach <see cref="UpdateRetryPolicy.RetryCooldown"/>
+/// wieder versucht.
 /// </summary>
 public sealed class UpdateRetryCooldown(Action<string> log, IMonotonicClock clock)
 {
-    public static readonly TimeSpan BaseDelay = TimeSpan.FromMinutes(15);
-
     private readonly Dictionary<string, (int Failures, long AtTicks)> _failures = new(StringComparer.Ordinal);
 
     public bool ShouldAttempt(string slot)
     {
         if (!_failures.TryGetValue(slot, out var failed)) return true;
-        return TimeSpan.FromMilliseconds(clock.Ticks - failed.AtTicks) >= Wait(failed.Failures);
+        return TimeSpan.FromMilliseconds(clock.Ticks - failed.AtTicks) >= UpdateRetryPolicy.RetryCooldown;
     }
-
-    private static TimeSpan Wait(int failures) => BaseDelay * Math.Pow(2, Math.Min(failures - 1, 3));
 
     private int Record(string slot)
     {
@@ -31,7 +28,7 @@ public sealed class UpdateRetryCooldown(Action<string> log, IMonotonicClock cloc
     {
         var failures = cooldown.Record(slot);
         log($"Update auf {slot} gescheitert ({failures}. Versuch) — nächster Versuch frühestens in " +
-            $"{Wait(failures)}.");
+            $"{UpdateRetryPolicy.RetryCooldown}.");
         SwitchProgressWriter.RecordFailures(switchProgressFile, slot, failures, log);
     }
 }

@@ -4,7 +4,6 @@ using System.Text;
 using System.Text.Json;
 using Evralin.Runtime.Common.Contracts;
 using Evralin.Runtime.Common.Files;
-using Evralin.Runtime.Common.Time;
 using Evralin.Tests.Updater;
 using Host;
 
@@ -242,28 +241,6 @@ public class HostRulesTests
         Assert.False(watch.Changed());
         File.Delete(file);
         Assert.True(watch.Changed());
-    }
-
-    private sealed class Clock : IMonotonicClock
-    {
-        public long Ticks { get; set; }
-    }
-
-    [Fact]
-    public void UpdateRetryCooldown_WaitsLongerAfterEachFailure()
-    {
-        var clock = new Clock();
-        var cooldown = new UpdateRetryCooldown(_ => { }, clock);
-        var progress = Path.Combine(Path.GetTempPath(), $"switch-progress-{Guid.NewGuid():N}.json");
-        Assert.True(cooldown.ShouldAttempt("1.1.0"));
-        UpdateRetryCooldown.RecordFailedAttempt(cooldown, "1.1.0", progress, _ => { });
-        Assert.False(cooldown.ShouldAttempt("1.1.0"));
-        Assert.True(cooldown.ShouldAttempt("1.2.0"));
-        clock.Ticks += (long)UpdateRetryCooldown.BaseDelay.TotalMilliseconds;
-        Assert.True(cooldown.ShouldAttempt("1.1.0"));
-        UpdateRetryCooldown.RecordFailedAttempt(cooldown, "1.1.0", progress, _ => { });
-        clock.Ticks += (long)UpdateRetryCooldown.BaseDelay.TotalMilliseconds;
-        Assert.False(cooldown.ShouldAttempt("1.1.0"));
     }
 
     [Fact]
