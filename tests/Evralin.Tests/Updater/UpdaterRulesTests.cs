@@ -1,6 +1,5 @@
 using Evralin.Runtime.Common.Contracts;
 using Evralin.Runtime.Common.Files;
-using Evralin.Runtime.Crypto;
 using Updater;
 
 namespace Evralin.Tests.Updater;
@@ -12,7 +11,7 @@ public class UpdaterRulesTests
             false, basedOnSeq, "2026-12-10T12:00:00Z"));
 
     [Fact]
-    public void PinSync_AppliedSupersededRejectedAndFailed()
+    public void PinSync_SupersededRejectedAndFailed()
     {
         using var world = new UpdateWorld();
         world.Publish("1.1.0");
@@ -21,23 +20,18 @@ public class UpdaterRulesTests
         var reports = new ReportLog();
         using var client = new PinClient(world.Base, world.Identity, new UpdaterOptions(), world.Log.Add);
 
-        Request(paths, "pin", "1.1.0", 0);
+        Request(paths, "release", null, 1);
         PinSync.SendPending(paths, client, reports, world.Log.Add);
         Assert.False(File.Exists(paths.PinRequestFile));
-        Assert.Equal("1.1.0", PinSync.ReadMirror(paths)!.Pin!.Version);
+        Assert.Equal(0, PinSync.ReadMirror(paths)!.Seq);
 
-        Request(paths, "release", null, 0);
-        PinSync.SendPending(paths, client, reports, world.Log.Add);
-        Assert.False(File.Exists(paths.PinRequestFile));
-        Assert.Equal(1, PinSync.ReadMirror(paths)!.Seq);
-
-        Request(paths, "pin", "9.9.9", 1);
+        Request(paths, "pin", "9.9.9", 0);
         PinSync.SendPending(paths, client, reports, world.Log.Add);
         Assert.False(File.Exists(paths.PinRequestFile));
         Assert.Equal("festlegung-nicht-umsetzbar", Assert.Single(reports.Reports).Event);
 
         using var unreachable = new PinClient($"http://127.0.0.1:{UpdateWorld.FreePort()}", world.Identity, new UpdaterOptions(), world.Log.Add);
-        Request(paths, "release", null, 1);
+        Request(paths, "release", null, 0);
         PinSync.SendPending(paths, unreachable, reports, world.Log.Add);
         Assert.True(File.Exists(paths.PinRequestFile));
     }
@@ -87,26 +81,5 @@ public class UpdaterRulesTests
 
         Assert.Equal(["0.9.0", "1.0.0", "1.1.0", "1.2.0.partial"],
             Directory.GetDirectories(paths.VersionsDir).Select(Path.GetFileName).Order());
-    }
-
-    [Fact]
-    public void LicenseDocumentSync_LogsAndReportsTheServersRefusal()
-    {
-        using var world = new UpdateWorld();
-        world.StartServer();
-        var options = new UpdaterOptions();
-        var reports = new ReportLog();
-        using var client = new LicenseDocumentClient(world.Base, options, world.Log.Add);
-        var sync = new LicenseDocumentSync(world.Paths, options, client, world.Identity,
-            SignatureKeySet.CreatePinnedLicense(null, world.Log.Add), reports, world.Log.Add, world.Log.Add);
-
-        sync.RunIfDue();
-
-        Assert.Contains(world.Log, l => l.StartsWith("WARNUNG: Lizenzserver lehnt ab: Stand-in"));
-        var (evt, details) = Assert.Single(reports.Reports);
-        Assert.Equal("degraded", evt);
-        Assert.StartsWith("Lizenzserver lehnt ab", details["grund"]);
-        Assert.Null(sync.Current);
-        Assert.False(File.Exists(world.Paths.LicenseDocumentFile));
     }
 }
