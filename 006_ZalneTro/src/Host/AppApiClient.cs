@@ -1,5 +1,6 @@
 using System.Net.Http.Headers;
 using System.Net.Http.Json;
+using System.Net.Security;
 using Evralin.Runtime.Common.Contracts;
 using Evralin.Runtime.Common.Files;
 
@@ -29,10 +30,10 @@ public sealed class AppApiClient : IDisposable
         _scheduleCacheFile = updateScheduleCacheFile;
         _healthPath = healthPath;
         _log = log;
-        _http = new HttpClient(new HttpClientHandler
-        {
-            ServerCertificateCustomValidationCallback = (request, _, _, _) => request.RequestUri?.IsLoopback == true,
-        })
+        bool isLoopbackTarget = new Uri(baseUrl, UriKind.Absolute).IsLoopback;
+        var handler = new SocketsHttpHandler { AllowAutoRedirect = false };
+        handler.SslOptions.RemoteCertificateValidationCallback = (_, _, _, errors) => errors == SslPolicyErrors.None || isLoopbackTarget;
+        _http = new HttpClient(handler)
         {
             BaseAddress = new Uri(baseUrl.TrimEnd('/') + "/"),
             Timeout = options.AppRequestTimeout,

@@ -14,9 +14,6 @@ namespace Host;
 public sealed class DbDaemon(HostPaths paths, HostOptions options, SiteConfig site, MongoAccess mongo,
     RotatingLogger mongoLog, Action<string> log)
 {
-    /// <summary>Exitcode von ensure: am Port antwortet ein mongod, den nicht dieser Host gestartet hat.</summary>
-    public const int LegacyMongodExit = 3;
-
     public const string DbServiceName = "evralin-db";
 
     private static readonly TimeSpan StopTimeout = TimeSpan.FromSeconds(30);
@@ -38,7 +35,7 @@ public sealed class DbDaemon(HostPaths paths, HostOptions options, SiteConfig si
         if (MongoHello.Ping(port, options.MongoHelloTimeout).Reachable)
         {
             mongoLog.Log("ERR", $"ensure: an Port {port} antwortet ein mongod ohne passende mongod.pid — wird nicht angefasst.");
-            return LegacyMongodExit;
+            return ChainSupervisor.LegacyMongodEnsureExit;
         }
 
         Directory.CreateDirectory(paths.DataMongoDir);

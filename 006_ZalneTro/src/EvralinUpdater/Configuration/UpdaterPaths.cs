@@ -1,6 +1,6 @@
 namespace Updater;
 
-public sealed class UpdaterPaths
+public class UpdaterPaths
 {
     public UpdaterPaths(string dataRoot, string installRoot)
     {

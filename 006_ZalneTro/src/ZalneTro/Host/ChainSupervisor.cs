@@ -22,7 +22,7 @@ public sealed class ChainSupervisor : IDisposable, IChain
     /// <summary>Abstand der Lebendprüfung — Reaktion auf „Kind stirbt" unter einer Sekunde.</summary>
     private static readonly TimeSpan MonitorTick = TimeSpan.FromMilliseconds(500);
 
-    private const int LegacyMongodEnsureExit = 3;
+    internal const int LegacyMongodEnsureExit = 3;
 
     private readonly HostPaths _paths;
     private readonly HostOptions _options;
