@@ -1,5 +1,6 @@
 namespace Evralin.Tests.Host;
 
+[Collection("Host und Updater")]
 public class HostRoleTests
 {
     [Fact]
@@ -56,7 +57,7 @@ public class HostRoleTests
         Assert.False(File.Exists(paths.SlotReadyFile));
         UpdateWait(() => File.ReadAllText(world.AppLog).Contains("POST /api/update/apply {\"updateInfoId\":\"update-1.0.0\",\"applied\":true}"));
         UpdateWait(() => Directory.GetFiles(paths.OutboxDir).Any(f => File.ReadAllText(f).Contains("\"event\": \"success\"")));
-        Assert.False(File.Exists(paths.UpdateInProgressFile));
+        UpdateWait(() => !File.Exists(paths.UpdateInProgressFile));
 
         HostWorld.Terminate(launcher);
         Assert.Equal(0, launcher.ExitCode);

@@ -4,6 +4,7 @@ using Evralin.Runtime.Common.Files;
 
 namespace Evralin.Tests.Updater;
 
+[Collection("Host und Updater")]
 public class UpdaterRoleTests
 {
     [Fact]
