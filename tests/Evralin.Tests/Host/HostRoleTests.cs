@@ -56,11 +56,35 @@ public class HostRoleTests
             step => Assert.Equal("done", step.GetProperty("state").GetString()));
         Assert.False(File.Exists(paths.SlotReadyFile));
         UpdateWait(() => File.ReadAllText(world.AppLog).Contains("POST /api/update/apply {\"updateInfoId\":\"update-1.0.0\",\"applied\":true}"));
-        UpdateWait(() => Directory.GetFiles(paths.OutboxDir).Any(f => File.ReadAllText(f).Contains("\"event\": \"success\"")));
+        UpdateWait(() => world.Report("success") is not null);
         UpdateWait(() => !File.Exists(paths.UpdateInProgressFile));
 
         HostWorld.Terminate(launcher);
         Assert.Equal(0, launcher.ExitCode);
+    }
+
+    [Fact]
+    public void UpdateToASlotThatNeverGetsHealthy_EndsBackOnTheOldSlot_WithThePreUpdateData()
+    {
+        using var world = new HostWorld();
+        world.Slot("1.1.0", "8", "unhealthy");
+        var paths = world.Paths;
+        var launcher = world.StartLauncher("--confirm-timeout", "10");
+        UpdateWait(() => world.Healthy());
+
+        global::Updater.SlotReadyWriter.Write(paths.SlotReadyFile, "1.1.0", "normal", DateTimeOffset.UtcNow, immediate: true);
+        UpdateWait(() => File.ReadAllText(paths.LauncherStateFile).Contains("\"activeSlot\": \"1.1.0\""));
+        var writtenByNewSlot = Path.Combine(paths.DataMongoDir, "nach-update.json");
+        File.WriteAllText(writtenByNewSlot, "{}");
+
+        UpdateWait(() => world.Report("rolled-back") is not null && world.Healthy());
+        Assert.Contains("\"restored\": \"true\"", world.Report("rolled-back"));
+        Assert.False(File.Exists(writtenByNewSlot));
+        Assert.True(File.Exists(Path.Combine(paths.DataMongoDir + ".failed-1.1.0", "nach-update.json")));
+        Assert.False(Directory.Exists(Path.Combine(paths.BackupDir(new(BackupRoot: null)), "pre-update-1.1.0")));
+        Assert.Equal(Path.Combine(world.Install, "versions", "1.0.0"), Directory.ResolveLinkTarget(Path.Combine(world.Install, "current"), true)!.FullName);
+
+        HostWorld.Terminate(launcher);
     }
 
     private static void UpdateWait(Func<bool> condition) => Evralin.Tests.Updater.UpdateWorld.WaitFor(condition);

@@ -48,10 +48,10 @@ internal sealed class HostWorld : IDisposable
         return dir;
     }
 
-    public string Slot(string version)
+    public string Slot(string version, params string[] options)
     {
         var dir = Path.Combine(Install, "versions", version);
-        Assert.Equal(0, Run("bash", [Path.Combine(Repo, "stubs", "make-slot"), dir, version]));
+        Assert.Equal(0, Run("bash", [Path.Combine(Repo, "stubs", "make-slot"), dir, version, .. options]));
         return dir;
     }
 
@@ -69,8 +69,8 @@ internal sealed class HostWorld : IDisposable
     public Process StartHost(string version = "1.0.0") => Start("dotnet",
         [Path.Combine(AppContext.BaseDirectory, "ZalneTro.dll"), "host", "--root", Data, "--slot", Path.Combine(Install, "versions", version)]);
 
-    public Process StartLauncher() => Start("node",
-        [Path.Combine(Repo, "stubs", "launcher", "launcher.js"), "--install-root", Install, "--data-root", Data, "--",
+    public Process StartLauncher(params string[] options) => Start("node",
+        [Path.Combine(Repo, "stubs", "launcher", "launcher.js"), "--install-root", Install, "--data-root", Data, .. options, "--",
          "dotnet", Path.Combine(AppContext.BaseDirectory, "ZalneTro.dll")]);
 
     public Process Start(string exe, string[] args) => _processes.Start(exe, args, Environment());
@@ -83,6 +83,9 @@ internal sealed class HostWorld : IDisposable
         kill.WaitForExit();
         Assert.True(process.WaitForExit(TimeSpan.FromSeconds(60)));
     }
+
+    public string? Report(string @event) => Directory.Exists(Paths.OutboxDir)
+        ? Directory.GetFiles(Paths.OutboxDir).Select(File.ReadAllText).FirstOrDefault(r => r.Contains($"\"event\": \"{@event}\"")) : null;
 
     public string Pid(string file) => File.Exists(file) ? File.ReadAllText(file).Trim() : "";
 
