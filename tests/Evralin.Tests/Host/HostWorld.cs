@@ -85,7 +85,7 @@ internal sealed class HostWorld : IDisposable
     }
 
     public string? Report(string @event) => Directory.Exists(Paths.OutboxDir)
-        ? Directory.GetFiles(Paths.OutboxDir).Select(File.ReadAllText).FirstOrDefault(r => r.Contains($"\"event\": \"{@event}\"")) : null;
+        ? Directory.GetFiles(Paths.OutboxDir, "*.json").Select(File.ReadAllText).FirstOrDefault(r => r.Contains($"\"event\": \"{@event}\"")) : null;
 
     public string Pid(string file) => File.Exists(file) ? File.ReadAllText(file).Trim() : "";
 
