@@ -4,6 +4,7 @@
 // update-config.json and update-scheduled.json in that folder, when present, are its update settings.
 // Like the app, it makes its own certificate (key.pem, cert.pem, self-signed for localhost, by openssl) and answers TLS on
 // the same port as plain HTTP; over it the setup registers the initial account (kept in accounts.json).
+// A file `unhealthy` next to server.js (make-slot … unhealthy) makes the health path answer 503.
 'use strict';
 const fs = require('fs');
 const http = require('http');
@@ -14,6 +15,7 @@ const { execFileSync } = require('child_process');
 const port = Number(process.env.PORT || 3000);
 const version = process.env.EVRALIN_SLOT_VERSION || 'unbekannt';
 fs.writeFileSync('app.pid', String(process.pid));
+const healthy = !fs.existsSync(`${__dirname}/unhealthy`);
 const readJson = (file, fallback) => fs.existsSync(file) ? JSON.parse(fs.readFileSync(file, 'utf8')) : fallback;
 
 const handler = (req, res) => {
@@ -23,7 +25,7 @@ const handler = (req, res) => {
     fs.appendFileSync('requests.log', `${req.method} ${req.url} ${body}\n`);
     const send = (status, json) => { res.writeHead(status, { 'content-type': 'application/json' }); res.end(JSON.stringify(json)); };
     switch (`${req.method} ${req.url}`) {
-      case 'GET /api/health': return send(200, { status: 'ok', version });
+      case 'GET /api/health': return send(healthy ? 200 : 503, { status: healthy ? 'ok' : 'unhealthy', version });
       case 'POST /api/shutdown': res.on('finish', () => process.exit(0)); return send(200, { stopping: true });
       case 'GET /api/update/config': return send(200, readJson('update-config.json', { mode: 'manual', nightlyWindow: null }));
       case 'GET /api/update/scheduled': return send(200, readJson('update-scheduled.json', { _id: `update-${version}`, scheduled: null, applied: false }));

@@ -8,6 +8,7 @@ using ObbeNia.Core.Steps;
 namespace Evralin.Tests.Setup;
 
 /// <summary>The setup's command-line jobs on the Windows machine stand-in, against the licence and update server stand-in.</summary>
+[Collection("Host und Updater")]
 public sealed class SetupRunTests
 {
     [Fact]
