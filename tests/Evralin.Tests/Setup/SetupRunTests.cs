@@ -42,6 +42,20 @@ public sealed class SetupRunTests
     }
 
     [Fact]
+    public async Task First_slot_without_a_released_version_ends_with_exit_5()
+    {
+        using var world = new SetupWorld();
+        Directory.Delete(Path.Combine(world.Releases, "1.0.0"), recursive: true);
+        var (engine, ctx) = SetupCommandLine.Compose(world.Platform(), SilentConfig.Load(world.Config).Config!.ToInputs(), world.Exe,
+            "silent", world.Write);
+
+        var result = await new SetupEngine([engine.Steps.OfType<FirstSlotStep>().Single()], []).RunAsync(ctx);
+
+        Assert.Equal((int)SetupExitCode.NoReleasedVersion, result.ExitCode);
+        Assert.False(Directory.Exists(ctx.Paths.CurrentJunction));
+    }
+
+    [Fact]
     public async Task Behind_the_licence_check_the_setup_installs_then_repair_mends_and_uninstall_removes()
     {
         using var world = new SetupWorld();
