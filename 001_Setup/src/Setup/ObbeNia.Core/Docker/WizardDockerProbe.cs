@@ -33,13 +33,13 @@ public static class WizardDockerProbe
         var plan = pre.Plan!;
         var what =
             $"Auf diesem Rechner läuft Evralin in Docker:\n" +
-            $"  {"norbeza-server"}: {(plan.ServerWasRunning ? "läuft" : "gestoppt")}\n" +
-            $"  {"norbeza-db"}: {(plan.DbWasRunning ? "läuft" : "gestoppt (für die Prüfung gestartet)")}\n" +
+            $"  {DockerNames.ServerContainer}: {(plan.ServerWasRunning ? "läuft" : "gestoppt")}\n" +
+            $"  {DockerNames.DbContainer}: {(plan.DbWasRunning ? "läuft" : "gestoppt (für die Prüfung gestartet)")}\n" +
             $"  Datenbankgröße: {plan.DataSizeBytes / (1024 * 1024)} MB, benötigter Platz: {2 * plan.DataSizeBytes / (1024 * 1024)} MB\n\n";
         var how =
             $"Bei „Übernehmen“ sichert das Setup die Datenbank, stoppt beide Container, schaltet deren Neustart" +
             $" und die Docker-Aufgaben der Aufgabenplanung ab und spielt die Daten in die neue Installation ein." +
-            $" NorbezaExtraxJob bleibt aktiv. Scheitert etwas, stellt das Setup den alten Zustand" +
+            $" {DockerNames.ProtectedTask} bleibt aktiv. Scheitert etwas, stellt das Setup den alten Zustand" +
             $" automatisch wieder her.\n\n" +
             $"Die Sicherung bleibt dauerhaft liegen unter:\n  {DockerPaths.DumpDir(inputs)}";
         return new WizardDockerInfo(true, null, what + how);

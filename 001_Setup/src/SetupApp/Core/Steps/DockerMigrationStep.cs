@@ -10,10 +10,10 @@ namespace ObbeNia.Core.Steps;
 /// DB-Container stoppen, Autostart und Aufgaben abschalten, Merkdatei für den Restore schreiben.</summary>
 public sealed class DockerMigrationStep : ISetupStep
 {
-    private const string ContainerServer = "norbeza-server";
-    private const string ContainerDatabase = "norbeza-db";
-    private const string DatabaseName = "evbenor-prod";
-    private const string RestorePrefix = "evralin";
+    private const string ContainerServer = DockerNames.ServerContainer;
+    private const string ContainerDatabase = DockerNames.DbContainer;
+    private const string DatabaseName = DockerNames.SourceDb;
+    private const string RestorePrefix = DockerNames.TargetDb;
 
     public string Name => "Datenbank aus Docker übernehmen";
 

@@ -5,7 +5,7 @@ public sealed record DockerDetection(DockerDetectionKind Kind, string? Reason);
 
 /// <summary>
 /// Sucht nach einer Docker-Installation: die Compose-Datei und die Container
-/// <c>norbeza-db</c> und <c>norbeza-server</c> aus <c>docker ps -a</c>.
+/// <see cref="DockerNames.DbContainer"/> und <see cref="DockerNames.ServerContainer"/> aus <c>docker ps -a</c>.
 /// </summary>
 public sealed class DockerDetector
 {
@@ -39,8 +39,8 @@ public sealed class DockerDetector
         }
 
         var names = r.StdOut.Split('\n', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
-        var db = names.Contains("norbeza-db");
-        var app = names.Contains("norbeza-server");
+        var db = names.Contains(DockerNames.DbContainer);
+        var app = names.Contains(DockerNames.ServerContainer);
 
         if (db && app)
             return new DockerDetection(DockerDetectionKind.Found, null);
@@ -49,7 +49,7 @@ public sealed class DockerDetector
             return new DockerDetection(DockerDetectionKind.None, null);
 
         var missing = string.Join(", ",
-            new[] { (db, "norbeza-db"), (app, "norbeza-server") }.Where(x => !x.Item1).Select(x => x.Item2));
+            new[] { (db, DockerNames.DbContainer), (app, DockerNames.ServerContainer) }.Where(x => !x.Item1).Select(x => x.Item2));
         return new DockerDetection(DockerDetectionKind.Incomplete, $"Docker-Reste gefunden, es fehlt: {missing}.");
     }
 }
