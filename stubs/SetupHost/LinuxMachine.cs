@@ -2,6 +2,8 @@
 // file of the state folder. Services run their command line as a process (with the variables of service-environment.json,
 // as a service's Environment value in the registry) and are stopped with SIGTERM; the firewall rule,
 // Defender exclusions, event log source, ARP entry, shortcuts and delayed removals are records; hardening is chmod.
+// Docker is installed when the folder holds `docker`, a link to stubs/docker/docker.js (its containers in docker.json);
+// its config root is docker-config/, the status file docker-migration.json, the scheduled tasks scheduled-tasks.json.
 using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
@@ -10,6 +12,7 @@ using Evralin.Runtime.Common.Files;
 using Evralin.Runtime.Common.Hardening;
 using Evralin.Runtime.Common.Processes;
 using ObbeNia.Core;
+using ObbeNia.Core.Docker;
 using ObbeNia.Core.License;
 using ObbeNia.Core.Windows;
 
@@ -21,7 +24,12 @@ public static class LinuxMachine
     {
         var state = new StateFolder(stateDir);
         return new SetupPlatform(new LicenseStore(state), new MachineIdentity(), new PreflightProbes(state), new Hardening(state),
-            new ServiceManager(state), new DelayedRemoval(state), new Shortcuts(state));
+            new ServiceManager(state), new DelayedRemoval(state), new Shortcuts(state),
+            Docker: mode => new DockerMigrationEnvironment(
+                new DockerCli(File.Exists(state.File("docker")) ? state.File("docker") : null, DockerCli.RunTimeout, DockerCli.ExecTimeout,
+                    DockerCli.DumpTimeout, log),
+                new ScheduledTasks(state), state.File("docker-config"), state.File("docker-migration.json"), mode,
+                typeof(LinuxMachine).Assembly.GetName().Version?.ToString(3) ?? "0.0.0", Environment.MachineName));
     }
 }
 
@@ -242,5 +250,25 @@ internal sealed class Shortcuts(StateFolder state) : IShortcutManager
         var all = All();
         all.Remove(name);
         state.Write("shortcuts.json", all);
+    }
+}
+
+/// <summary>Scheduled tasks by name: enabled or not; a task missing from the file does not exist.</summary>
+internal sealed class ScheduledTasks(StateFolder state) : IScheduledTasks
+{
+    private const string FileName = "scheduled-tasks.json";
+
+    public bool? IsEnabled(string name) => state.Read(FileName, new Dictionary<string, bool>()).TryGetValue(name, out var on) ? on : null;
+
+    public void Disable(string name) => Set(name, false);
+
+    public void Enable(string name) => Set(name, true);
+
+    private void Set(string name, bool enabled)
+    {
+        var tasks = state.Read(FileName, new Dictionary<string, bool>());
+        if (!tasks.ContainsKey(name)) throw new InvalidOperationException($"Aufgabe {name} gibt es nicht.");
+        tasks[name] = enabled;
+        state.Write(FileName, tasks);
     }
 }

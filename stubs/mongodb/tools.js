@@ -1,27 +1,31 @@
 // Stand-in for mongodump, mongorestore and mongosh (runs and tests only). Each finds the data folder of the
-// running mongod stand-in through getCmdLineOpts and works on its files (<db>/<collection>.json).
+// running mongod stand-in through getCmdLineOpts and works on its files (<db>/<collection>.json); inside a container of
+// the docker stand-in, MONGO_STANDIN_DBPATH names that folder instead.
 // Archive: gzip of JSON {"<db>": {"<collection>": [documents]}}.
 'use strict';
 const fs = require('fs');
 const path = require('path');
 const vm = require('vm');
 const zlib = require('zlib');
-const { dbPathOf, option } = require('./bson');
+const { dbPathOf: askMongod, option } = require('./bson');
 
 const readCollection = file => JSON.parse(fs.readFileSync(file, 'utf8'));
 const collections = dir => fs.existsSync(dir) ? fs.readdirSync(dir).filter(f => f.endsWith('.json')).map(f => f.slice(0, -5)) : [];
 const databases = dbPath => fs.readdirSync(dbPath, { withFileTypes: true }).filter(e => e.isDirectory()).map(e => e.name);
 // "<db>.*" → db name
 const dbOfPattern = ns => ns.endsWith('.*') ? ns.slice(0, -2) : ns;
+const dbPathOf = async uri => process.env.MONGO_STANDIN_DBPATH || askMongod(uri);
 
 async function dump(args) {
   const uri = option(args, '--uri');
   const dbPath = await dbPathOf(uri);
-  const archive = {};
-  for (const db of databases(dbPath)) {
+  const archive = {}, only = option(args, '--db');
+  for (const db of databases(dbPath).filter(db => !only || db === only)) {
     archive[db] = Object.fromEntries(collections(path.join(dbPath, db)).map(c => [c, readCollection(path.join(dbPath, db, c + '.json'))]));
   }
-  fs.writeFileSync(option(args, '--archive'), zlib.gzipSync(JSON.stringify(archive)));
+  const gzip = zlib.gzipSync(JSON.stringify(archive));
+  const file = option(args, '--archive'); // without a file name: to stdout
+  if (file) fs.writeFileSync(file, gzip); else process.stdout.write(gzip);
 }
 
 async function restore(args) {
@@ -45,6 +49,9 @@ async function shell(args) {
     getSiblingDB: database,
     getCollectionInfos: () => collections(path.join(dbPath, name)).map(c => ({ name: c, type: 'collection' })),
     getCollection: c => ({ countDocuments: () => readCollection(path.join(dbPath, name, c + '.json')).length }),
+    // the mongod stand-in is always the writable primary
+    hello: () => ({ isWritablePrimary: true, ok: 1 }),
+    stats: () => ({ db: name, dataSize: collections(path.join(dbPath, name)).reduce((sum, c) => sum + fs.statSync(path.join(dbPath, name, c + '.json')).size, 0) }),
   });
   const defaultDb = (/^mongodb:\/\/[^/]+\/([^?]+)/.exec(uri) || [])[1] || 'test';
   const result = vm.runInNewContext(option(args, '--eval'), { db: database(defaultDb), JSON, Object });
