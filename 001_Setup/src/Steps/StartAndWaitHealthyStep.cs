@@ -1,5 +1,6 @@
 using Evralin.Runtime.Common.Contracts;
 using Evralin.Runtime.Common.Files;
+using ObbeNia.Core.Docker;
 
 namespace ObbeNia.Core.Steps;
 
@@ -42,6 +43,14 @@ public sealed class StartAndWaitHealthyStep : ISetupStep
                 if (marker.State == DockerRestoreState.Failed)
                 {
                     throw new SetupStepException("Restore der Docker-Datenbank gescheitert: " + marker.Message);
+                }
+
+                // Restore gelungen: die Übernahme ist abgeschlossen, wie beim Roll-forward.
+                if (marker.State == DockerRestoreState.Done && !ctx.DockerStatusWritten)
+                {
+                    new DockerMigrationJournal(ctx.Paths.StateDir).MarkCompleted();
+                    DockerMigrationStatusWriter.Write(ctx, DockerMigrationResult.Migrated, 0, null, null, marker.Archive, marker.Counts,
+                        marker.CountsAfter);
                 }
 
                 restorePending = marker.State == DockerRestoreState.Pending;
