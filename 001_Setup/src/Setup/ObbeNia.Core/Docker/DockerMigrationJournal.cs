@@ -7,7 +7,7 @@ namespace ObbeNia.Core.Docker;
 public sealed record JournalEntry(JournalEntryKind Kind, string Target, string? OldValue);
 
 /// <summary>Das Json-Bild des Migrations-Journals (Schema 1).</summary>
-public sealed record DockerMigrationJournalData(int SchemaVersion, bool Completed, IReadOnlyList<JournalEntry> Entries, string? DumpPath, IReadOnlyDictionary<string, long>? Counts);
+public sealed record DockerMigrationJournalData(int SchemaVersion, bool Completed, IReadOnlyList<JournalEntry> Entries, string? DumpPath, IReadOnlyDictionary<string, long>? Counts, string? DumpSha256 = null);
 
 /// <summary>Ein vorhandenes, aber nicht lesbares Migrations-Journal.</summary>
 public sealed class DockerJournalUnreadableException(string message) : Exception(message);
@@ -59,9 +59,9 @@ public sealed class DockerMigrationJournal
         AtomicFile.WriteJson(Path, data with { Entries = [.. data.Entries, entry] });
     }
 
-    /// <summary>Vermerkt Dump-Pfad und Zeilenzahlen im Journal.</summary>
-    public void SetDump(string dumpPath, IReadOnlyDictionary<string, long> counts) =>
-        AtomicFile.WriteJson(Path, Load() with { DumpPath = dumpPath, Counts = counts });
+    /// <summary>Vermerkt Dump-Pfad, SHA-256 und Zeilenzahlen im Journal.</summary>
+    public void SetDump(string dumpPath, string sha256, IReadOnlyDictionary<string, long> counts) =>
+        AtomicFile.WriteJson(Path, Load() with { DumpPath = dumpPath, DumpSha256 = sha256, Counts = counts });
 
     /// <summary>Markiert die Migration als abgeschlossen.</summary>
     public void MarkCompleted() => AtomicFile.WriteJson(Path, Load() with { Completed = true });

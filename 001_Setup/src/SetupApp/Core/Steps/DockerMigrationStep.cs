@@ -76,7 +76,7 @@ public sealed class DockerMigrationStep : ISetupStep
             {
                 sha256 = Convert.ToHexStringLower(await System.Security.Cryptography.SHA256.HashDataAsync(dumpRead, ct));
             }
-            journal.SetDump(dumpPath, counts);
+            journal.SetDump(dumpPath, sha256, counts);
             ctx.Log($"Docker-Übernahme: Dump {Path.GetFileName(dumpPath)} ({new FileInfo(dumpPath).Length / 1024} KB) geschrieben.");
 
             // 3) DB-Container stoppen.
