@@ -4,6 +4,7 @@
 // answered from docker.json beside the path it is started as (a link to this file in the stand-in machine's folder):
 //   {"daemon": "stopped"?, "containers": {"<name>": {"running", "restart", "env": ["K=V"], "ports": {PortBindings}, "data"}}}
 // exec runs the script with the mongo tool stand-ins of stubs/mongodb working on the container's data folder.
+// Each call is appended to docker.log beside docker.json (the script of an exec not).
 'use strict';
 const fs = require('fs');
 const path = require('path');
@@ -16,6 +17,7 @@ const fail = message => { console.error(message); process.exit(1); };
 const container = name => state.containers[name] || fail(`Error response from daemon: No such container: ${name}`);
 const save = name => { fs.writeFileSync(stateFile, JSON.stringify(state, null, 2)); console.log(name); };
 const pair = entry => entry.split(/=(.*)/s);
+fs.appendFileSync(path.join(path.dirname(stateFile), 'docker.log'), process.argv.slice(2, command === 'exec' ? -1 : undefined).join(' ') + '\n');
 
 if (state.daemon === 'stopped') fail('Cannot connect to the Docker daemon. Is the docker daemon running?');
 switch (command) {

@@ -1,8 +1,12 @@
+using System.Security.Cryptography;
+using System.Text.Json;
+using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
 using Evralin.Runtime.Common.Contracts;
 using Evralin.Runtime.Common.Files;
 using Evralin.Runtime.Common.Slots;
 using ObbeNia.Core;
+using ObbeNia.Core.Docker;
 using ObbeNia.Core.Steps;
 
 namespace Evralin.Tests.Setup;
@@ -45,16 +49,10 @@ public sealed class SetupRunTests
     public async Task Behind_the_licence_check_the_setup_installs_then_repair_mends_and_uninstall_removes()
     {
         using var world = new SetupWorld();
-        var inputs = SilentConfig.Load(world.Config).Config!.ToInputs();
-        // Testmodus nur für die Zusammensetzung: die Update-Schlüssel der Stand-in-Veröffentlichung.
-        Environment.SetEnvironmentVariable("EVRALIN_TEST_MODE", "1");
-        Environment.SetEnvironmentVariable("EVRALIN_TEST_UPDATE_KEYS", Path.Combine(world.Releases, "keys.json"));
-        var (engine, ctx) = SetupCommandLine.Compose(world.Platform(), inputs, world.Exe, "silent", world.Write);
-        Environment.SetEnvironmentVariable("EVRALIN_TEST_MODE", null);
-        Environment.SetEnvironmentVariable("EVRALIN_TEST_UPDATE_KEYS", null);
-        var behindLicence = engine.Steps.SkipWhile(step => step is not LicenseActivationStep).Skip(1).ToList();
+        var (engine, ctx) = world.Compose();
+        var inputs = ctx.Inputs;
 
-        var result = await new SetupEngine(behindLicence, engine.FailureHandlers).RunAsync(ctx);
+        var result = await new SetupEngine([.. SetupWorld.BehindLicence(engine)], engine.FailureHandlers).RunAsync(ctx);
 
         var paths = ctx.Paths;
         Assert.True(result.Success, result.Message + string.Join("\n", world.Log));
@@ -86,5 +84,59 @@ public sealed class SetupRunTests
         Assert.True(File.Exists(paths.SiteConfigFile));
         Assert.Equal("{}", File.ReadAllText(Path.Combine(world.State, "services.json")).Trim());
         Assert.False(File.Exists(Path.Combine(world.State, "arp.json")));
+    }
+
+    [Fact]
+    public async Task Behind_the_licence_check_the_docker_migration_hands_the_dump_to_the_host_and_ends_migrated()
+    {
+        using var world = new SetupWorld();
+        SetupWorld.MakeDocker(world.State);
+        var (engine, ctx) = world.Compose(DockerMigrationMode.Migrate);
+
+        var result = await new SetupEngine([engine.Steps[0], .. SetupWorld.BehindLicence(engine)], engine.FailureHandlers).RunAsync(ctx);
+
+        Assert.True(result.Success, result.Message + string.Join("\n", world.Log));
+        var journal = new DockerMigrationJournal(ctx.Paths.StateDir).Load();
+        Assert.True(journal.Completed);
+        Assert.Equal(Convert.ToHexStringLower(SHA256.HashData(File.ReadAllBytes(journal.DumpPath!))), journal.DumpSha256);
+        var docker = File.ReadAllText(Path.Combine(world.State, "docker.json"));
+        Assert.Equal(2, Regex.Count(docker, "\"running\": false,\\s+\"restart\": \"no\""));
+        var tasks = JsonSerializer.Deserialize<Dictionary<string, bool>>(File.ReadAllText(Path.Combine(world.State, "scheduled-tasks.json")))!;
+        Assert.Equal([DockerNames.ProtectedTask], tasks.Where(task => task.Value).Select(task => task.Key));
+        var status = DockerMigrationStatusFile.Read(Path.Combine(world.State, "docker-migration.json"))!;
+        var counts = new Dictionary<string, long> { ["patients"] = 3, ["visits"] = 1 };
+        Assert.Equal(DockerMigrationResult.Migrated, status.Result);
+        Assert.Equal(counts, status.CountsBefore);
+        Assert.Equal(counts, status.CountsAfter);
+    }
+
+    [Fact]
+    public async Task A_restore_that_fails_rolls_docker_back_in_reverse_order_and_an_unreadable_journal_ends_in_9()
+    {
+        using var world = new SetupWorld();
+        SetupWorld.MakeDocker(world.State);
+        string Machine(string file) => File.ReadAllText(Path.Combine(world.State, file));
+        var (docker, tasks) = (JsonNode.Parse(Machine("docker.json")), Machine("scheduled-tasks.json"));
+        var (engine, ctx) = world.Compose(DockerMigrationMode.Migrate);
+        var steps = new[] { engine.Steps[0] }.Concat(SetupWorld.BehindLicence(engine)).ToList();
+        Assert.True((await new SetupEngine([.. steps.TakeWhile(step => step is not FirstSlotStep)], []).RunAsync(ctx)).Success);
+        File.AppendAllText(new DockerMigrationJournal(ctx.Paths.StateDir).Load().DumpPath!, "beschädigt");
+        var calls = File.ReadAllLines(Path.Combine(world.State, "docker.log")).Length;
+
+        var result = await new SetupEngine([.. steps.SkipWhile(step => step is not FirstSlotStep)], engine.FailureHandlers).RunAsync(ctx);
+
+        Assert.Equal((8, "Dienst starten und auf healthy warten (§13.3/7)"), (result.ExitCode, result.FailedStep));
+        var status = Path.Combine(world.State, "docker-migration.json");
+        Assert.Equal(DockerMigrationResult.RolledBack, DockerMigrationStatusFile.Read(status)!.Result);
+        Assert.Single(Directory.GetDirectories(Path.GetDirectoryName(ctx.Paths.DataMongoDir)!, "mongo.discarded-*"));
+        Assert.False(Directory.Exists(world.Install));
+        Assert.True(JsonNode.DeepEquals(docker, JsonNode.Parse(Machine("docker.json"))));
+        Assert.Equal(tasks, Machine("scheduled-tasks.json").Replace(" ", "").Replace("\n", ""));
+        Assert.Equal(["update --restart=always hevos-db", "update --restart=unless-stopped hevos-server", "start hevos-db", "start hevos-server"],
+            File.ReadLines(Path.Combine(world.State, "docker.log")).Skip(calls).Where(call => !call.StartsWith("inspect")));
+
+        File.WriteAllText(new DockerMigrationJournal(ctx.Paths.StateDir).Path, "{ kaputt");
+        Assert.Equal(9, (await new DockerMigrationRollback().HandleAsync(ctx, result with { ExitCode = 1 }, default)).ExitCode);
+        Assert.Equal(DockerMigrationResult.RollbackFailed, DockerMigrationStatusFile.Read(status)!.Result);
     }
 }

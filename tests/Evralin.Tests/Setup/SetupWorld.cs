@@ -3,6 +3,8 @@ using System.Text;
 using System.Text.Json;
 using Evralin.Tests.Updater;
 using ObbeNia.Core;
+using ObbeNia.Core.Docker;
+using ObbeNia.Core.Steps;
 using Stubs.SetupHost;
 
 namespace Evralin.Tests.Setup;
@@ -59,6 +61,43 @@ internal sealed class SetupWorld : IDisposable
     private static string Dll(string name) => Path.Combine(AppContext.BaseDirectory, name);
 
     public SetupPlatform Platform() => LinuxMachine.Platform(State, Write);
+
+    /// <summary>The run the silent install composes from the answer file, with the update keys of the stand-in's release.</summary>
+    public (SetupEngine Engine, SetupContext Context) Compose(DockerMigrationMode? docker = null)
+    {
+        var inputs = SilentConfig.Load(Config).Config!.ToInputs() with { DockerMigration = docker };
+        Environment.SetEnvironmentVariable("EVRALIN_TEST_MODE", "1");
+        Environment.SetEnvironmentVariable("EVRALIN_TEST_UPDATE_KEYS", Path.Combine(Releases, "keys.json"));
+        var composed = SetupCommandLine.Compose(Platform(), inputs, Exe, "silent", Write);
+        Environment.SetEnvironmentVariable("EVRALIN_TEST_MODE", null);
+        Environment.SetEnvironmentVariable("EVRALIN_TEST_UPDATE_KEYS", null);
+        return composed;
+    }
+
+    public static IEnumerable<ISetupStep> BehindLicence(SetupEngine engine) =>
+        engine.Steps.SkipWhile(step => step is not LicenseActivationStep).Skip(1);
+
+    /// <summary>
+    /// An older Evralin in Docker on the machine stand-in <paramref name="machine"/>: the docker stand-in, its two containers
+    /// (the database's data, three patients and a visit, in <c>docker-db</c>) and its scheduled tasks, all enabled.
+    /// </summary>
+    public static void MakeDocker(string machine, bool dbRunning = true)
+    {
+        var db = Path.Combine(machine, "docker-db");
+        Directory.CreateDirectory(Path.Combine(db, DockerNames.SourceDb));
+        File.WriteAllText(Path.Combine(db, DockerNames.SourceDb, "patients.json"), "[{\"_id\":1},{\"_id\":2},{\"_id\":3}]");
+        File.WriteAllText(Path.Combine(db, DockerNames.SourceDb, "visits.json"), "[{\"_id\":1}]");
+        File.CreateSymbolicLink(Path.Combine(machine, "docker"), Path.Combine(HostWorldRepo, "stubs", "docker", "docker.js"));
+        File.WriteAllText(Path.Combine(machine, "docker.json"), $$"""
+            {"containers": {
+              "{{DockerNames.DbContainer}}": {"running": {{(dbRunning ? "true" : "false")}}, "restart": "always", "data": "{{db}}",
+                "env": ["MONGO_INITDB_ROOT_USERNAME=root", "MONGO_INITDB_ROOT_PASSWORD=geheim"]},
+              "{{DockerNames.ServerContainer}}": {"running": true, "restart": "unless-stopped",
+                "ports": {"443/tcp": [{"HostIp": "", "HostPort": "8443"}]} } } }
+            """);
+        File.WriteAllText(Path.Combine(machine, "scheduled-tasks.json"),
+            JsonSerializer.Serialize(DockerNames.TasksToDisable.Append(DockerNames.ProtectedTask).ToDictionary(task => task, _ => true)));
+    }
 
     public void Write(string line)
     {
