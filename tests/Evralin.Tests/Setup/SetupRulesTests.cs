@@ -1,3 +1,4 @@
+using System.Text.Json.Nodes;
 using Evralin.Runtime.Common.Contracts;
 using Evralin.Runtime.Common.Files;
 using Evralin.Runtime.Common.Licensing;
@@ -153,9 +154,97 @@ public class SetupRulesTests
         Directory.Delete(root, true);
     }
 
-    private static SetupContext Context(string root, int mongoPort = 27017) => SetupCommandLine.Compose(
+    [Fact]
+    public async Task DockerCheck_RefusesAMissingMigrationAnswer_MigrateWithoutDocker_AndAnIncompleteDocker()
+    {
+        var root = Directory.CreateTempSubdirectory("evralin-rules-").FullName;
+        SetupWorld.MakeDocker(Path.Combine(root, "machine"));
+        async Task<int> Check(DockerMigrationMode? mode) =>
+            (await new SetupEngine([new DockerMigrationPreflightStep()], []).RunAsync(Context(root, docker: mode))).ExitCode;
+
+        Assert.Equal(6, await Check(null));
+        Assert.Equal(DockerMigrationResult.DockerMigrationRequired, Status(root).Result);
+        EditDocker(root, docker => docker["containers"]!.AsObject().Remove(DockerNames.ServerContainer));
+        Assert.Equal(7, await Check(DockerMigrationMode.Migrate));
+        File.Delete(Path.Combine(root, "machine", "docker"));
+        Assert.Equal(10, await Check(DockerMigrationMode.Migrate));
+        Assert.Equal(0, await Check(DockerMigrationMode.MigrateIfPresent));
+        Directory.Delete(root, true);
+    }
+
+    [Fact]
+    public async Task DockerPreconditions_RefuseAStoppedDaemon_MissingCredentials_AndFailingDockerCommands()
+    {
+        var root = Directory.CreateTempSubdirectory("evralin-rules-").FullName;
+        SetupWorld.MakeDocker(Path.Combine(root, "machine"));
+        var ctx = Context(root);
+        async Task<DockerMigrationResult?> Refusal() =>
+            (await new DockerPreconditions(ctx.Docker!, ctx.Probes, _ => { }).CheckAsync(ctx.Inputs, ctx.Paths.StateDir, default)).Failure;
+
+        Assert.Null(await Refusal());
+        EditDocker(root, docker => docker["containers"]!.AsObject().Remove(DockerNames.ServerContainer));
+        Assert.Equal(DockerMigrationResult.DockerDbNotReady, await Refusal());
+        EditDocker(root, docker => docker["containers"]![DockerNames.DbContainer]!.AsObject().Remove("env"));
+        Assert.Equal(DockerMigrationResult.DockerCredentialsMissing, await Refusal());
+        EditDocker(root, docker => docker["daemon"] = "stopped");
+        Assert.Equal(DockerMigrationResult.DockerUnreachable, await Refusal());
+        Directory.Delete(root, true);
+    }
+
+    [Fact]
+    public async Task WizardDockerProbe_StartsAStoppedDatabaseToDescribeIt_AndRecoverAsyncStopsItAgain()
+    {
+        var root = Directory.CreateTempSubdirectory("evralin-rules-").FullName;
+        SetupWorld.MakeDocker(Path.Combine(root, "machine"), dbRunning: false);
+        var before = JsonNode.Parse(File.ReadAllText(Path.Combine(root, "machine", "docker.json")));
+        var ctx = Context(root);
+
+        var info = await WizardDockerProbe.ProbeAsync(ctx.Docker!, ctx.Probes, ctx.Inputs, ctx.Paths.StateDir, _ => { }, default);
+        Assert.True(info.Found && info.BlockingReason is null);
+        Assert.Contains($"{DockerNames.ServerContainer}: läuft", info.Description);
+        Assert.Contains($"{DockerNames.DbContainer}: gestoppt (für die Prüfung gestartet)", info.Description);
+        Assert.Contains("Datenbankgröße: 0 MB", info.Description);
+
+        await new DockerMigrationRollback().RecoverAsync(ctx, default);
+        Assert.True(JsonNode.DeepEquals(before, JsonNode.Parse(File.ReadAllText(Path.Combine(root, "machine", "docker.json")))));
+        Assert.False(new DockerMigrationJournal(ctx.Paths.StateDir).Exists);
+        Directory.Delete(root, true);
+    }
+
+    [Fact]
+    public async Task RecoverAsync_RollsForwardAnOpenJournalWhoseRestoreIsDone()
+    {
+        var root = Directory.CreateTempSubdirectory("evralin-rules-").FullName;
+        var ctx = Context(root);
+        var journal = new DockerMigrationJournal(ctx.Paths.StateDir);
+        journal.Record(new JournalEntry(JournalEntryKind.ContainerStopped, DockerNames.DbContainer, "running"));
+        var counts = new Dictionary<string, long> { ["patients"] = 3 };
+        AtomicFile.WriteJson(Path.Combine(ctx.Paths.StateDir, "docker-restore.json"), new DockerRestoreMarker(DockerRestoreState.Done,
+            "/srv/b/dump.archive.gz", "00", DockerNames.SourceDb, DockerNames.TargetDb, counts, "2026-01-01T00:00:00Z", CountsAfter: counts));
+
+        await new DockerMigrationRollback().RecoverAsync(ctx, default);
+
+        Assert.True(journal.Load().Completed);
+        var status = Status(root);
+        Assert.Equal((DockerMigrationResult.Migrated, 0, "/srv/b/dump.archive.gz"), (status.Result, status.ExitCode, status.DumpPath));
+        Assert.Equal(counts, status.CountsAfter);
+        Directory.Delete(root, true);
+    }
+
+    private static DockerMigrationStatus Status(string root) =>
+        DockerMigrationStatusFile.Read(Path.Combine(root, "machine", "docker-migration.json"))!;
+
+    private static void EditDocker(string root, Action<JsonNode> edit)
+    {
+        var file = Path.Combine(root, "machine", "docker.json");
+        var docker = JsonNode.Parse(File.ReadAllText(file))!;
+        edit(docker);
+        File.WriteAllText(file, docker.ToJsonString());
+    }
+
+    private static SetupContext Context(string root, int mongoPort = 27017, DockerMigrationMode? docker = null) => SetupCommandLine.Compose(
         LinuxMachine.Platform(Path.Combine(root, "machine"), _ => { }),
         new SetupInputs("ABCDEFGHIJKLMNOPQRSTUVWXY", Path.Combine(root, "I"), Path.Combine(root, "D"), "/srv/b", "https://l.example",
-            "https://l.example/r", 18001, mongoPort, "Praxis", null),
+            "https://l.example/r", 18001, mongoPort, "Praxis", docker),
         Path.Combine(root, "setup.exe"), "silent", _ => { }).Context;
 }
