@@ -14,9 +14,9 @@ namespace ObbeNia.Core;
 /// </summary>
 public static class SetupComposition
 {
-    /// <summary>Die gepinnten Lizenzschlüssel; im Testmodus (<c>EVRALIN_TEST_MODE=1</c>) aus <c>EVRALIN_TEST_LICENSE_KEYS</c>.</summary>
+    /// <summary>Die gepinnten Lizenzschlüssel — das Setup kennt keine Testtür dafür.</summary>
     public static SignatureKeySet CreateLicenseKeys(Action<string> log) =>
-        SignatureKeySet.CreatePinnedLicense(TestDoor("EVRALIN_TEST_LICENSE_KEYS"), log);
+        SignatureKeySet.CreatePinnedLicense(null, log);
 
     public static (SetupEngine engine, SetupContext context) Compose(
         SetupInputs inputs,
