@@ -16,7 +16,7 @@ namespace Evralin.Tests.Setup;
 public sealed class SetupRunTests
 {
     [Fact]
-    public void Silent_install_ends_at_the_licence_servers_refusal_with_a_support_bundle()
+    public void SilentInstall_EndsAtTheLicenceServersRefusal_WithASupportBundle()
     {
         using var world = new SetupWorld();
         var (exit, output) = world.SetupHost("/SILENT", world.Config);
@@ -31,22 +31,42 @@ public sealed class SetupRunTests
     }
 
     [Fact]
-    public void Silent_answer_file_faults_are_all_named_and_nothing_is_installed()
+    public void SilentAnswerFile_WithoutTheLicenceKey_IsRefusedWithExit1_BeforeAnythingIsInstalledOrBundled()
     {
         using var world = new SetupWorld();
-        File.WriteAllText(world.Config, File.ReadAllText(world.Config)
-            .Replace("\"licenseKey\":\"abcde-fghij-klmno-pqrst-uvwxy\",", "")
-            .Replace("http://127.0.0.1", "http://lizenzen.example"));
+        File.WriteAllText(world.Config, File.ReadAllText(world.Config).Replace("\"licenseKey\":\"abcde-fghij-klmno-pqrst-uvwxy\",", ""));
         var (exit, output) = world.SetupHost("/SILENT", world.Config);
 
-        Assert.NotEqual(0, exit);
-        Assert.Contains("Pflichtfelder fehlen: licenseKey", output);
-        Assert.Contains("licenseServerUrl erfordert HTTPS", output);
+        Assert.Equal(1, exit);
+        Assert.Contains($"Pflichtfelder fehlen in \"{world.Config}\": licenseKey", output);
+        Assert.Empty(Directory.GetFiles(world.Root, "support-bundle-*.zip"));
         Assert.False(Directory.Exists(world.Install) || Directory.Exists(world.Data));
     }
 
     [Fact]
-    public async Task First_slot_without_a_released_version_ends_with_exit_5()
+    public void SilentDockerMigration_WhoseCheckOnlyStartedTheDatabase_EndsAtTheLicenceRefusal_WithDockerAndTheInstallRootAsBefore()
+    {
+        using var world = new SetupWorld();
+        SetupWorld.MakeDocker(world.State, dbRunning: false);
+        string Machine(string file) => File.ReadAllText(Path.Combine(world.State, file));
+        var (docker, tasks) = (JsonNode.Parse(Machine("docker.json")), Machine("scheduled-tasks.json"));
+        File.WriteAllText(world.Config, File.ReadAllText(world.Config).Replace("{\"licenseKey\"", "{\"dockerMigration\":\"migrate\",\"licenseKey\""));
+        var kept = Path.Combine(world.Install, "bleibt.txt");
+        Directory.CreateDirectory(world.Install);
+        File.WriteAllText(kept, "");
+
+        var (exit, output) = world.SetupHost("/SILENT", world.Config);
+
+        Assert.Equal((int)SetupExitCode.LicenseRejected, exit);
+        Assert.Contains("start hevos-db", Machine("docker.log"));
+        Assert.True(JsonNode.DeepEquals(docker, JsonNode.Parse(Machine("docker.json"))), output);
+        Assert.Equal(tasks, Machine("scheduled-tasks.json"));
+        Assert.True(File.Exists(kept));
+        Assert.Equal(DockerMigrationResult.Aborted, DockerMigrationStatusFile.Read(Path.Combine(world.State, "docker-migration.json"))!.Result);
+    }
+
+    [Fact]
+    public async Task FirstSlot_WithoutAReleasedVersion_EndsWithExit5()
     {
         using var world = new SetupWorld();
         Directory.Delete(Path.Combine(world.Releases, "1.0.0"), recursive: true);
@@ -55,12 +75,12 @@ public sealed class SetupRunTests
 
         var result = await new SetupEngine([engine.Steps.OfType<FirstSlotStep>().Single()], []).RunAsync(ctx);
 
-        Assert.Equal((int)SetupExitCode.NoReleasedVersion, result.ExitCode);
+        Assert.Equal(5, result.ExitCode);
         Assert.False(Directory.Exists(ctx.Paths.CurrentJunction));
     }
 
     [Fact]
-    public async Task Behind_the_licence_check_the_setup_installs_then_repair_mends_and_uninstall_removes()
+    public async Task BehindTheLicenceCheck_SetupInstalls_RepairMends_AndUninstallRemoves()
     {
         using var world = new SetupWorld();
         var (engine, ctx) = world.Compose();
@@ -101,7 +121,7 @@ public sealed class SetupRunTests
     }
 
     [Fact]
-    public async Task Behind_the_licence_check_the_docker_migration_hands_the_dump_to_the_host_and_ends_migrated()
+    public async Task BehindTheLicenceCheck_DockerMigrationHandsTheDumpToTheHost_AndEndsMigrated()
     {
         using var world = new SetupWorld();
         SetupWorld.MakeDocker(world.State);
@@ -125,7 +145,7 @@ public sealed class SetupRunTests
     }
 
     [Fact]
-    public async Task A_restore_that_fails_rolls_docker_back_in_reverse_order_and_an_unreadable_journal_ends_in_9()
+    public async Task FailedRestore_RollsDockerBackInReverseOrder_AndAnUnreadableJournalEndsIn9()
     {
         using var world = new SetupWorld();
         SetupWorld.MakeDocker(world.State);

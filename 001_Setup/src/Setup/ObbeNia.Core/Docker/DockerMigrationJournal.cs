@@ -35,7 +35,7 @@ public sealed class DockerMigrationJournal
         throw new DockerJournalUnreadableException($"Docker-Übernahme: Journal {Path} ist vorhanden, aber nicht lesbar — Rückweg nicht automatisch möglich, bitte prüfen.");
     }
 
-    /// <summary>Ob die Migration schreibend begann: mindestens ein Eintrag, dessen Art nicht <c>None</c> ist.</summary>
+    /// <summary>Ob die Migration schreibend begann: mindestens ein Eintrag, dessen Art weder <c>None</c> noch <c>ContainerStarted</c> ist (ein nur zum Messen gestarteter Container schreibt nichts).</summary>
     public bool MigrationStarted
     {
         get
@@ -43,7 +43,7 @@ public sealed class DockerMigrationJournal
             if (!Exists) return false;
             try
             {
-                return Load().Entries.Any(static e => e.Kind is not JournalEntryKind.None);
+                return Load().Entries.Any(static e => e.Kind is not (JournalEntryKind.None or JournalEntryKind.ContainerStarted));
             }
             catch (DockerJournalUnreadableException)
             {
