@@ -2,7 +2,7 @@
 // command line (ObbeNia.Core's SetupCommandLine: /SILENT, repair, uninstall) with Linux stand-ins for the Windows seams,
 // whose state (licence store, services, ARP entry, shortcuts, …) it keeps as JSON files in a state folder.
 // --exe names the place of the setup exe on that machine (support bundles go beside it; default: this program).
-//   SetupHost --state <dir> [--exe <path>] [--install-root <I>] [--data-root <D>] (/SILENT <config.json> | repair | uninstall [/PURGELICENSE])
+//   SetupHost --state <dir> [--exe <path>] [--install-root <I>] [--data-root <D>] (/SILENT <config.json> | repair | uninstall)
 using ObbeNia.Core;
 using Stubs.SetupHost;
 

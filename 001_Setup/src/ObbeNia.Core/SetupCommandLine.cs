@@ -26,12 +26,12 @@ public sealed record SetupPlatform(
     Func<string, DockerMigrationEnvironment?>? Docker = null);
 
 /// <summary>
-/// Die Kommandozeile des Setups: <c>/SILENT &lt;config.json&gt;</c>, <c>repair</c> und <c>uninstall [/PURGELICENSE]</c>.
+/// Die Kommandozeile des Setups: <c>/SILENT &lt;config.json&gt;</c>, <c>repair</c> und <c>uninstall</c> (behält die Lizenz).
 /// Jeder Lauf schreibt ein Setup-Log; die Ausgabe geht zusätzlich auf die Konsole. STRG+C bricht ab.
 /// </summary>
 public static class SetupCommandLine
 {
-    public const string Usage = "Aufruf: EvralinServerSetup.exe [/SILENT <config.json> | repair | uninstall [/PURGELICENSE]]";
+    public const string Usage = "Aufruf: EvralinServerSetup.exe [/SILENT <config.json> | repair | uninstall]";
 
     /// <param name="platform">Baut die Nahtstellen mit dem Log des Laufs.</param>
     /// <param name="installRoot">Sonst aus dem Ort der Exe (<c>&lt;I&gt;\setup\EvralinServerSetup.exe</c>).</param>
@@ -65,8 +65,7 @@ public static class SetupCommandLine
             setupLog.Write($"{command}: Installationsverzeichnis {roots.InstallRoot}, Datenverzeichnis {roots.DataRoot}.");
             return command == "repair"
                 ? await RepairAsync(seams, exePath, roots.InstallRoot, roots.DataRoot, setupLog.Write, cts.Token)
-                : await UninstallAsync(seams, exePath, roots.InstallRoot, roots.DataRoot,
-                    args.Skip(1).Any(a => a.Equals("/PURGELICENSE", StringComparison.OrdinalIgnoreCase)), setupLog.Write, cts.Token);
+                : await UninstallAsync(seams, exePath, roots.InstallRoot, roots.DataRoot, false, setupLog.Write, cts.Token);
         }
         finally
         {
@@ -74,7 +73,7 @@ public static class SetupCommandLine
         }
     }
 
-    /// <summary>J2: Antwortdatei laden, Warnungen, Lauf; bei einem Fehlschlag ein Support-Bundle neben der Exe.</summary>
+    /// <summary>J2: Antwortdatei laden, Warnungen, Lauf; scheitert der Lauf, ein Support-Bundle neben der Exe.</summary>
     public static async Task<int> SilentAsync(string configPath, string exePath, SetupPlatform platform, SetupLog log, CancellationToken ct)
     {
         var besideExe = Path.GetDirectoryName(Path.GetFullPath(exePath))!;
@@ -82,7 +81,6 @@ public static class SetupCommandLine
         if (config is null)
         {
             log.Write("FEHLER: " + error);
-            SupportBundle.TryCreate(besideExe, log.Path, "", error!, log.Write);
             return (int)SetupExitCode.Failed;
         }
         foreach (var warning in config.IgnoredFieldWarnings())

@@ -35,19 +35,12 @@ public sealed record SetupOptions
 /// <summary>Ergebnis eines Installer-Laufs: bei einem Fehlschlag der Schritt, die Meldung und der Exitcode.</summary>
 public sealed record SetupResult(bool Success, int ExitCode, string? FailedStep, string? Message);
 
-/// <summary>Die Exitcodes des Setups.</summary>
+/// <summary>Die Exitcodes des Setups, die der Code benennt; die übrigen setzen die Schritte als Zahl.</summary>
 public enum SetupExitCode
 {
     Success = 0,
     Failed = 1,
     LicenseRejected = 3,
-    LicenseServerUnreachable = 4,
-    NoReleasedVersion = 5,
-    DockerMigrationRequired = 6,
-    DockerNotMigratable = 7,
-    DockerRolledBack = 8,
-    DockerRollbackFailed = 9,
-    DockerNotFound = 10,
 }
 
 public static class ExitCodes

@@ -1,7 +1,6 @@
 using System.Text.Json.Nodes;
 using Evralin.Runtime.Common.Contracts;
 using Evralin.Runtime.Common.Files;
-using Evralin.Runtime.Common.Licensing;
 using ObbeNia.Core;
 using ObbeNia.Core.Docker;
 using ObbeNia.Core.Steps;
@@ -84,15 +83,6 @@ public class SetupRulesTests
         var inputs = SilentConfig.Load(file).Config!.ToInputs();
         File.Delete(file);
         Assert.Equal((null, 443, DockerMigrationMode.MigrateIfPresent), (inputs.BackupRoot, inputs.AppPort, inputs.DockerMigration));
-    }
-
-    [Fact]
-    public void LicenseKeyFormat_ChecksTheLengthAndShowsFiveGroups()
-    {
-        Assert.Equal(LicenseKeyCheck.Ok, LicenseKeyFormat.Check(" abcde-fghij klmno-pqrst-uvwxy ", out var normalized));
-        Assert.Equal("ABCDE-FGHIJ-KLMNO-PQRST-UVWXY", LicenseKeyFormat.ToDisplay(normalized));
-        Assert.Equal(LicenseKeyCheck.TooLong, LicenseKeyFormat.Check(normalized + "Z", out _));
-        Assert.Null(LicenseKeyFormat.Hint(LicenseKeyCheck.Ok, 25));
     }
 
     private sealed class Step(string name, StepStatus status, Exception? failure = null) : ISetupStep

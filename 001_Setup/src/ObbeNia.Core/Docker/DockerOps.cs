@@ -22,8 +22,8 @@ public sealed class DockerOps
     // mongosh-/mongodump-Skripte.
     public static readonly string PrimaryScript = Mongosh("admin", "db.hello().isWritablePrimary");
     /// <summary>dataSize, NICHT storageSize.</summary>
-    public static readonly string DataSizeScript = Mongosh(DockerNames.SourceDb, "db.stats().dataSize");
-    public static readonly string CountsScript = Mongosh(DockerNames.SourceDb,
+    public static readonly string DataSizeScript = Mongosh("pvs-prod", "db.stats().dataSize");
+    public static readonly string CountsScript = Mongosh("pvs-prod",
         "JSON.stringify(Object.fromEntries(db.getCollectionInfos({type:\"collection\"})" +
         ".map(c=>c.name).filter(n=>!n.startsWith(\"system.\"))" +
         ".map(n=>[n,db.getCollection(n).countDocuments({})])))");

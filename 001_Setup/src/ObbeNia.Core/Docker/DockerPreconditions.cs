@@ -56,7 +56,7 @@ public sealed class DockerPreconditions
         {
             new DockerMigrationJournal(stateDir).Record(
                 new JournalEntry(JournalEntryKind.ContainerStarted, DockerNames.DbContainer, null));
-            _log($"Docker-Übernahme: {DockerNames.DbContainer} war gestoppt — wird für Größe und Zählung gestartet.");
+            _log("Docker-Übernahme: hevos-db war gestoppt — wird für Größe und Zählung gestartet.");
             await ops.StartAsync(DockerNames.DbContainer, ct);
         }
 

@@ -13,7 +13,7 @@ public sealed class DockerMigrationStep : ISetupStep
     private const string ContainerServer = DockerNames.ServerContainer;
     private const string ContainerDatabase = DockerNames.DbContainer;
     private const string DatabaseName = DockerNames.SourceDb;
-    private const string RestorePrefix = DockerNames.TargetDb;
+    private const string RestorePrefix = "evralin";
 
     public string Name => "Datenbank aus Docker übernehmen";
 

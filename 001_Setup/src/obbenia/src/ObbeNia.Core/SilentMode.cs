@@ -94,21 +94,23 @@ public sealed record SilentConfig(
         Require(cfg.LicenseServerUrl, "licenseServerUrl");
         Require(cfg.ReportingUrl, "reportingUrl");
 
+        if (missing.Count > 0)
+        {
+            return (null, $"Pflichtfelder fehlen in \"{path}\": {string.Join(", ", missing)}");
+        }
+
         // Dieselbe Schlüsselprüfung wie der Wizard, BEVOR etwas installiert wird: ein Tippfehler fällt
         // hier mit Zeichenanzahl und Ursache auf, nicht erst später.
-        // Fehlende Felder zuerst, dann die ungültigen Werte der übrigen — beides in einer Meldung.
         var problems = new List<string>();
-        if (missing.Count > 0) problems.Add("Pflichtfelder fehlen: " + string.Join(", ", missing));
-        string normalized = "";
-        var keyCheck = Has("licenseKey") ? LicenseKeyFormat.Check(cfg.LicenseKey, out normalized) : LicenseKeyCheck.Ok;
+        var keyCheck = LicenseKeyFormat.Check(cfg.LicenseKey, out var normalized);
 
         if (keyCheck != LicenseKeyCheck.Ok)
         {
             problems.Add("licenseKey: " + LicenseKeyFormat.Hint(keyCheck, normalized.Length));
         }
 
-        if (Has("installRoot") && !Path.IsPathRooted(cfg.InstallRoot)) problems.Add("installRoot muss ein absoluter Pfad sein");
-        if (Has("dataRoot") && !Path.IsPathRooted(cfg.DataRoot)) problems.Add("dataRoot muss ein absoluter Pfad sein");
+        if (!Path.IsPathRooted(cfg.InstallRoot)) problems.Add("installRoot muss ein absoluter Pfad sein");
+        if (!Path.IsPathRooted(cfg.DataRoot)) problems.Add("dataRoot muss ein absoluter Pfad sein");
 
         if (!string.IsNullOrEmpty(cfg.BackupRoot) && !Path.IsPathRooted(cfg.BackupRoot))
         {
@@ -122,7 +124,7 @@ public sealed record SilentConfig(
                                                         "licenseServerUrl"),
                                                       (cfg.ReportingUrl, "reportingUrl") })
         {
-            if (Has(field) && !HttpsPolicy.IsHttpsOrLoopback(url)) problems.Add($"{field} erfordert HTTPS (http nur Loopback)");
+            if (!HttpsPolicy.IsHttpsOrLoopback(url)) problems.Add($"{field} erfordert HTTPS (http nur Loopback)");
         }
 
         if (!DockerMigrationModes.TryParse(cfg.DockerMigration, out _))
@@ -133,8 +135,6 @@ public sealed record SilentConfig(
 
         return problems.Count > 0 ? ((SilentConfig?)null, $"Ungültige Werte in \"{path}\": " + string.Join("; ", problems))
              : (cfg, null);
-
-        bool Has(string field) => !missing.Contains(field);
 
         void Require(string? value, string field)
         {
