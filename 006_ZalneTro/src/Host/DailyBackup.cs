@@ -40,23 +40,25 @@ public sealed class DailyBackup(HostPaths paths, HostOptions options, SiteBackup
     private void RunOnce(CancellationToken ct)
     {
         var dir = paths.BackupDir(backup);
-        Directory.CreateDirectory(dir);
         var archive = Path.Combine(dir, $"{FilePrefix}{DateTime.Now:yyyyMMdd-HHmm}.archive.gz");
         string? failure;
         try
         {
+            Directory.CreateDirectory(dir);
             using var dump = Process.Start(new ProcessStartInfo(Path.Combine(paths.MongodBinDir, "mongodump.exe"),
                 ["--uri", mongo.BackupUri ?? mongo.Uri, "--gzip", $"--archive={archive}"]) { UseShellExecute = false })!;
             failure = !dump.WaitForExit(options.DockerRestoreTimeout) ? "Zeitüberschreitung"
                 : dump.ExitCode != 0 ? $"mongodump Exitcode {dump.ExitCode}" : null;
-            if (!dump.HasExited) dump.Kill(entireProcessTree: true);
+            if (!dump.HasExited) { dump.Kill(entireProcessTree: true); dump.WaitForExit(); }
         }
-        catch (Exception ex) when (ex is System.ComponentModel.Win32Exception or InvalidOperationException)
+        catch (Exception ex) when (ex is System.ComponentModel.Win32Exception or InvalidOperationException
+                                       or IOException or UnauthorizedAccessException)
         {
             failure = ex.Message;
         }
         if (failure is not null)
         {
+            try { File.Delete(archive); } catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { }
             log($"WARNUNG: tägliche Sicherung gescheitert ({failure}).");
             reporter.Report(ReportEvents.Degraded, new Dictionary<string, string> { ["grund"] = $"Tägliche Sicherung gescheitert: {failure}" });
             return;

@@ -86,10 +86,12 @@ public sealed class DbDaemon(HostPaths paths, HostOptions options, SiteConfig si
                 return null;
             }
             var process = Process.GetProcessById(pid);
-            if (!process.HasExited) return process;
+            // Ein nach dem Schreiben der pid gestarteter Prozess hat die pid nur wiederverwendet.
+            if (!process.HasExited && process.StartTime <= File.GetLastWriteTime(paths.MongodPidFile)) return process;
             process.Dispose();
         }
-        catch (Exception ex) when (ex is ArgumentException or InvalidOperationException or IOException or UnauthorizedAccessException)
+        catch (Exception ex) when (ex is ArgumentException or InvalidOperationException or IOException or UnauthorizedAccessException
+                                       or System.ComponentModel.Win32Exception)
         {
         }
         return null;

@@ -48,9 +48,9 @@ public static class UpdateDecision
     private static bool IsHotfix(SlotReady ready) => ready.Urgency == "hotfix" || ready.Immediate;
 
     /// <summary>
-    /// Half-open [start, end), compared as minutes since midnight. A hh:mm
-    /// string carries no offset, so the current time is taken as its own
-    /// clock time.
+    /// Half-open [start, end), compared as minutes since midnight; a window whose
+    /// start lies after its end spans midnight. A hh:mm string carries no offset,
+    /// so the current time is taken as its own clock time.
     /// </summary>
     private static bool IsWithinWindow(NightlyWindow? window, DateTimeOffset nowLocal)
     {
@@ -58,7 +58,7 @@ public static class UpdateDecision
         var start = MinutesSinceMidnight(window.Start);
         var end = MinutesSinceMidnight(window.End);
         var now = MinutesSinceMidnight(nowLocal);
-        return start <= now && now < end;
+        return start <= end ? start <= now && now < end : start <= now || now < end;
     }
 
     /// <summary>

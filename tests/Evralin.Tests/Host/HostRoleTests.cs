@@ -9,6 +9,9 @@ public class HostRoleTests
         using var world = new HostWorld();
         var paths = world.Paths;
         var appPid = Path.Combine(paths.DataAppDir, "app.pid");
+        var stranger = world.Start("sleep", ["300"]);
+        File.WriteAllText(paths.MongodPidFile, stranger.Id.ToString());
+        File.SetLastWriteTime(paths.MongodPidFile, DateTime.Now.AddMinutes(-1));
         var host = world.StartHost();
 
         UpdateWait(() => world.Healthy());
@@ -33,6 +36,7 @@ public class HostRoleTests
         Assert.Contains("POST /api/shutdown", File.ReadAllText(world.AppLog));
         Assert.EndsWith("shutdown", File.ReadAllLines(Path.Combine(paths.MongoLogDir, "mongod.log"))[^1]);
         Assert.False(File.Exists(paths.MongodPidFile));
+        Assert.False(stranger.HasExited);
 
         Assert.Equal(11, world.Run("dotnet", [Path.Combine(AppContext.BaseDirectory, "ZalneTro.dll"), "host", "--root", world.Data]));
     }

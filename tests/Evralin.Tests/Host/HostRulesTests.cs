@@ -27,6 +27,10 @@ public class HostRulesTests
         Assert.True(UpdateDecision.ShouldFlipNow(Ready(), manual, Local, Local));
         Assert.False(UpdateDecision.ShouldRunAtBoot(Ready(), manual, Local, Local));
         Assert.False(UpdateDecision.ShouldFlipNow(Ready(), manual, null, Local));
+        var overMidnight = new UpdateWindowConfig("auto-nightly", new NightlyWindow("23:00", "03:00"));
+        Assert.True(UpdateDecision.ShouldFlipNow(Ready(), overMidnight, null, Local));
+        Assert.True(UpdateDecision.ShouldFlipNow(Ready(), overMidnight, null, Local.AddHours(21)));
+        Assert.False(UpdateDecision.ShouldFlipNow(Ready(), overMidnight, null, Local.AddHours(2)));
     }
 
     [Fact]
