@@ -221,6 +221,18 @@ public class SetupRulesTests
         Directory.Delete(root, true);
     }
 
+    [Fact]
+    public async Task DockerDump_OntoAFullDisk_FailsInsteadOfReportingADump()
+    {
+        var root = Directory.CreateTempSubdirectory("evralin-rules-").FullName;
+        SetupWorld.MakeDocker(Path.Combine(root, "machine"));
+        await using var full = new FileStream("/dev/full", FileMode.Open, FileAccess.Write, FileShare.Write, bufferSize: 0);
+
+        await Assert.ThrowsAsync<IOException>(() =>
+            new DockerOps(Context(root).Docker!.Cli).DumpAsync(new DockerSecrets("root", "geheim"), full, default));
+        Directory.Delete(root, true);
+    }
+
     private static DockerMigrationStatus Status(string root) =>
         DockerMigrationStatusFile.Read(Path.Combine(root, "machine", "docker-migration.json"))!;
 

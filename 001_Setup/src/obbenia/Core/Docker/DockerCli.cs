@@ -117,7 +117,13 @@ public sealed class DockerCli : IDockerCli
         var errTask = p.StandardError.ReadToEndAsync();
         var outTask = stdoutTarget is null
             ? p.StandardOutput.ReadToEndAsync()
-            : p.StandardOutput.BaseStream.CopyToAsync(stdoutTarget).ContinueWith(_ => "");
+            : p.StandardOutput.BaseStream.CopyToAsync(stdoutTarget).ContinueWith(copy =>
+            {
+                // Scheitert das Schreiben, liest niemand mehr die Leitung: docker beenden, den Fehler weitergeben.
+                if (copy.IsFaulted) Kill(p);
+                copy.GetAwaiter().GetResult();
+                return "";
+            });
         try
         {
             await p.WaitForExitAsync(cts.Token);
