@@ -86,8 +86,9 @@ public sealed class DbDaemon(HostPaths paths, HostOptions options, SiteConfig si
                 return null;
             }
             var process = Process.GetProcessById(pid);
-            // Ein nach dem Schreiben der pid gestarteter Prozess hat die pid nur wiederverwendet.
-            if (!process.HasExited && process.StartTime <= File.GetLastWriteTime(paths.MongodPidFile)) return process;
+            // Ein nach dem Schreiben der pid gestarteter Prozess hat die pid nur wiederverwendet. Startzeit und
+            // Dateizeit kennt das System nur auf einige Millisekunden genau, daher die Sekunde Spielraum.
+            if (!process.HasExited && process.StartTime <= File.GetLastWriteTime(paths.MongodPidFile).AddSeconds(1)) return process;
             process.Dispose();
         }
         catch (Exception ex) when (ex is ArgumentException or InvalidOperationException or IOException or UnauthorizedAccessException

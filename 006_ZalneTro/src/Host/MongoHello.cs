@@ -40,9 +40,9 @@ public static class MongoHello
             var reply = Command(port, timeout, new Dictionary<string, object> { ["shutdown"] = 1, ["$db"] = "admin" }, rethrowIo: true);
             return reply is not null && IsOk(reply);
         }
-        catch (IOException)
+        catch (IOException ex)
         {
-            return true;
+            return ex.InnerException is not SocketException { SocketErrorCode: SocketError.TimedOut };
         }
     }
 

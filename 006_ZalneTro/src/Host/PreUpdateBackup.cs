@@ -64,8 +64,6 @@ public sealed class PreUpdateBackup
             throw new IOException("data\\mongo fehlt (" + _paths.DataMongoDir + ") — keine Sicherung möglich");
         if (Directory.Exists(partialDir))
             FileOps.WithRetries(() => Directory.Delete(partialDir, recursive: true), _log, _delays);
-        if (Directory.Exists(finalDir))
-            FileOps.WithRetries(() => Directory.Delete(finalDir, recursive: true), _log, _delays);
 
         // Platz-Pre-Check: Kopie (Größe von data\mongo) + Reservebetrag muss auf dem Backup-Volume frei sein.
         long needed = GetDirectorySize(_paths.DataMongoDir) + _options.PreUpdateSpaceReserveBytes;
@@ -76,6 +74,9 @@ public sealed class PreUpdateBackup
                 $"Bytes, frei {drive.AvailableFreeSpace} Bytes auf {drive.Name}");
 
         CopyDirectoryRecursive(_paths.DataMongoDir, partialDir);
+        // Eine ältere Sicherung zur selben Version weicht erst, wenn die neue vollständig ist.
+        if (Directory.Exists(finalDir))
+            FileOps.WithRetries(() => Directory.Delete(finalDir, recursive: true), _log, _delays);
         // Erst nach vollständiger Kopie umbenennen — nie ein halbkopiertes Zielverzeichnis
         // als fertige Sicherung ausweisen:
         FileOps.WithRetries(() => Directory.Move(partialDir, finalDir), _log, _delays);

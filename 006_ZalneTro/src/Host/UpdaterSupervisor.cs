@@ -47,6 +47,8 @@ public sealed class UpdaterSupervisor(HostPaths paths, HostOptions options, Acti
                 return;
             }
             log($"Updater endete mit {process.ExitCode} — Neustart in {options.UpdaterRestartDelay}.");
+            lock (_gate) _process = null;
+            process.Dispose();
             if (!await DelayAsync()) return;
         }
     }

@@ -146,6 +146,7 @@ public sealed class SlotBuilder
             if (deviations.Count == 0)
             {
                 Log($"Slot {manifest.Version} existiert bereits und ist vollständig geprüft — SlotReady ohne Netzzugriff.");
+                _unreadableCycles.Remove(manifest.Version);
                 bool cleanedPartial = Directory.Exists(partialDir);
                 if (cleanedPartial)
                 {

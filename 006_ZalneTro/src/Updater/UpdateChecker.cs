@@ -129,6 +129,10 @@ public sealed class ManifestClient : IDisposable
                     return new ManifestFetchResult(ManifestFetchStatus.RevocationDenied, null, pin);
                 case System.Net.HttpStatusCode.OK:
                     break;
+                case System.Net.HttpStatusCode.NotFound:
+                    _log($"Manifest-Abruf ({_url}): Status 404 — Manifest nicht auflösbar.");
+                    ForgetETag();
+                    return new ManifestFetchResult(ManifestFetchStatus.Unresolvable, null, pin);
                 default:
                     _log($"Manifest-Abruf fehlgeschlagen ({_url}): Status {(int)response.StatusCode}.");
                     return new ManifestFetchResult(ManifestFetchStatus.Unreachable, null, pin);

@@ -70,6 +70,11 @@ public sealed class RepairEngine
                 Step("Launcher-Binary", () => findings.Add(RepairLauncherBinary(slotDir, slot, exe, ref unrepaired)));
             }
         }
+        else if (slotDir is not null)
+        {
+            unrepaired = true;
+            findings.Add(new RepairFinding("Launcher-Binary", $"slot.json in \"{slotDir}\" fehlt oder ist unlesbar — Launcher-Binaries ungeprüft, unreparierbar."));
+        }
 
         // VC++-Runtime (§7.5): fehlt oder ist zu alt, aus dem Setup installieren;
         // keine Abhängigkeit gehört in den Slot (§3).

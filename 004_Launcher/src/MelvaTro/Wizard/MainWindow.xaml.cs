@@ -231,6 +231,7 @@ public partial class MainWindow : Window
         catch (System.Exception ex)
         {
             HintText.Text = "Abbruch nicht sauber beendet: " + ex.Message;
+            _viewModel.Log("Abbruch nicht sauber beendet: " + ex);
         }
         _closeDone = true;
         await Dispatcher.InvokeAsync(() =>

@@ -83,6 +83,10 @@ public sealed record SilentConfig(
         {
             return (null, $"Konfigurationsdatei \"{path}\" ist kein gültiges JSON: {ex.Message}");
         }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        {
+            return (null, $"Konfigurationsdatei \"{path}\" ist nicht lesbar: {ex.Message}");
+        }
 
         if (cfg is null) return (null, $"Konfigurationsdatei \"{path}\" ist leer.");
 

@@ -44,6 +44,10 @@ internal static class WindowsTool
     public static int PowerShell(string script, out string output)
         => Run("powershell", ["-NoProfile", "-NonInteractive", "-Command", script], out output);
 
-    /// <summary>Ein Wert als PowerShell-Zeichenkette in einfachen Anführungszeichen.</summary>
-    public static string Quote(string value) => "'" + value.Replace("'", "''") + "'";
+    /// <summary>
+    /// Ein Wert als PowerShell-Zeichenkette in einfachen Anführungszeichen; PowerShell nimmt auch die typografischen
+    /// (‘ ’ ‚ ‛) als solche, also werden alle verdoppelt.
+    /// </summary>
+    public static string Quote(string value) =>
+        "'" + System.Text.RegularExpressions.Regex.Replace(value, "['\u2018\u2019\u201A\u201B]", "$0$0") + "'";
 }

@@ -92,6 +92,9 @@ public sealed class WizardViewModel : INotifyPropertyChanged
 
     public string? SetupLogPath => _setupLogPath;
 
+    /// <summary>Schreibt eine Zeile ins Setup-Protokoll.</summary>
+    public void Log(string line) => _log(line);
+
     public void RevalidateLicense()
     {
         Flow.ClearLicenseRejection();

@@ -142,7 +142,11 @@ public static class VersionsCatalogSync
             _ => null
         };
         if (catalog is null)
+        {
+            if (fetched.Status == CatalogFetchStatus.NotModified)
+                client.ForgetETag(); // gespeicherter Katalog unlesbar ⇒ der nächste Abruf holt ihn neu
             return;
+        }
         try
         {
             AtomicFile.WriteJson(file, catalog);
