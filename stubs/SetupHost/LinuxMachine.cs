@@ -74,7 +74,7 @@ internal sealed class PreflightProbes(StateFolder state) : IPreflightProbes
 
     public bool IsAdministrator() => Environment.IsPrivilegedProcess;
 
-    public bool IsPort443Free(int port, out string conflictHint)
+    public bool IsPortFree(int port, out string conflictHint)
     {
         conflictHint = "";
         try

@@ -73,7 +73,7 @@ public static class SetupCommandLine
         }
     }
 
-    /// <summary>J2: Antwortdatei laden, Warnungen, Lauf; scheitert der Lauf, ein Support-Bundle neben der Exe.</summary>
+    /// <summary>Antwortdatei laden, Warnungen, Lauf; scheitert der Lauf, ein Support-Bundle neben der Exe.</summary>
     public static async Task<int> SilentAsync(string configPath, string exePath, SetupPlatform platform, SetupLog log, CancellationToken ct)
     {
         var besideExe = Path.GetDirectoryName(Path.GetFullPath(exePath))!;
@@ -100,7 +100,7 @@ public static class SetupCommandLine
         return result.ExitCode;
     }
 
-    /// <summary>J6: jeden Befund ausgeben; 0 = alles in Ordnung oder repariert, 1 = Unreparierbares.</summary>
+    /// <summary>Jeden Befund ausgeben; 0 = alles in Ordnung oder repariert, 1 = Unreparierbares.</summary>
     public static async Task<int> RepairAsync(SetupPlatform platform, string exePath, string installRoot, string dataRoot,
         Action<string> log, CancellationToken ct)
     {
@@ -113,7 +113,7 @@ public static class SetupCommandLine
         return exitCode;
     }
 
-    /// <summary>J7: die Deinstallation; 0 = sauber, sonst blieben Reste.</summary>
+    /// <summary>Die Deinstallation; 0 = sauber, sonst blieben Reste.</summary>
     public static Task<int> UninstallAsync(SetupPlatform platform, string exePath, string installRoot, string dataRoot, bool purgeLicense,
         Action<string> log, CancellationToken ct) =>
         new UninstallEngine(ComposeInstalled(platform, exePath, installRoot, dataRoot, log)).RunAsync(purgeLicense, ct);

@@ -45,7 +45,7 @@ public sealed record SilentConfig(
                    docker);
     }
 
-    /// <summary>Seit Teil C ignorierte Felder — als Hinweis statt stillem Abschneiden.</summary>
+    /// <summary>Ignorierte Felder — als Hinweis statt stillem Abschneiden.</summary>
     public IReadOnlyList<string> IgnoredFieldWarnings()
     {
         var warnings = new List<string>();
@@ -137,7 +137,7 @@ public sealed record SilentConfig(
                + $"(gefunden \"{cfg.DockerMigration}\")");
         }
 
-        return problems.Count > 0 ? ((SilentConfig?)null, $"Ungültige Werte in \"{path}\": " + string.Join("; ", problems))
+        return problems.Count > 0 ? (null, $"Ungültige Werte in \"{path}\": " + string.Join("; ", problems))
              : (cfg, null);
 
         void Require(string? value, string field)

@@ -104,7 +104,7 @@ public sealed class WizardFlow
     public void OnLicenseRejected(string reason)
     {
         _licenseRejectionHint = $"Lizenz abgelehnt: {reason}";
-        Current               = WizardPage.License;
+        Current = WizardPage.License;
     }
 
     /// <summary>Vom Nutzer eben angefasst → die alte Ablehnung ist hinfällig (nicht verewigt auf der Seite stehen lassen).</summary>
@@ -121,13 +121,11 @@ public sealed class WizardFlow
         string? backup    = string.IsNullOrWhiteSpace(BackupRoot) ? null : BackupRoot.Trim();
         string licenseUrl = LicenseServerUrl.Trim();
         string report     = ReportingUrl.Trim();
-        int appPort       = AppPort;
-        int mongoPort     = MongoPort;
         string site       = SiteName.Trim();
 
         DockerMigrationMode? docker = DockerMigrationAccepted ? DockerMigrationMode.Migrate : null;
 
-        return new SetupInputs(key, install, data, backup, licenseUrl, report, appPort, mongoPort, site, docker);
+        return new SetupInputs(key, install, data, backup, licenseUrl, report, AppPort, MongoPort, site, docker);
     }
 
     private string? ValidateLicensePage()

@@ -53,7 +53,7 @@ public sealed class DockerCli : IDockerCli
     /// Haengt an ein Windows-Verzeichnis mit Backslash an, sonst wie <see cref="System.IO.Path.Combine(string,string)"/>.
     /// </summary>
     private static string Join(string dir, string name)
-        => dir.Contains('\\') ? dir.TrimEnd('\\') + @"\" + name : System.IO.Path.Combine(dir, name);
+        => dir.Contains('\\') ? dir.TrimEnd('\\') + @"\" + name : Path.Combine(dir, name);
 
     public static IReadOnlyList<string> ExecArgs(string container, string script)
         => ["exec", "-e", "EVRALIN_MIG_USER", "-e", "EVRALIN_MIG_PASS", container, "sh", "-c", script];
@@ -141,9 +141,9 @@ public sealed class DockerCli : IDockerCli
             if (ct.IsCancellationRequested)
                 throw;
 
-            var stdout2 = args.Count > 0 ? args[0] : "";
-            var so = outTask.IsCompletedSuccessfully ? outTask.Result : "";
-            return new DockerRun(124, so, $"Zeitüberschreitung nach {limit}: docker {stdout2}");
+            var command = args.Count > 0 ? args[0] : "";
+            var stdout = outTask.IsCompletedSuccessfully ? outTask.Result : "";
+            return new DockerRun(124, stdout, $"Zeitüberschreitung nach {limit}: docker {command}");
         }
     }
 

@@ -121,7 +121,7 @@ public sealed class DockerMigrationRollback : ISetupFailureHandler
         ctx.Log("Docker-Übernahme: der frühere Lauf wurde abgebrochen, der Restore war aber erfolgreich "
                 + "— Übernahme wird abgeschlossen.");
         journal.MarkCompleted();
-        DockerMigrationStatusWriter.Write(ctx, DockerMigrationResult.Migrated, 0, null,
+        DockerMigrationStatusWriter.Write(ctx, DockerMigrationResult.Migrated, ExitCodes.Success, null,
             "Übernahme nach abgebrochenem Setup-Lauf abgeschlossen; die Gesundheit der Anwendung "
             + "wurde dabei nicht abgewartet — bei Problemen EvralinServerSetup.exe repair ausführen.",
             marker.Archive, marker.Counts, marker.CountsAfter);
@@ -167,10 +167,10 @@ public sealed class DockerMigrationRollback : ISetupFailureHandler
                             + ") — Rückweg versucht es erneut.");
                 }
 
-                var marker2 = ReadMarker(ctx);
-                if (marker2 is not null && marker2.State == DockerRestoreState.Done)
+                var markerAfterStop = ReadMarker(ctx);
+                if (markerAfterStop is not null && markerAfterStop.State == DockerRestoreState.Done)
                 {
-                    RollForward(ctx, journal, marker2, true);
+                    RollForward(ctx, journal, markerAfterStop, true);
                     return;
                 }
             }

@@ -84,7 +84,7 @@ public sealed class DockerOps
             if (db.Value.ValueKind == JsonValueKind.Array)
                 foreach (var bind in db.Value.EnumerateArray())
                     if (bind.TryGetProperty("HostPort", out var p) && int.TryParse(p.GetString(),
-                        System.Globalization.NumberStyles.None, CultureInfo.InvariantCulture, out var n))
+                        NumberStyles.None, CultureInfo.InvariantCulture, out var n))
                         ports.Add(n);
         return ports;
     }

@@ -130,7 +130,7 @@ public static class ScheduledTaskState
 {
     public static bool? Parse(string stdout) => stdout.Trim() switch
     {
-        "MISSING" => (bool?)null,
+        "MISSING" => null,
         "Disabled" => false,
         "Ready" or "Running" or "Queued" => true,
         var unknown => throw new InvalidOperationException(

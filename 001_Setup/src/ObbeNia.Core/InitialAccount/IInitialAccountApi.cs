@@ -1,6 +1,3 @@
-using Evralin.Runtime.Crypto;
-
-
 namespace ObbeNia.Core.InitialAccount
 {
     public enum InitialAccountOrigin { Generated, Docker, ExistingFile }

@@ -1,6 +1,3 @@
-using Evralin.Runtime.Crypto;
-
-
 namespace ObbeNia.Core.License
 {
     public enum ActivationStatus { Activated, Rejected, Unreachable }

@@ -118,7 +118,7 @@ public sealed class RepairEngine
             findings.Add(new RepairFinding("ACLs", "§10.2-Matrix erneut angewandt.", Repariert: true));
         });
 
-        // Lizenz: keine Löser-Ausführung (Binding-Entscheidung 7); nur validieren und
+        // Lizenz: keine Löser-Ausführung; nur validieren und
         // den Aktivierungsnachweis melden — Neuaktivierung erfordert Neuinstallation.
         Step("Lizenz", () => findings.Add(CheckLicense()));
 

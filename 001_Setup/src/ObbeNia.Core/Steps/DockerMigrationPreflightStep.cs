@@ -2,7 +2,7 @@ using ObbeNia.Core.Docker;
 
 namespace ObbeNia.Core.Steps;
 
-/// <summary>v8 §21.3: Docker-Umbau VOR dem Slot-Umbau (§13.4).
+/// <summary>§21.3: Docker-Umbau VOR dem Slot-Umbau (§13.4).
 /// Erkennt eine Docker-Installation, prüft die Vorbedingungen und legt den Plan ab,
 /// den die folgenden Schritte ausführen.</summary>
 public sealed class DockerMigrationPreflightStep : ISetupStep
@@ -20,7 +20,7 @@ public sealed class DockerMigrationPreflightStep : ISetupStep
         if (!ctx.Probes.IsAdministrator())
             return;
 
-        // (F4-4) ein Umbau, der in einem früheren Versuch mitten in der Arbeit abgebrochen wurde, wird JETZT
+        // Ein Umbau, der in einem früheren Versuch mitten in der Arbeit abgebrochen wurde, wird JETZT
         // zurückgebaut — vor dem frisch erstandenen Plan, sonst fände die Erkennung nur den Rest.
         await new DockerMigrationRollback().RecoverAsync(ctx, ct);
 

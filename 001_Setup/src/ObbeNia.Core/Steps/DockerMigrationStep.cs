@@ -5,7 +5,7 @@ using Evralin.Runtime.Common.Files;
 
 namespace ObbeNia.Core.Steps;
 
-/// <summary>v8 §21.4/§21.5: die Datenbank aus dem LAUFENDEN Docker-Server holen —
+/// <summary>§21.4/§21.5: die Datenbank aus dem LAUFENDEN Docker-Server holen —
 /// Server-Container stoppen (journalisiert), mongodump ziehen, Dump-SHA256 hashen und ins Journal,
 /// DB-Container stoppen, Autostart und Aufgaben abschalten, Merkdatei für den Restore schreiben.</summary>
 public sealed class DockerMigrationStep : ISetupStep
@@ -13,7 +13,7 @@ public sealed class DockerMigrationStep : ISetupStep
     private const string ContainerServer = DockerNames.ServerContainer;
     private const string ContainerDatabase = DockerNames.DbContainer;
     private const string DatabaseName = DockerNames.SourceDb;
-    private const string RestorePrefix = "evralin";
+    private const string TargetDatabase = DockerNames.TargetDb;
 
     public string Name => "Datenbank aus Docker übernehmen";
 
@@ -109,7 +109,7 @@ public sealed class DockerMigrationStep : ISetupStep
                 Archive: dumpPath,
                 Sha256: sha256,
                 SourceDb: DatabaseName,
-                TargetDb: RestorePrefix,
+                TargetDb: TargetDatabase,
                 Counts: counts,
                 CreatedAt: DateTimeOffset.Now.ToString("yyyy-MM-dd'T'HH:mm:sszzz")));
             ctx.Log("Docker-Übernahme: Docker stillgelegt, Merkdatei für den Restore geschrieben.");

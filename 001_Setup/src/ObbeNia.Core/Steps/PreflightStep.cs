@@ -25,7 +25,7 @@ public sealed class PreflightStep : ISetupStep
 
         var existingInstallation = ExistingInstallation.IsPresent(ctx.Probes, ctx.Inputs.InstallRoot);
         var dockerOwnsPort = ctx.DockerPlan?.DockerOwnedPorts.Contains(ctx.Inputs.AppPort) ?? false;
-        if (!existingInstallation && !dockerOwnsPort && !ctx.Probes.IsPort443Free(ctx.Inputs.AppPort, out var portOwner))
+        if (!existingInstallation && !dockerOwnsPort && !ctx.Probes.IsPortFree(ctx.Inputs.AppPort, out var portOwner))
         {
             findings.Add($"Port {ctx.Inputs.AppPort} ist belegt ({portOwner}).");
         }

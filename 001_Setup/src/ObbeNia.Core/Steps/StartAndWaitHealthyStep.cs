@@ -49,7 +49,7 @@ public sealed class StartAndWaitHealthyStep : ISetupStep
                 if (marker.State == DockerRestoreState.Done && !ctx.DockerStatusWritten)
                 {
                     new DockerMigrationJournal(ctx.Paths.StateDir).MarkCompleted();
-                    DockerMigrationStatusWriter.Write(ctx, DockerMigrationResult.Migrated, 0, null, null, marker.Archive, marker.Counts,
+                    DockerMigrationStatusWriter.Write(ctx, DockerMigrationResult.Migrated, ExitCodes.Success, null, null, marker.Archive, marker.Counts,
                         marker.CountsAfter);
                 }
 

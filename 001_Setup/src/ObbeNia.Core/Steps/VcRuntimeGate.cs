@@ -29,12 +29,12 @@ public static class VcRuntimeGate
                     "Evralin benötigt die Microsoft Visual C++ Runtime (x64). Sie fehlt auf diesem Rechner, und dieses Setup bringt " +
                     "keinen Installer mit (Entwicklungs-Build). Bitte „VC_redist.x64.exe“ von Microsoft installieren und das Setup erneut starten.");
 
-            string Begruendung = installed is null
+            string begruendung = installed is null
                 ? $"Sie fehlt auf diesem Rechner. „Installieren“ richtet Version {bundled} jetzt ein"
                 : $"Die vorhandene Version {installed} ist veraltet. „Installieren“ aktualisiert sie jetzt auf {bundled}";
 
             return new(VcRuntimeGateAction.OfferInstall,
-                $"Evralin benötigt die Microsoft Visual C++ Runtime (x64). {Begruendung} (Microsoft-Installer, still, ohne Neustart " +
+                $"Evralin benötigt die Microsoft Visual C++ Runtime (x64). {begruendung} (Microsoft-Installer, still, ohne Neustart " +
                 "von Windows); anschließend startet das Setup neu. „Abbrechen“ beendet das Setup, ohne etwas zu verändern.");
         }
 

@@ -25,13 +25,13 @@ public sealed class VcRuntimeStep : ISetupStep
         if (ctx.VcRuntime is null)
             return Task.FromResult(StepStatus.Satisfied);
 
-        Version? Installed = ctx.VcRuntime.InstalledVersion();
-        VcRuntimeInstaller? Installer = ctx.VcRuntimeInstaller;
-        if (Installer is null)
-            return Task.FromResult(Installed is null ? StepStatus.Pending : StepStatus.Satisfied);
+        Version? installed = ctx.VcRuntime.InstalledVersion();
+        VcRuntimeInstaller? installer = ctx.VcRuntimeInstaller;
+        if (installer is null)
+            return Task.FromResult(installed is null ? StepStatus.Pending : StepStatus.Satisfied);
 
-        bool Satisfied = Installed is not null && Installed >= Installer.Version;
-        return Task.FromResult(Satisfied ? StepStatus.Satisfied : StepStatus.Pending);
+        bool satisfied = installed is not null && installed >= installer.Version;
+        return Task.FromResult(satisfied ? StepStatus.Satisfied : StepStatus.Pending);
     }
 
     public Task ApplyAsync(SetupContext ctx, CancellationToken ct)
@@ -39,40 +39,40 @@ public sealed class VcRuntimeStep : ISetupStep
         if (ctx.VcRuntime is null)
             throw new InvalidOperationException("VcRuntime fehlt — CheckAsync hätte Satisfied gemeldet.");
 
-        VcRuntimeInstaller? Installer = ctx.VcRuntimeInstaller;
-        if (Installer is null)
+        VcRuntimeInstaller? installer = ctx.VcRuntimeInstaller;
+        if (installer is null)
         {
             throw new SetupStepException("Die Microsoft Visual C++ Runtime (x64) fehlt, und dieses Setup bringt keinen Installer " +
                                          "mit. Bitte „VC_redist.x64.exe“ von Microsoft installieren und das Setup erneut starten.");
         }
 
-        Install(ctx.VcRuntime, Installer, ctx.Options.VcRuntimeInstallTimeout, ctx.Log);
+        Install(ctx.VcRuntime, installer, ctx.Options.VcRuntimeInstallTimeout, ctx.Log);
         return Task.CompletedTask;
     }
 
     /// <summary>Installiert die mitgebrachte Runtime; Rückgabe: der Installerpfad (Protokoll).</summary>
     public static string Install(IVcRuntime vc, VcRuntimeInstaller installer, TimeSpan timeout, Action<string> log)
     {
-        Version? Installed = vc.InstalledVersion();
-        string Exe;
-        try { Exe = installer.Materialize(); }
+        Version? installed = vc.InstalledVersion();
+        string exe;
+        try { exe = installer.Materialize(); }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {
             throw new SetupStepException($"Der Installer der Visual C++ Runtime ließ sich nicht auspacken ({ex.Message}).", 1, ex);
         }
 
-        log($"Microsoft Visual C++ Runtime (x64): installiert {Installed?.ToString() ?? "keine"}, " +
-            $"mitgebracht {installer.Version} — installiere aus {Exe}.");
+        log($"Microsoft Visual C++ Runtime (x64): installiert {installed?.ToString() ?? "keine"}, " +
+            $"mitgebracht {installer.Version} — installiere aus {exe}.");
 
-        int? Exit = vc.RunInstaller(Exe, timeout);
-        if (Exit is null)
+        int? exitCode = vc.RunInstaller(exe, timeout);
+        if (exitCode is null)
         {
             throw new SetupStepException(
-                $"Der Installer der Visual C++ Runtime ({Exe}) wurde nicht innerhalb von {timeout.TotalMinutes:0} Minuten fertig " +
+                $"Der Installer der Visual C++ Runtime ({exe}) wurde nicht innerhalb von {timeout.TotalMinutes:0} Minuten fertig " +
                 "und wurde beendet.");
         }
 
-        switch (Exit)
+        switch (exitCode)
         {
             case 0 or ExitNewerVersionInstalled:
                 break;
@@ -80,16 +80,16 @@ public sealed class VcRuntimeStep : ISetupStep
                 log("HINWEIS: Die Visual C++ Runtime ist installiert; Windows empfiehlt einen Neustart. Die Installation läuft trotzdem weiter.");
                 break;
             case ExitAnotherInstallInProgress:
-                throw new SetupStepException($"Der Installer der Visual C++ Runtime ({Exe}) endete mit {Exit}: Es läuft gerade eine andere Installation " +
+                throw new SetupStepException($"Der Installer der Visual C++ Runtime ({exe}) endete mit {exitCode}: Es läuft gerade eine andere Installation " +
                     "(z. B. Windows Update). Bitte warten, bis sie fertig ist, und das Setup erneut starten.");
             default:
-                throw new SetupStepException($"Der Installer der Visual C++ Runtime ({Exe}) endete mit Exitcode {Exit}.");
+                throw new SetupStepException($"Der Installer der Visual C++ Runtime ({exe}) endete mit Exitcode {exitCode}.");
         }
 
-        Version Registered = vc.InstalledVersion() ??
-            throw new SetupStepException("Der Installer der Visual C++ Runtime (" + Exe + ") meldete Erfolg, " +
+        Version registered = vc.InstalledVersion() ??
+            throw new SetupStepException("Der Installer der Visual C++ Runtime (" + exe + ") meldete Erfolg, " +
                 "die Runtime ist danach nicht registriert.");
-        log($"Microsoft Visual C++ Runtime (x64) {Registered} ist installiert.");
-        return Exe;
+        log($"Microsoft Visual C++ Runtime (x64) {registered} ist installiert.");
+        return exe;
     }
 }

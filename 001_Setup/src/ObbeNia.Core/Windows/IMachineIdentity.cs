@@ -1,5 +1,3 @@
-using Evralin.Runtime.Crypto;
-
 namespace ObbeNia.Core.Windows;
 
 public interface IMachineIdentity

@@ -1,5 +1,3 @@
-using System.Collections.Immutable;
-
 namespace ObbeNia.Core.Windows;
 
 public interface IPreflightProbes
@@ -8,7 +6,7 @@ public interface IPreflightProbes
     
     public bool IsAdministrator();
     
-    public bool IsPort443Free(int port, out string conflictHint);
+    public bool IsPortFree(int port, out string conflictHint);
     
     public long GetFreeBytes(string root);
     

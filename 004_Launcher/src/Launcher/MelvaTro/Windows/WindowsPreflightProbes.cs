@@ -22,7 +22,7 @@ public sealed class WindowsPreflightProbes : IPreflightProbes
         return new WindowsPrincipal(identity).IsInRole(WindowsBuiltInRole.Administrator);
     }
 
-    public bool IsPort443Free(int port, out string conflictHint)
+    public bool IsPortFree(int port, out string conflictHint)
     {
         conflictHint = "";
         if (!IPGlobalProperties.GetIPGlobalProperties().GetActiveTcpListeners().Any(listener => listener.Port == port))
