@@ -106,7 +106,7 @@ public sealed class DockerMigrationRollback : ISetupFailureHandler
     /// </summary>
     private static DockerRestoreMarker? ReadMarker(SetupContext ctx)
     {
-        var markerPath = Path.Combine(ctx.Paths.StateDir, "docker-restore.json");
+        var markerPath = Path.Combine(ctx.Paths.StateDir, DockerRestoreMarker.FileName);
         return AtomicFile.TryReadJson<DockerRestoreMarker>(markerPath, out var m) ? m : null;
     }
 
@@ -239,7 +239,7 @@ public sealed class DockerMigrationRollback : ISetupFailureHandler
                     Directory.Move(ctx.Paths.DataMongoDir,
                         Path.Combine(Path.GetDirectoryName(ctx.Paths.DataMongoDir)!,
                             $"mongo.discarded-{now:yyyyMMdd-HHmmss}")));
-            var marker = Path.Combine(ctx.Paths.StateDir, "docker-restore.json");
+            var marker = Path.Combine(ctx.Paths.StateDir, DockerRestoreMarker.FileName);
             if (File.Exists(marker))
                 Step("Merkdatei umbenennen", () =>
                     File.Move(marker, Path.Combine(ctx.Paths.StateDir,

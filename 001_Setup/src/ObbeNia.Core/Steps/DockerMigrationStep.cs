@@ -103,7 +103,7 @@ public sealed class DockerMigrationStep : ISetupStep
             }
 
             // 6) Merkdatei für den Restore schreiben.
-            var restoreMarkerPath = Path.Combine(ctx.Paths.StateDir, "docker-restore.json");
+            var restoreMarkerPath = Path.Combine(ctx.Paths.StateDir, DockerRestoreMarker.FileName);
             AtomicFile.WriteJson(restoreMarkerPath, new DockerRestoreMarker(
                 DockerRestoreState.Pending,
                 Archive: dumpPath,

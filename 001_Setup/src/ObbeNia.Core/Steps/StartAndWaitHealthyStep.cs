@@ -37,7 +37,7 @@ public sealed class StartAndWaitHealthyStep : ISetupStep
             ct.ThrowIfCancellationRequested();
 
             if (ctx.DockerPlan is not null
-                && AtomicFile.TryReadJson<DockerRestoreMarker>(Path.Combine(ctx.Paths.StateDir, "docker-restore.json"), out var marker)
+                && AtomicFile.TryReadJson<DockerRestoreMarker>(Path.Combine(ctx.Paths.StateDir, DockerRestoreMarker.FileName), out var marker)
                 && marker is not null)
             {
                 if (marker.State == DockerRestoreState.Failed)
