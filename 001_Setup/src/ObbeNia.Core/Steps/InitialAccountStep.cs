@@ -29,7 +29,7 @@ public sealed class InitialAccountStep : ISetupStep
         if (await api.IsAvailableAsync(ct))
         {
             var creds = docker ?? existing ?? new InitialAccountCredentials(
-                "skymedadmin", SecretGenerator.InitialAccountPassword(), InitialAccountOrigin.Generated);
+                InitialAccountFile.DefaultUser, SecretGenerator.InitialAccountPassword(), InitialAccountOrigin.Generated);
 
             if (creds.Origin == InitialAccountOrigin.ExistingFile)
             {
@@ -71,7 +71,7 @@ public sealed class InitialAccountStep : ISetupStep
         {
             ctx.Log("Erstkonto skymedadmin bereits eingerichtet — Passwort nicht hinterlegt.");
             ctx.InitialAccount = new InitialAccountResult(
-                InitialAccountOutcome.AlreadyPresent, "skymedadmin", null, null);
+                InitialAccountOutcome.AlreadyPresent, InitialAccountFile.DefaultUser, null, null);
         }
     }
 
