@@ -139,7 +139,7 @@ public sealed record PackageDescription(
             throw Invalid("Eintrag ist kein Objekt");
         }
         var name = RequiredString(element, "name");
-        if (!PackageReader.IsValidEntryName(name) || name == "package.json")
+        if (!PackageReader.IsValidEntryName(name) || name == PackageReader.DescriptionName)
         {
             throw Invalid($"ungültiger Eintragsname {Shorten(name)}");
         }
@@ -152,7 +152,7 @@ public sealed record PackageDescription(
             {
                 allowed = ["name", "kind", "sha256"];
                 var sha256 = RequiredHash(element, "sha256");
-                if (name != "index")
+                if (name != PackageReader.IndexName)
                 {
                     throw Invalid("Eintrag kind=index muss \"index\" heißen");
                 }

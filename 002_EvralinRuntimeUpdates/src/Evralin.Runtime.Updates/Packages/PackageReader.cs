@@ -103,7 +103,7 @@ public static class PackageReader
         while (true)
         {
             counting.CaptureFrom(nextHeader);
-            TarEntry? entry = await Format(() => tar.GetNextEntryAsync(false, cancellationToken).AsTask());
+            TarEntry? entry = await TranslateErrorsAsync(() => tar.GetNextEntryAsync(false, cancellationToken).AsTask());
             if (entry is null)
             {
                 break;
@@ -131,7 +131,7 @@ public static class PackageReader
             nextHeader = counting.Position + ((length + TarBlock - 1) / TarBlock) * TarBlock;
 
             EntryStream data = new(entry.DataStream, length, name);
-            await using ((IAsyncDisposable)data)
+            await using (data)
             {
                 if (description is null)
                 {
@@ -201,7 +201,7 @@ public static class PackageReader
         byte[] buffer = new byte[ScanBufferSize];
         while (true)
         {
-            int n = await Format(() => counting.ReadAsync(buffer, ct).AsTask());
+            int n = await TranslateErrorsAsync(() => counting.ReadAsync(buffer, ct).AsTask());
             if (n == 0)
             {
                 if (zeros < 2 * TarBlock)
@@ -222,7 +222,7 @@ public static class PackageReader
     }
 
     /// <summary>Übersetzt Dekompressions-, Strom- und Tar-Kopf-Fehler in einheitliche InvalidData-Fehler.</summary>
-    private static async Task<T> Format<T>(Func<Task<T>> read)
+    private static async Task<T> TranslateErrorsAsync<T>(Func<Task<T>> read)
     {
         try
         {
@@ -252,7 +252,6 @@ public static class PackageReader
     /// </summary>
     private sealed class CountingReadStream(Stream inner) : Stream
     {
-        private Stream inner = inner;
         private readonly byte[] _capture = new byte[TarBlock];
         private long _captureStart = long.MaxValue;
         private int _captured;
@@ -317,14 +316,14 @@ public static class PackageReader
     /// </summary>
     private sealed class EntryStream : Stream
     {
-        private readonly Stream inner;
+        private readonly Stream _inner;
         private readonly string _name;
         private readonly long _length;
         private long _remaining;
 
         public EntryStream(Stream inner, long length, string name)
         {
-            this.inner = inner;
+            _inner = inner;
             _name = name;
             _length = length;
             _remaining = length;
@@ -350,7 +349,7 @@ public static class PackageReader
             int n;
             try
             {
-                n = inner.Read(buffer[..(int)Math.Min(buffer.Length, _remaining)]);
+                n = _inner.Read(buffer[..(int)Math.Min(buffer.Length, _remaining)]);
             }
             catch (Exception e) when (e is ZstdException or EndOfStreamException)
             {
@@ -370,7 +369,7 @@ public static class PackageReader
             int n;
             try
             {
-                n = await inner.ReadAsync(buffer[..(int)Math.Min(buffer.Length, _remaining)], ct);
+                n = await _inner.ReadAsync(buffer[..(int)Math.Min(buffer.Length, _remaining)], ct);
             }
             catch (Exception e) when (e is ZstdException or EndOfStreamException)
             {

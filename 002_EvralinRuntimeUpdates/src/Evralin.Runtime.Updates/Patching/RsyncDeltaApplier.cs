@@ -73,7 +73,7 @@ public static class RsyncDeltaApplier
                 if (op <= OpLiteralN8)
                 {
                     var length = op <= OpLiteralImmediateMax
-                        ? (long)op
+                        ? op
                         : reader.ReadLength(Widths[op - OpLiteralN1], "LITERAL-Länge");
                     Reserve(ref written, length, maxLength);
                     reader.CopyTo(target, length);
