@@ -99,10 +99,10 @@ public static class CliHelp
     /// </summary>
     private sealed class RestoreCodePage : IDisposable
     {
-        private uint previousCodePage;
+        private readonly uint _previousCodePage;
 
         /// <param name="previous">The code page to restore at scope end.</param>
-        public RestoreCodePage(uint previous) => previousCodePage = previous;
+        public RestoreCodePage(uint previous) => _previousCodePage = previous;
 
         /// <inheritdoc/>
         public void Dispose()
@@ -117,7 +117,7 @@ public static class CliHelp
                 // The restore must run even if a flush hits a broken pipe.
             }
 
-            SetConsoleOutputCP(previousCodePage);
+            SetConsoleOutputCP(_previousCodePage);
         }
     }
 

@@ -3,7 +3,7 @@ using System.Text.Json.Serialization;
 
 namespace Evralin.Runtime.Common.Contracts;
 
-/// <summary>Inhalt von .runtime-updates/pin.json (schreibt Master, liest Leaf).</summary>
+/// <summary>Inhalt von <c>state\pin.json</c>.</summary>
 /// <param name="NotApplicableReported">
 /// Ein Knoten, der den angepinnten Ring versionsbedingt (noch) nicht
 /// umsetzen kann, meldet hier <see cref="AppliedNotApplicable"/>.
@@ -23,7 +23,7 @@ public sealed record PinState(
     public const string AppliedNotApplicable = "nicht-umsetzbar";
 }
 
-/// <summary>Inhalt von .runtime-updates/requests/&lt;id&gt;.json.</summary>
+/// <summary>Inhalt von <c>state\poll-request.json</c>.</summary>
 public sealed record PollRequest(
     int SchemaVersion,
     string RequestedAt,
@@ -32,7 +32,7 @@ public sealed record PollRequest(
     public const int CurrentSchemaVersion = 1;
 }
 
-/// <summary>Inhalt von .runtime-updates/reports/&lt;timestamp&gt;-&lt;site&gt;-&lt;event&gt;.json.</summary>
+/// <summary>Inhalt eines Berichts in <c>state\outbox</c>.</summary>
 public sealed record Report(
     int SchemaVersion,
     string SiteId,
@@ -41,7 +41,7 @@ public sealed record Report(
     string? ActiveVersion,
     Dictionary<string, string>? Details = null);
 
-/// <summary>Inhalt von current/installation/rollback_info.json.</summary>
+/// <summary>Inhalt von <c>state\rollback.json</c>.</summary>
 public sealed record RollbackInfo(
     string? FromSlot,
     string? ToSlot,

@@ -6,8 +6,8 @@ namespace Evralin.Runtime.Common.Contracts;
 
 /// <summary>
 /// Slot manifest — the CONTENT-addressed spec of a downloaded slot, at the slot
-/// directory root (MANIFEST.json). slot-ready.json carries the IDENTITY metadata
-/// (Build/version stamp, timestamps, rollback history); MANIFEST.json carries
+/// directory root (slot.json). slot-ready.json carries the IDENTITY metadata
+/// (Build/version stamp, timestamps, rollback history); slot.json carries
 /// WHAT the slot contains (Files, sha256+size), which the launcher verifies
 /// against disk and activation uses to diff CURRENT -> STARTING. A Build stamp
 /// edit does not change Files, so it cannot trigger a reflash.
@@ -30,7 +30,7 @@ public sealed record SlotManifest(
     public const int CurrentSchemaVersion = 2;
 }
 
-/// <summary>MANIFEST.json file entry: manifest-relative path -> sha256 + size in bytes.</summary>
+/// <summary>slot.json file entry: manifest-relative path -> sha256 + size in bytes.</summary>
 public sealed record SlotFile(string Sha256, long Size);
 
 /// <summary>

@@ -9,14 +9,14 @@ namespace Evralin.Runtime.Common.Contracts;
 /// updater. The slot is only AVAILABLE once this record exists; it lives alongside CURRENT, not inside a versioned directory.
 /// </summary>
 public sealed record SlotReady(
-    string Slot, // "blue"|"green"|"purple"
-    string Urgency, // "standard"|"immediate"|"security"|"emergency"
+    string Slot, // die Version des Slots, z. B. "1.1.0"
+    string Urgency, // "normal"|"hotfix"
     string ReadyAt,
     bool Rollback = false,
     bool Immediate = false,
     // PROVENANCE for the UI: the updater must not invent a download banner when
     // the artifact was handed over already staged (the offline portable in-place
-    // case). LocalSource marks a slot the USER supplied — its MANIFEST.json is the
+    // case). LocalSource marks a slot the USER supplied — its slot.json is the
     // sole SLOT-INTEGRITY AUTHORITY for a local slot. Any other / absent value is
     // an ordinary download-verified slot. Additive + nullable so older
     // slot-ready.json files (no Source) still bind; omitted when writing null.

@@ -1,8 +1,6 @@
 namespace Evralin.Runtime.Common.Contracts;
 
-// WHY: evralin-maint's elevated AppHost (and evralin-start's queued maintenance path) both
-//      consult this shared SDK contract. Keeping it centralized lets the queued pane and the
-//      timeout pane render from one deterministic JSON schema during Phase 0 contract freeze.
+/// <summary>Inhalt von <c>state\docker-restore.json</c>: vom Setup als Pending abgelegt, vom Host nach dem Einspielen auf Done oder Failed gesetzt.</summary>
 public sealed record DockerRestoreMarker(
     DockerRestoreState State,
     string Archive,
@@ -13,8 +11,7 @@ public sealed record DockerRestoreMarker(
     string CreatedAt,
     string? FinishedAt = null,
     string? Message = null,
-    // WHY: the spec names the queued-only progress fields without making them universal on every
-    //      marker. Keep legacy running/completed/partial shapes valid while allowing queued panes.
+    // Vom Host nach dem Einspielen gesetzt; ein Marker des Setups hat sie noch nicht.
     IReadOnlyDictionary<string, long>? CountsAfter = null,
     string? StartedAt = null)
 {
@@ -23,10 +20,7 @@ public sealed record DockerRestoreMarker(
 
 public sealed record FlipRequest(string TargetSlot, string RequestedAt, string Reason);
 
-// WHY: failed-slots.json is shared by the elevated apply path, start-time escalation path, and
-//      maintenance-time heal path. Keep one backward-compatible contract with additive Reason
-//      semantics so older markers/tests still deserialize while future solo/both panes can learn
-//      why a banned slot exists without consulting GitHub Releases or the flip log.
+/// <summary>Ein Eintrag von <c>state\failed-slots.json</c>; <see cref="Reason"/> fehlt bei älteren Einträgen.</summary>
 public sealed record FailedSlotEntry(
     string Slot,
     string LastFailureAt,
@@ -40,16 +34,11 @@ public sealed record FailedSlotEntry(
 
 public sealed record FailedSlots(IReadOnlyList<FailedSlotEntry> Entries)
 {
-    // WHY: the stateDir intentionally accumulates multiple release channels over time for rollback
-    //      visibility, but the manifest must stay small and bounded so the frozen startup path can
-    //      scan it cheaply.
+    // Die Liste bleibt klein und begrenzt.
     public const int MaxEntries = 20;
 }
 
-// WHY: download-progress.json is the sidecar-only download progressor contract. Keep it separate
-//      from flip ownership and from catalog.json so relaunch-time staging continuation can ask,
-//      "which remote version was this partial download for?" and discard stale local work without
-//      guessing.
+/// <summary>Inhalt von <c>state\download-progress.json</c>: für welche Version und welches Paket der laufende Download ist.</summary>
 public sealed record DownloadProgress(int SchemaVersion, string Version, string Kind, string Phase, long BytesDone, long BytesTotal, string StartedAt, string UpdatedAt)
 {
     public const int CurrentSchemaVersion = 1;
