@@ -11,7 +11,7 @@ namespace ObbeNia.Windows;
 [System.Runtime.Versioning.SupportedOSPlatform("windows")]
 public sealed class AclApplier : IHardeningApplier
 {
-    // Zeitschranke (§3.3.6, REQ-007): Defender- und netsh-Aufrufe blockieren nicht
+    // Zeitschranke (§3.3.6): Defender- und netsh-Aufrufe blockieren nicht
     // unbegrenzt.
     private static readonly TimeSpan ToolTimeout = TimeSpan.FromSeconds(60);
 
@@ -23,7 +23,7 @@ public sealed class AclApplier : IHardeningApplier
         // evralin-app und evralin-db; das mongo-Datenverzeichnis hat eine eigene Regel.
         var evralinApp = DirectoryAcl.ServiceSid("evralin-app");
         var evralinDb = DirectoryAcl.ServiceSid("evralin-db");
-        var data = ctx.Inputs.DataRoot!;
+        var data = ctx.Inputs.DataRoot;
         Apply(data,
             (evralinApp, FileSystemRights.ReadAndExecute, false), (evralinDb, FileSystemRights.ReadAndExecute, false));
         Harden(() => DirectoryAcl.ApplyMongoDataDir(Path.Combine(data, "data", "mongo")));
@@ -84,9 +84,9 @@ public sealed class AclApplier : IHardeningApplier
     public void TryAddDefenderExclusions(SetupContext ctx, Action<string> log)
     {
         // Best effort (§13.3/3): ein Fehlschlag wird nur als Warnung protokolliert.
-        var data = ctx.Inputs.DataRoot!;
+        var data = ctx.Inputs.DataRoot;
         var backupForExclusion = ctx.Inputs.BackupRoot ?? Path.Combine(data, "backup");
-        var script = Evralin.Runtime.Common.Hardening.DefenderScripts.AddExclusions(
+        var script = DefenderScripts.AddExclusions(
             [Path.Combine(data, "data", "mongo"), Path.Combine(data, "work"),
                 backupForExclusion, Path.Combine(ctx.Inputs.InstallRoot, "versions")], "mongod.exe");
         var exit = RunTool("powershell", "-NoProfile -NonInteractive -Command \"" + script + "\"", log);
@@ -103,10 +103,10 @@ public sealed class AclApplier : IHardeningApplier
         // und optional ein Dienstkonto.
         var security = new FileSecurity();
         security.SetAccessRuleProtection(isProtected: true, preserveInheritance: false);
-        foreach (var transient in new[] { DirectoryAcl.LocalSystem, DirectoryAcl.Administrators })
+        foreach (var sid in new[] { DirectoryAcl.LocalSystem, DirectoryAcl.Administrators })
         {
             security.AddAccessRule(new FileSystemAccessRule(
-                transient,
+                sid,
                 FileSystemRights.FullControl, InheritanceFlags.None, PropagationFlags.None, AccessControlType.Allow));
         }
 
@@ -146,7 +146,7 @@ public sealed class AclApplier : IHardeningApplier
             // Liefert Process.Start null, endet der Aufruf im catch unten als Warnung.
             using var process = System.Diagnostics.Process.Start(psi);
 
-            if (!process!.WaitForExit((int)ToolTimeout.TotalMilliseconds))
+            if (!process!.WaitForExit(ToolTimeout))
             {
                 process.Kill(entireProcessTree: true);
                 log($"WARNUNG: {exe} hat {ToolTimeout.TotalSeconds:0} s überschritten und wurde beendet.");

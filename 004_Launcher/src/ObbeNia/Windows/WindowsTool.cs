@@ -9,7 +9,7 @@ namespace ObbeNia.Windows;
 [System.Runtime.Versioning.SupportedOSPlatform("windows")]
 internal static class WindowsTool
 {
-    // Zeitschranke (§3.3.6, REQ-007): kein Werkzeugaufruf blockiert unbegrenzt.
+    // Zeitschranke (§3.3.6): kein Werkzeugaufruf blockiert unbegrenzt.
     private static readonly TimeSpan ToolTimeout = TimeSpan.FromSeconds(60);
 
     /// <summary>Exitcode, oder -1, wenn das Werkzeug nicht startete oder die Zeitschranke überschritt.</summary>

@@ -1,6 +1,5 @@
 using System.ComponentModel;
 using System.Runtime.Versioning;
-using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using ObbeNia.Core;
@@ -92,8 +91,8 @@ public partial class MainWindow : Window
             WizardPage.Progress => (4, "Installation läuft"),
             _ => (4, _viewModel.ResultIsError ? "Installation fehlgeschlagen" : "Fertig"),
         };
-        var fertig = page == WizardPage.Result;
-        HeaderSubtitle.Text = fertig ? title : $"Schritt {step + 1} von 5 · {title}";
+        var onResult = page == WizardPage.Result;
+        HeaderSubtitle.Text = onResult ? title : $"Schritt {step + 1} von 5 · {title}";
         var steps = new[] { Step0, Step1, Step2, Step3, Step4 };
         var labels = new[] { "Willkommen", "Lizenzschlüssel", "Einstellungen", "Zusammenfassung", "Installation" };
         for (var i = 0; i < steps.Length; i++)
@@ -206,7 +205,7 @@ public partial class MainWindow : Window
     private void OnClose(object sender, RoutedEventArgs e) => Close();
 
     /// <summary>Abbrechen auf der Docker-Seite: Übernahme ablehnen und das Setup beenden.</summary>
-    private async void DockerCancel_Click(object sender, RoutedEventArgs e)
+    private async void OnDockerCancel(object sender, RoutedEventArgs e)
     {
         await CleanUpAndCloseAsync();
     }
@@ -228,7 +227,7 @@ public partial class MainWindow : Window
                 await _viewModel.CleanupProbeOnCloseAsync();
             }
         }
-        catch (System.Exception ex)
+        catch (Exception ex)
         {
             HintText.Text = "Abbruch nicht sauber beendet: " + ex.Message;
             _viewModel.Log("Abbruch nicht sauber beendet: " + ex);
@@ -238,7 +237,7 @@ public partial class MainWindow : Window
         {
             if (onDockerPage)
             {
-                System.Windows.Application.Current.Shutdown(1);
+                Application.Current.Shutdown((int)SetupExitCode.Failed);
             }
             else
             {
@@ -270,7 +269,7 @@ public partial class MainWindow : Window
 
     // Der Lizenzschlüssel wird bei jeder Änderung nachgeprüft,
     // damit der Hinweis ohne Weiter-Klicken erscheint.
-    private void OnLicenseKeyChanged(object sender, System.Windows.Controls.TextChangedEventArgs e)
+    private void OnLicenseKeyChanged(object sender, TextChangedEventArgs e)
     {
         _viewModel.Flow.LicenseKey = LicenseKeyBox.Text;
         _viewModel.RevalidateLicense();
@@ -297,7 +296,7 @@ public partial class MainWindow : Window
     private static int Port(string text) => int.TryParse(text.Trim(), out var value) ? value : 0;
 
     // Vorbelegung nach dem Rendern — so erscheinen die aufgelösten Defaults in den Feldern.
-    protected override void OnContentRendered(System.EventArgs e)
+    protected override void OnContentRendered(EventArgs e)
     {
         base.OnContentRendered(e);
         var flow = _viewModel.Flow;

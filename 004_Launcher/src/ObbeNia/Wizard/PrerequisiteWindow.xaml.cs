@@ -13,12 +13,12 @@ namespace ObbeNia.Wizard;
 [SupportedOSPlatform("windows")]
 public partial class PrerequisiteWindow : Window
 {
-    private readonly System.Action? _install;
+    private readonly Action? _install;
     private bool _laeuft;
 
     public bool RestartRequested { get; private set; }
 
-    public PrerequisiteWindow(VcRuntimeGateDecision decision, System.Action install)
+    public PrerequisiteWindow(VcRuntimeGateDecision decision, Action install)
     {
         _install = decision.Action == VcRuntimeGateAction.OfferInstall ? install : null;
         InitializeComponent();
@@ -44,12 +44,12 @@ public partial class PrerequisiteWindow : Window
         HeaderSubtitle.Text = "Bitte warten";
         try
         {
-            await System.Threading.Tasks.Task.Run(_install);
+            await Task.Run(_install);
             RestartRequested = true;
             _laeuft = false;
             Close();
         }
-        catch (System.Exception ex)
+        catch (Exception ex)
         {
             _laeuft = false;
             Progress.Visibility = Visibility.Collapsed;

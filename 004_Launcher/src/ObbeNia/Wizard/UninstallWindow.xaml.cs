@@ -1,10 +1,9 @@
 using System.Windows;
-using System.Windows.Controls;
 
 namespace ObbeNia.Wizard;
 
 /// <summary>
-/// Abbau-Fenster (FR-E-001): Goldener Weg ohne Rückfrage, Protokoll live, Zusammenfassung.
+/// Abbau-Fenster: Goldener Weg ohne Rückfrage, Protokoll live, Zusammenfassung.
 /// </summary>
 [System.Runtime.Versioning.SupportedOSPlatform("windows")]
 public partial class UninstallWindow : Window

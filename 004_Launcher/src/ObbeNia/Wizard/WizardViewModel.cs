@@ -6,7 +6,6 @@ using ObbeNia.Core.Docker;
 using ObbeNia.Core.InitialAccount;
 using ObbeNia.Core.License;
 using ObbeNia.Core.Steps;
-using ObbeNia.Core.Windows;
 using ObbeNia.Windows;
 
 namespace ObbeNia.Wizard;
@@ -38,7 +37,7 @@ public sealed class WizardViewModel : INotifyPropertyChanged
         _exeDirectory = exeDirectory;
         _setupLogPath = setupLogPath;
         _docker = DockerMigrationEnvironments.Create("wizard", log);
-        // FR-E-001: Der Produkt-Installer hat den Schlüssel kurz zuvor aktiviert —
+        // Der Produkt-Installer hat den Schlüssel kurz zuvor aktiviert —
         // der Assistent belegt das Feld damit vor.
         var vorgeschlagenerSchluessel = StoredLicenseKey.ForThisMachine(
             new RegistryLicenseStore(),
@@ -83,7 +82,7 @@ public sealed class WizardViewModel : INotifyPropertyChanged
     public bool ResultIsError { get; private set; }
 
     /// <summary>
-    /// Der in dieser Sitzung angelegte Erstzugang (FR-005); <c>null</c>, solange
+    /// Der in dieser Sitzung angelegte Erstzugang; <c>null</c>, solange
     /// die Installation keinen gemeldet hat.
     /// </summary>
     public InitialAccountResult? InitialAccount { get; private set; }
@@ -121,21 +120,21 @@ public sealed class WizardViewModel : INotifyPropertyChanged
             RaiseAll();
             try
             {
-                var vorherigeVorschau = await RecoverProbedAsync();
+                var rueckwegFehler = await RecoverProbedAsync();
                 Flow.Docker = null;
-                if (vorherigeVorschau != null)
+                if (rueckwegFehler != null)
                 {
                     // Der Rückweg der vorigen Prüfung ist gescheitert: dessen Meldung
                     // anzeigen statt erneut zu prüfen.
-                    Flow.Docker = new WizardDockerInfo(true, vorherigeVorschau, "");
+                    Flow.Docker = new WizardDockerInfo(true, rueckwegFehler, "");
                 }
                 else
                 {
-                var inputs = Flow.BuildInputs();
-                _probedInputs = inputs;
-                Flow.Docker = await WizardDockerProbe.ProbeAsync(
-                    _docker, new WindowsPreflightProbes(), inputs,
-                    Path.Combine(inputs.DataRoot, "state"), _log, CancellationToken.None);
+                    var inputs = Flow.BuildInputs();
+                    _probedInputs = inputs;
+                    Flow.Docker = await WizardDockerProbe.ProbeAsync(
+                        _docker, new WindowsPreflightProbes(), inputs,
+                        Path.Combine(inputs.DataRoot, "state"), _log, CancellationToken.None);
                 }
             }
             catch (Exception exception)
@@ -213,7 +212,7 @@ public sealed class WizardViewModel : INotifyPropertyChanged
             return;
         }
 
-        DockerMigrationStatusWriter.Write(ComposeFor(inputs), DockerMigrationResult.Declined, 1,
+        DockerMigrationStatusWriter.Write(ComposeFor(inputs), DockerMigrationResult.Declined, (int)SetupExitCode.Failed,
             "Docker-Übernahme", "Übernahme im Wizard abgelehnt.");
     }
 
@@ -272,7 +271,7 @@ public sealed class WizardViewModel : INotifyPropertyChanged
         }
         else if (result.ExitCode == (int)SetupExitCode.LicenseRejected)
         {
-            // FR-005: Lizenz abgelehnt — der Ablauf kehrt zur Eingabe zurück,
+            // Lizenz abgelehnt — der Ablauf kehrt zur Eingabe zurück,
             // die Fortschrittseinträge werden verworfen.
             Flow.OnLicenseRejected(result.Message ?? "kein Grund genannt");
             ProgressItems.Clear();
