@@ -30,7 +30,7 @@ public sealed class HostPaths : UpdaterPaths
     public string RestoreInProgressFile => Path.Combine(StateDir, "restore-in-progress.json");
     public string RollbackFile => Path.Combine(StateDir, "rollback.json");
     public string HealthFile => Path.Combine(StateDir, "health.json");
-    public string DockerRestoreFile => Path.Combine(StateDir, "docker-restore.json");
+    public string DockerRestoreFile => Path.Combine(StateDir, DockerRestoreMarker.FileName);
     public string MongodPidFile => Path.Combine(StateDir, "mongod.pid");
 
     public string StartManifestFile => Path.Combine(SlotDir, "app", "start.json");

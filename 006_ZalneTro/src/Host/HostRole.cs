@@ -66,7 +66,7 @@ public static class HostRole
         {
             const string missing = "Host: Umgebungsvariable EVRALIN_STOP_EVENT fehlt — Startkontext unvollständig (Spec §8.1).";
             Console.Error.WriteLine(missing);
-            EventLogWriter(missing, critical: true);
+            WriteEventLog(missing, critical: true);
             return 11;
         }
 
@@ -81,7 +81,7 @@ public static class HostRole
             {
                 string msg = $"Host: Stop-Event \"{stopEventName}\" nicht öffenbar: {ex.Message} (Spec §8.1).";
                 Console.Error.WriteLine(msg);
-                EventLogWriter(msg, critical: true);
+                WriteEventLog(msg, critical: true);
                 return 11;
             }
         }
@@ -109,12 +109,12 @@ public static class HostRole
             Action<string> eventInfo = m =>
             {
                 logger.Log("INFO", m);
-                EventLogWriter(m, critical: false);
+                WriteEventLog(m, critical: false);
             };
             Action<string> critical = m =>
             {
                 logger.Log("CRITICAL", m);
-                EventLogWriter(m, critical: true);
+                WriteEventLog(m, critical: true);
             };
 
             if (testMode)
@@ -228,11 +228,11 @@ public static class HostRole
             chain.StartAsync(CancellationToken.None).GetAwaiter().GetResult();
 
             string updaterExe = !string.IsNullOrEmpty(updaterExeOverride)
-                ? updaterExeOverride!
+                ? updaterExeOverride
                 : CurrentAgentExePath(paths.SlotDir);
             IReadOnlyList<string>? updaterArgs = string.IsNullOrEmpty(updaterExeArgOverride)
                 ? null
-                : new[] { updaterExeArgOverride! };
+                : new[] { updaterExeArgOverride };
 
             if (!string.IsNullOrEmpty(updaterExeOverride))
             {
@@ -339,7 +339,7 @@ public static class HostRole
                         else if (outcome == UpdateOutcome.FlipRequested)
                         {
                             eventInfo("Host: Flip-Anfrage gestellt (§6.3) — geordnetes Herunterfahren, Exit 10.");
-                            StopForUpdateFlip(updaterSupervisor, healthCts, healthTask, dailyCts, dailyTask, heartbeatCts, heartbeatTask);
+                            StopUpdaterAndBackgroundTasks(updaterSupervisor, healthCts, healthTask, dailyCts, dailyTask, heartbeatCts, heartbeatTask);
                             FlushReporting(reportingClient, log, options.ShutdownFlushBudget);
                             return 10;
                         }
@@ -350,7 +350,7 @@ public static class HostRole
             eventInfo("Host: Stop-Event signalisiert — geordnetes Herunterfahren (§8.1).");
 
             chain.StopAsync(CancellationToken.None).GetAwaiter().GetResult();
-            StopForUpdateFlip(updaterSupervisor, healthCts, healthTask, dailyCts, dailyTask, heartbeatCts, heartbeatTask);
+            StopUpdaterAndBackgroundTasks(updaterSupervisor, healthCts, healthTask, dailyCts, dailyTask, heartbeatCts, heartbeatTask);
 
             // Begrenzter Abstiegs-Flush vor dem Beenden.
             FlushReporting(reportingClient, log, options.ShutdownFlushBudget);
@@ -363,7 +363,7 @@ public static class HostRole
     /// Geordneter Updater-Stop und Stop der drei Hintergrund-Tasks (Health,
     /// tägliche Sicherung, Heartbeat) — je bis zu 5 s Wartezeit.
     /// </summary>
-    internal static void StopForUpdateFlip(
+    internal static void StopUpdaterAndBackgroundTasks(
         UpdaterSupervisor updaterSupervisor,
         CancellationTokenSource healthCts, Task healthTask,
         CancellationTokenSource dailyCts, Task dailyTask,
@@ -420,7 +420,7 @@ public static class HostRole
         // (2) Erfolgsmeldung.
         try
         {
-            reporter.Report("success", new Dictionary<string, string>
+            reporter.Report(ReportEvents.Success, new Dictionary<string, string>
             {
                 ["von-slot"] = uip.FromSlot,
                 ["nach-slot"] = uip.ToSlot,
@@ -483,7 +483,7 @@ public static class HostRole
     private static DateTimeOffset? ParseScheduled(AppUpdateInfo info)
     {
         string? scheduled = info?.Scheduled;
-        return scheduled != null && DateTimeOffset.TryParse(scheduled, out var d) ? d : (DateTimeOffset?)null;
+        return scheduled != null && DateTimeOffset.TryParse(scheduled, out var d) ? d : null;
     }
 
     private static string CurrentAgentExePath(string slotDir)
@@ -524,7 +524,7 @@ public static class HostRole
     /// Best-effort Windows-Event-Log (source "Evralin") — nur unter
     /// Windows. Fehlschlag wird geschluckt.
     /// </summary>
-    internal static void EventLogWriter(string message, bool critical)
+    internal static void WriteEventLog(string message, bool critical)
     {
         if (!OperatingSystem.IsWindows()) return;
         try

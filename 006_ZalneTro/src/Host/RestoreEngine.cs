@@ -25,14 +25,14 @@ public sealed class RestoreEngine
     private readonly Reporting.IReporter _reporter;
     private readonly Action<string> _log;
     private readonly Action<string> _critical;
-    private readonly Evralin.Runtime.Common.Files.IRetryDelays? _delays;
+    private readonly IRetryDelays? _delays;
 
     // Von außen injizierbar, damit das Setzen der ACL unabhängig vom
     // Betriebssystem ersetzt werden kann.
     private readonly Action<string> _applyDataAcl;
 
     public RestoreEngine(HostPaths paths, SiteBackup backup, Reporting.IReporter reporter,
-        Action<string> log, Action<string> critical, Evralin.Runtime.Common.Files.IRetryDelays? delays = null,
+        Action<string> log, Action<string> critical, IRetryDelays? delays = null,
         Action<string>? applyDataAcl = null)
     {
         _paths = paths;
@@ -67,12 +67,12 @@ public sealed class RestoreEngine
 
         // Zuerst einen angefangenen Tausch (restore-in-progress.json) abschließen,
         // danach ein vorhandenes rollback.json auswerten.
-        if (Evralin.Runtime.Common.Files.AtomicFile.TryReadJson<RestoreInProgress>(_paths.RestoreInProgressFile, out var marker) && marker is not null)
+        if (AtomicFile.TryReadJson<RestoreInProgress>(_paths.RestoreInProgressFile, out var marker) && marker is not null)
         {
             result = CompleteHalfSwap(marker);
         }
 
-        if (Evralin.Runtime.Common.Files.AtomicFile.TryReadJson<RollbackInfo>(_paths.RollbackFile, out var rollback) && rollback is not null)
+        if (AtomicFile.TryReadJson<RollbackInfo>(_paths.RollbackFile, out var rollback) && rollback is not null)
         {
             result = HandleRollback(rollback);
         }
@@ -171,7 +171,7 @@ public sealed class RestoreEngine
             At: DateTimeOffset.UtcNow.ToString("O"));
         try
         {
-            Evralin.Runtime.Common.Files.AtomicFile.WriteJson(_paths.RestoreInProgressFile, inProgress);
+            AtomicFile.WriteJson(_paths.RestoreInProgressFile, inProgress);
         }
         catch (Exception e) when (e is IOException or UnauthorizedAccessException)
         {
@@ -229,7 +229,7 @@ public sealed class RestoreEngine
     {
         try
         {
-            Evralin.Runtime.Common.Files.FileOps.WithRetries(() => Directory.Move(from, to), _log, _delays);
+            FileOps.WithRetries(() => Directory.Move(from, to), _log, _delays);
             return true;
         }
         catch (Exception e) when (e is IOException or UnauthorizedAccessException)
@@ -299,7 +299,7 @@ public sealed class RestoreEngine
         }
 
         // Ohne lesbare Flip-Historie in launcher.json greift der Wächter nicht.
-        if (!(Evralin.Runtime.Common.Files.AtomicFile.TryReadJson<LauncherState>(_paths.LauncherStateFile, out var state) &&
+        if (!(AtomicFile.TryReadJson<LauncherState>(_paths.LauncherStateFile, out var state) &&
               state?.LastFlipAt is not null))
         {
             return RestoreResult.Nothing;
@@ -308,7 +308,7 @@ public sealed class RestoreEngine
         _critical("RestoreEngine: data\\mongo fehlt oder ist leer, obwohl launcher.json eine Flip-Historie ausweist — " +
                   "mongod DARF NICHT starten (§8.5-Wächter), sonst legt es unbemerkt eine leere Datenbank an " +
                   "und die App liefe \"gesund\" ganz ohne Patientendaten.");
-        Report("degraded", new Dictionary<string, string>
+        Report(ReportEvents.Degraded, new Dictionary<string, string>
         {
             ["grund"] = "data\\mongo fehlt oder ist leer trotz flip-historie",
         });
@@ -318,7 +318,7 @@ public sealed class RestoreEngine
 
     private void ReportRolledBack(bool everHealthy, bool restored)
     {
-        Report("rolled-back", new Dictionary<string, string>
+        Report(ReportEvents.RolledBack, new Dictionary<string, string>
         {
             ["everhealthy"] = everHealthy ? "true" : "false",
             ["restored"] = restored ? "true" : "false",
@@ -341,7 +341,7 @@ public sealed class RestoreEngine
     {
         try
         {
-            Evralin.Runtime.Common.Files.FileOps.WithRetries(() =>
+            FileOps.WithRetries(() =>
             {
                 if (File.Exists(path))
                 {

@@ -44,10 +44,10 @@ public sealed class SlotReverifier
             return false;
         }
 
-        var sha = SlotHashVerifier.Verify(targetSlotDir, slot, expectExact: true);
-        if (sha.Count > 0)
+        var deviations = SlotHashVerifier.Verify(targetSlotDir, slot, expectExact: true);
+        if (deviations.Count > 0)
         {
-            failure = "Slot-Reverifikation fehlgeschlagen: " + string.Join("; ", sha);
+            failure = "Slot-Reverifikation fehlgeschlagen: " + string.Join("; ", deviations);
             _log(failure);
             return false;
         }

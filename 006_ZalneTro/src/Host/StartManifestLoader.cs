@@ -144,7 +144,7 @@ public static class StartManifestLoader
             var serverEnvText = AtomicFile.TryReadRawWithRetry(serverEnvFile);
             if (serverEnvText is null)
             {
-                serverEnvSkipped?.Add(StartManifestLoader.ServerEnvUnreadable);
+                serverEnvSkipped?.Add(ServerEnvUnreadable);
                 warn?.Invoke(
                     "WARNUNG: config\\server.env ist vorhanden, aber nicht lesbar — node startet ohne " +
                     "die Umgebung aus dem Lizenzdokument.");

@@ -33,7 +33,7 @@ public sealed class SwitchProgressWriter : IDisposable
         _to = toSlot;
         _startedAt = Stamp();
         _steps = SwitchStep.HostOrder.Select(k =>
-                     new SwitchStep(k, "pending", null, null, null))
+                     new SwitchStep(k, SwitchStep.Pending, null, null, null))
                  .ToList();
         Write();
         _heartbeat = new Timer(_ =>
@@ -42,7 +42,7 @@ public sealed class SwitchProgressWriter : IDisposable
             {
                 // Kein aktueller Schritt (zwischen Schritten / nach FailRunning):
                 // Heartbeat ohne Inhaltsänderung unterdrücken.
-                if (_steps.Any(s => s.State == "running")) Write();
+                if (_steps.Any(s => s.State == SwitchStep.Running)) Write();
             }
         }, null, HeartbeatInterval, HeartbeatInterval);
     }
@@ -71,24 +71,24 @@ public sealed class SwitchProgressWriter : IDisposable
 
     public void Start(string key) => Set(key, s => s with
     {
-        State = "running", StartedAt = Stamp()
+        State = SwitchStep.Running, StartedAt = Stamp()
     });
 
     public void Done(string key, string? detail = null) => Set(key, s => s with
     {
-        State = "done", StartedAt = s.StartedAt ?? Stamp(),
+        State = SwitchStep.Done, StartedAt = s.StartedAt ?? Stamp(),
         FinishedAt = Stamp(), Detail = detail
     });
 
     public void Skip(string key, string? detail = null) => Set(key, s => s with
     {
-        State = "skipped", StartedAt = s.StartedAt ?? Stamp(),
+        State = SwitchStep.Skipped, StartedAt = s.StartedAt ?? Stamp(),
         FinishedAt = Stamp(), Detail = detail
     });
 
     public void Fail(string key, string detail) => Set(key, s => s with
     {
-        State = "failed", StartedAt = s.StartedAt ?? Stamp(),
+        State = SwitchStep.Failed, StartedAt = s.StartedAt ?? Stamp(),
         FinishedAt = Stamp(), Detail = detail
     });
 
@@ -96,7 +96,7 @@ public sealed class SwitchProgressWriter : IDisposable
     public void FailRunning(string detail)
     {
         SwitchStep? running;
-        lock (_gate) running = _steps.FirstOrDefault(s => s.State == "running");
+        lock (_gate) running = _steps.FirstOrDefault(s => s.State == SwitchStep.Running);
         if (running is not null) Fail(running.Key, detail);
     }
 
@@ -105,7 +105,7 @@ public sealed class SwitchProgressWriter : IDisposable
         lock (_gate)
         {
             return _steps.Any(s => s.Key == key &&
-                (s.State == "done" || s.State == "skipped"));
+                (s.State == SwitchStep.Done || s.State == SwitchStep.Skipped));
         }
     }
 
@@ -127,7 +127,7 @@ public sealed class SwitchProgressWriter : IDisposable
         try
         {
             AtomicFile.WriteJson(_file,
-                new SwitchProgress(1,
+                new SwitchProgress(SwitchProgress.CurrentSchemaVersion,
                                    _from, _to, _startedAt, Stamp(),
                                    _steps.ToList(), Environment.ProcessId, 0));
         }

@@ -131,7 +131,7 @@ public sealed class UpdateOrchestrator : IDisposable
         return UpdateOutcome.Failed;
     }
 
-    private string TargetDir(string version) => Path.Combine(_paths.InstallRoot, "versions", version);
+    private string TargetDir(string version) => Path.Combine(_paths.VersionsDir, version);
 
     public void Dispose()
     {

@@ -47,13 +47,13 @@ namespace Switch
             if (args.Any(CliHelp.IsHelpSwitch))
             {
                 env.Out.Write(SwitchHelp.Text);
-                return 0;
+                return SwitchExitCodes.Ok;
             }
             if (!SwitchOptions.TryParse(args, out var opts, out var parseError) || opts is null)
             {
                 env.Err.WriteLine($"switch: {parseError}.");
                 env.Err.WriteLine(UsageText);
-                env.Err.WriteLine("Mehr mit --help.");
+                env.Err.WriteLine(CliHelp.MoreHelp);
                 return SwitchExitCodes.Usage;
             }
             if (!env.IsAdministrator())
@@ -99,10 +99,10 @@ namespace Switch
                 env.Err.WriteLine("switch: slot-ready.json ist unlesbar — nichts geändert.");
                 return SwitchExitCodes.RootsUnknown;
             }
-            if (ready.Source != "local")
+            if (ready.Source != SlotReady.LocalSource)
             {
                 env.Err.WriteLine($"switch: die Vormerkung auf {ready.Slot} stammt vom Updater (Ring/Server), nicht von hier — sie wird nicht zurückgenommen; dafür eine andere Version festlegen (--pin).");
-                return 4;
+                return SwitchExitCodes.TargetUnavailable;
             }
             File.Delete(paths.SlotReadyFile);
             env.Out.WriteLine($"Vormerkung auf {ready.Slot} zurückgenommen.");
@@ -124,7 +124,7 @@ namespace Switch
             if (resolved is null || !EvralinVersion.TryParse(resolved, out target))
             {
                 env.Err.WriteLine($"switch: Ziel '{opts.Target}' nicht auflösbar: {(resolved is null ? resolveError : $"'{resolved}' ist keine gültige Version")}.");
-                return 4;
+                return SwitchExitCodes.TargetUnavailable;
             }
 
             if (target.CompareTo(active) == 0)
@@ -149,7 +149,7 @@ namespace Switch
                 if (bounds is not null)
                 {
                     env.Err.WriteLine($"switch: {bounds}");
-                    return 5;
+                    return SwitchExitCodes.BoundsViolated;
                 }
             }
             SlotManifest? targetManifest = VerifySlot(targetDir, target.ToString(), env, out var verifyError, printProgress: env.ProgressLines);
@@ -158,7 +158,7 @@ namespace Switch
                 if (!opts.Pin)
                 {
                     env.Err.WriteLine($"switch: Ziel {target} nicht verwendbar: {verifyError}.");
-                    return 4;
+                    return SwitchExitCodes.TargetUnavailable;
                 }
                 // --pin + --to ohne verwendbaren Slot: switch installiert nicht, also nur der Antrag —
                 // der Updater lädt, prüft und schaltet, sobald der Lizenzserver bestätigt hat.
@@ -176,20 +176,20 @@ namespace Switch
                 || current is null)
             {
                 env.Err.WriteLine($"switch: slot.json des aktiven Slots {active} unlesbar — Grenzen nicht prüfbar.");
-                return 5;
+                return SwitchExitCodes.BoundsViolated;
             }
-            string? bounds2 = Bounds(target, active, targetManifest, current);
-            if (bounds2 is not null)
+            string? boundsViolation = Bounds(target, active, targetManifest, current);
+            if (boundsViolation is not null)
             {
-                env.Err.WriteLine($"switch: {bounds2}");
-                return 5;
+                env.Err.WriteLine($"switch: {boundsViolation}");
+                return SwitchExitCodes.BoundsViolated;
             }
             if (!opts.Pin && AtomicFile.TryReadJson<FailedSlots>(paths.FailedSlotsFile, out var failed)
                 && failed is not null && failed.Entries.Any(e => e.IsBadVersion && e.Slot == target.ToString()))
             {
                 env.Err.WriteLine($"switch: {target} wurde vom Lizenzserver zurückgezogen (badVersion) — ohne Festlegung " +
                                   "rollt der Server sofort wieder zurück; lokal nur mit --pin übersteuerbar.");
-                return 6;
+                return SwitchExitCodes.ServerPinBlocks;
             }
             PinInfo? effective = PinSync.Effective(paths);
             if (!opts.Pin && effective is not null && effective.Version != target.ToString())
@@ -197,7 +197,7 @@ namespace Switch
                 env.Err.WriteLine(PinSync.HasOpenRequest(paths)
                     ? $"switch: offener Festlegungsantrag auf {effective.Version} — lokal nur mit --pin übersteuerbar (oder erst --release)."
                     : $"switch: vom Server festgelegt auf {effective.Version} — lokal nur mit --pin übersteuerbar.");
-                return 6;
+                return SwitchExitCodes.ServerPinBlocks;
             }
             string? window = null;
             if (!opts.Now)
@@ -219,7 +219,7 @@ namespace Switch
                 }
             }
             SlotReadyWriter.Write(paths.SlotReadyFile, target.ToString(), "normal", env.Now(),
-                target.CompareTo(active) < 0, opts.Now, "local");
+                target.CompareTo(active) < 0, opts.Now, SlotReady.LocalSource);
             env.Out.WriteLine($"Umschaltung von {active} auf {target} vorgemerkt" +
                 (opts.Now ? " (sofort)." : window is not null ? $" — Umschaltung im nächsten Update-Fenster {window}." : " (im Update-Fenster)."));
             if (opts.Pin)
@@ -314,9 +314,9 @@ namespace Switch
             var now = env.Now();
             DateTimeOffset? expiresAt = opts.PinDuration.HasValue ? now + opts.PinDuration.Value : null;
             var request = new PinRequest(
-                SchemaVersion: 1,
+                SchemaVersion: PinRequest.CurrentSchemaVersion,
                 RequestId: Guid.NewGuid().ToString(),
-                Action: "pin",
+                Action: PinRequest.Pin,
                 Version: version,
                 ExpiresAt: expiresAt is null ? null : Iso(expiresAt.Value),
                 Reason: opts.Reason,
@@ -333,7 +333,7 @@ namespace Switch
         {
             PinState? mirror = ReadMirror(paths);
             var now = env.Now();
-            var request = new PinRequest(1, Guid.NewGuid().ToString(), "release", null, null,
+            var request = new PinRequest(PinRequest.CurrentSchemaVersion, Guid.NewGuid().ToString(), PinRequest.Release, null, null,
                 opts.Reason, false, mirror?.Seq ?? 0, Iso(now));
             AtomicFile.WriteJson(paths.PinRequestFile, request);
             env.Out.WriteLine("Antrag „Festlegung aufheben“ gestellt — lokal sofort wirksam, der Updater meldet ihn beim nächsten Zyklus an den Lizenzserver.");
@@ -369,13 +369,13 @@ namespace Switch
                 {
                     env.Err.WriteLine($"switch: Umschaltung auf {target} ist nicht erfolgt (zurückgerollt oder vom Host " +
                                       $"verworfen) — aktiv ist {state?.ActiveSlot ?? "unbekannt"}; Details im Host-/Launcher-Log.");
-                    return 9;
+                    return SwitchExitCodes.NotSwitched;
                 }
                 sawSettle = true;                          // evtl. noch laufende Rollback-Phase abwarten.
             }
             env.Err.WriteLine($"switch: Zeitüberschreitung nach {(int)WaitMax.TotalMinutes} min — die Umschaltung auf {target} " +
                               "ist weiter vorgemerkt bzw. läuft (z. B. außerhalb des Update-Fensters ohne --now).");
-            return 7;
+            return SwitchExitCodes.WaitTimeout;
         }
 
         private static int List(UpdaterPaths paths, SwitchEnvironment env)
@@ -419,7 +419,7 @@ namespace Switch
             }
             if (AtomicFile.TryReadJson<PinRequest>(paths.PinRequestFile, out var request) && request is not null)
             {
-                env.Out.WriteLine(request.Action == "release"
+                env.Out.WriteLine(request.Action == PinRequest.Release
                     ? $"Offener Antrag: aufheben (gestellt {request.CreatedAt})"
                     : $"Offener Antrag: festlegen auf {request.Version}" +
                       (request.ExpiresAt is not null ? $" bis {request.ExpiresAt}" : "") + $" (gestellt {request.CreatedAt})");

@@ -4,8 +4,6 @@ using Evralin.Runtime.Common.Cli;
 
 namespace Switch
 {
-    using global::Switch;
-
     /// <summary>Der Hilfetext von switch --help.</summary>
     public static class SwitchHelp
     {
@@ -43,7 +41,7 @@ namespace Switch
                                               z. B. 14d oder 12h; ohne Dauer unbegrenzt. Ohne --pin holt der nächste
                                               Ring-Abruf die Praxis wieder auf die Ring-Version. Fehlt der Slot,
                                               stellt --to <version> --pin nur den Antrag; der Updater lädt sie nach der Bestätigung.
-                  --reason <text>             Grund der Festlegung bzw. Aufhebung, höchstens 500 Zeichen;
+                  --reason <text>             Grund der Festlegung bzw. Aufhebung, höchstens {SwitchOptions.MaxReasonLength} Zeichen;
                                               mit --to nur zusammen mit --pin.
                   --wait                      auf die bestätigte Umschaltung warten (höchstens {(int)SwitchCommand.WaitMax.TotalMinutes} min).
                   --release                   Festlegung aufheben (Antrag); die Praxis folgt danach wieder dem Ring.

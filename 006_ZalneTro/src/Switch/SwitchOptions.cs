@@ -131,7 +131,7 @@ namespace Switch
             return true;
         }
 
-        [System.Text.RegularExpressions.GeneratedRegex(@"\A(\d+)([dh])\z")]
+        [GeneratedRegex(@"\A(\d+)([dh])\z")]
         private static partial Regex DurationPattern();
     }
 }

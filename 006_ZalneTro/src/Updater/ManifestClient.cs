@@ -145,7 +145,7 @@ public sealed class ManifestClient : IDisposable
                 ForgetETag();
                 return new ManifestFetchResult(ManifestFetchStatus.Unresolvable, null, pin);
             }
-            _etag = response.Headers.TryGetValues("ETag", out var etags) ? System.Linq.Enumerable.FirstOrDefault(etags) : null;
+            _etag = response.Headers.TryGetValues("ETag", out var etags) ? etags.FirstOrDefault() : null;
             _etagScope = channel;
             return new ManifestFetchResult(ManifestFetchStatus.Success, offer, pin);
         }
@@ -171,7 +171,7 @@ public sealed class ManifestClient : IDisposable
         if (!response.Headers.TryGetValues(PinWire.HeaderName, out var values))
             return null;
 
-        if (PinWire.TryDecodeHeader(System.Linq.Enumerable.FirstOrDefault(values) ?? "", out var pin, out var decodeError))
+        if (PinWire.TryDecodeHeader(values.FirstOrDefault() ?? "", out var pin, out var decodeError))
             return pin;
 
         _log($"WARNUNG: Kopfzeile {PinWire.HeaderName} des Lizenzservers ist ungültig ({decodeError}) — "

@@ -26,7 +26,7 @@ namespace Updater;
 /// </remarks>
 public sealed class ManifestGate
 {
-    public const int KnownSchemaVersion = 2;
+    public const int KnownSchemaVersion = UpdateManifest.CurrentSchemaVersion;
 
     /// <summary>Felder, die ein Manifest nicht führen darf (Teil-C-Spec §3.2).</summary>
     private static readonly string[] ForbiddenFields = ["ring", "zipUrl", "archive", "assets", "sha256"];
@@ -414,7 +414,7 @@ public sealed class ManifestGate
                 var bad = offer.BadVersion;
                 if (!entries.Any(e => e.IsBadVersion && string.Equals(e.Slot, bad, StringComparison.Ordinal)))
                 {
-                    entries.Add(new FailedSlotEntry(bad, now.ToString("O"), 0, "badVersion"));
+                    entries.Add(new FailedSlotEntry(bad, now.ToString("O"), 0, FailedSlotEntry.BadVersionReason));
                     changed = true;
                     _log($"Manifest-Annahmeprüfung: Version {bad} wurde vom Server zurückgezogen — gesperrt (badVersion), bis der Server sie ohne Rollback erneut anbietet.");
                 }
@@ -435,7 +435,7 @@ public sealed class ManifestGate
             return null;
         }
 
-        return new FailedSlots(entries.OrderByDescending(e => e.LastFailureAt, StringComparer.Ordinal).Take(20).ToList());
+        return new FailedSlots(entries.OrderByDescending(e => e.LastFailureAt, StringComparer.Ordinal).Take(FailedSlots.MaxEntries).ToList());
     }
 
     /// <summary>

@@ -72,14 +72,14 @@ public sealed class PinClient : IDisposable
             return Failed();
         }
 
-        var isPin = req.Action == "pin";
+        var isPin = req.Action == PinRequest.Pin;
         var body = new Body(
             RequestId: req.RequestId,
             Action: req.Action,
             Version: isPin ? req.Version : null,
             ExpiresAt: isPin ? req.ExpiresAt : null,
             Reason: req.Reason,
-            Immediate: isPin ? req.Immediate : (bool?)null,
+            Immediate: isPin ? req.Immediate : null,
             BasedOnSeq: req.BasedOnSeq,
             Hostname: string.IsNullOrEmpty(hostname) ? null : hostname);
 

@@ -48,7 +48,7 @@ public static class PinSync
                 case PinSendOutcome.Rejected:
                     DeleteRequestIfSame(paths, req.RequestId, log);
                     log($"WARNUNG: Lizenzserver lehnt den Festlegungsantrag ({Describe(req)}) ab: {outcome.Reason}.");
-                    reports.Report("festlegung-nicht-umsetzbar", new Dictionary<string, string>
+                    reports.Report(ReportEvents.PinNotApplicable, new Dictionary<string, string>
                     {
                         ["version"] = req.Version ?? "",
                         ["grund"] = outcome.Reason ?? "ohne Begründung",
@@ -102,8 +102,8 @@ public static class PinSync
     {
         if (AtomicFile.TryReadJson<PinRequest>(paths.PinRequestFile, out var request) && request is not null)
         {
-            if (request.Action == "release") return null;
-            if (request.Action == "pin" && !string.IsNullOrEmpty(request.Version))
+            if (request.Action == PinRequest.Release) return null;
+            if (request.Action == PinRequest.Pin && !string.IsNullOrEmpty(request.Version))
                 return new PinInfo(request.Version, "lokal", "vor Ort (Antrag offen)", request.Reason,
                     request.CreatedAt, request.ExpiresAt, request.Immediate, null, null);
         }
@@ -132,7 +132,7 @@ public static class PinSync
             var key = Key(pin.Version, mirror!.Seq);
             if (mirror.NotApplicableReported == key) return false;
 
-            reports.Report("festlegung-nicht-umsetzbar", new Dictionary<string, string>
+            reports.Report(ReportEvents.PinNotApplicable, new Dictionary<string, string>
             {
                 ["version"] = pin.Version,
                 ["grund"] = reason,
@@ -164,7 +164,7 @@ public static class PinSync
     private static bool SameContent(PinState a, PinState b)
         => a.Seq == b.Seq && a.Pin == b.Pin && a.RingVersion == b.RingVersion && a.NotApplicableReported == b.NotApplicableReported;
 
-    private static string Describe(PinRequest req) => req.Action == "pin" ? $"festlegen auf {req.Version}" : "aufheben";
+    private static string Describe(PinRequest req) => req.Action == PinRequest.Pin ? $"festlegen auf {req.Version}" : "aufheben";
 
     private static bool TryReadRequest(UpdaterPaths paths, Action<string> log, out PinRequest? req)
     {
@@ -173,7 +173,7 @@ public static class PinSync
         if (raw is null) return false;
         try { req = JsonSerializer.Deserialize<PinRequest>(raw, JsonDefaults.Options); }
         catch (JsonException) { req = null; }
-        if (req is { RequestId.Length: > 0 } && (req.Action == "release" || (req.Action == "pin" && !string.IsNullOrEmpty(req.Version))))
+        if (req is { RequestId.Length: > 0 } && (req.Action == PinRequest.Release || (req.Action == PinRequest.Pin && !string.IsNullOrEmpty(req.Version))))
             return true;
 
         req = null;

@@ -63,7 +63,7 @@ public sealed class PollRequestWatch
         AtomicFile.TryReadJson<PollRequest>(file, out PollRequest? request);
         TryDelete(file);
         DateTimeOffset now = _now();
-        if (request is null || request.SchemaVersion != 1 ||
+        if (request is null || request.SchemaVersion != PollRequest.CurrentSchemaVersion ||
             !DateTimeOffset.TryParse(request.RequestedAt, CultureInfo.InvariantCulture,
                 DateTimeStyles.AssumeUniversal, out DateTimeOffset requestedAt))
         {

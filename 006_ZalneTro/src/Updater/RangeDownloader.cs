@@ -113,7 +113,7 @@ public sealed class RangeDownloader
                 return TransferResult.FailedStatus;
             }
 
-            System.IO.FileMode mode = offset > 0 ? FileMode.Append : FileMode.Create;
+            FileMode mode = offset > 0 ? FileMode.Append : FileMode.Create;
             try
             {
                 await using Stream stream = await resp.Content.ReadAsStreamAsync(ct).ConfigureAwait(false);

@@ -46,7 +46,7 @@ public sealed class ReleaseGiveUp(Reporting.IReporter reporter, Action<string> l
             log($"WARNUNG: Version {manifest.Version} nach {attempts}x inhaltlich fehlgeschlagenem Download " +
                 $"aufgegeben — wartet auf eine neuere Version vom Server (§6.1.2, einmal je Version " +
                 $"gemeldet). Letzter Grund: {detail}");
-            reporter.Report("degraded", new Dictionary<string, string>
+            reporter.Report(ReportEvents.Degraded, new Dictionary<string, string>
             {
                 ["befund"] = "release-aufgegeben",
                 ["version"] = manifest.Version,

@@ -147,8 +147,7 @@ public sealed class SlotBuilder
             {
                 Log($"Slot {manifest.Version} existiert bereits und ist vollständig geprüft — SlotReady ohne Netzzugriff.");
                 _unreadableCycles.Remove(manifest.Version);
-                bool cleanedPartial = Directory.Exists(partialDir);
-                if (cleanedPartial)
+                if (Directory.Exists(partialDir))
                 {
                     DeleteDirectory(partialDir);
                 }
@@ -414,7 +413,7 @@ public sealed class SlotBuilder
         {
             return null;
         }
-        if (!string.Equals(claim.Kind, "jump", StringComparison.Ordinal))
+        if (!string.Equals(claim.Kind, OfferPackage.JumpKind, StringComparison.Ordinal))
         {
             Log($"Paketart \"{claim.Kind}\" im Angebot für {version} unbekannt — Vollpaket.");
             return null;
@@ -583,7 +582,7 @@ public sealed class SlotBuilder
             have = 0;
         }
 
-        _progress?.Start(version, pkg.Kind == PackageKind.Jump ? "jump" : "full", "download", pkg.Size);
+        _progress?.Start(version, pkg.Kind == PackageKind.Jump ? DownloadProgress.KindJump : DownloadProgress.KindFull, DownloadProgress.PhaseDownload, pkg.Size);
         if (have > 0)
         {
             _progress?.Advance(have);
@@ -599,7 +598,7 @@ public sealed class SlotBuilder
             {
                 // Der gespeicherte Rest passt nicht zur angekündigten Größe (Partial vom alten Paket u. ä.) — ganz neu laden.
                 File.Delete(packageFile);
-                _progress?.Phase("download", pkg.Size);
+                _progress?.Phase(DownloadProgress.PhaseDownload, pkg.Size);
                 download = await _downloader
                     .DownloadAsync(pkg.Url, packageFile, pkg.Size, http, label, ct, b => _progress?.Advance(b))
                     .ConfigureAwait(false);
@@ -642,7 +641,7 @@ public sealed class SlotBuilder
             ResetJumpTransportFailures(partialDir, pkg.Sha256);
         }
 
-        _progress?.Phase("verify", pkg.Size);
+        _progress?.Phase(DownloadProgress.PhaseVerify, pkg.Size);
         var (gotSize, gotSha) = HashFile(packageFile, b => _progress?.Advance(b));
         if (gotSize != pkg.Size || gotSha != pkg.Sha256)
         {
@@ -656,7 +655,7 @@ public sealed class SlotBuilder
         var staging = Path.Combine(partialDir, StagingDirName);
         ClearWorkArea(partialDir, staging);
         Directory.CreateDirectory(staging);
-        _progress?.Phase("unpack", index.Files.Values.Sum(f => f.Size));
+        _progress?.Phase(DownloadProgress.PhaseUnpack, index.Files.Values.Sum(f => f.Size));
         try
         {
             await UnpackAsync(pkg, manifest, indexBytes, index, jump, packageFile, partialDir, staging, ct).ConfigureAwait(false);
@@ -681,7 +680,7 @@ public sealed class SlotBuilder
         var deviations = SlotHashVerifier.Verify(staging, index, true);
         if (deviations.Count > 0)
         {
-            Log($"Slot {version} aus {label} besteht die Prüfung gegen den Index nicht: {string.Join("; ", deviations.Take(20))}.");
+            Log($"Slot {version} aus {label} besteht die Prüfung gegen den Index nicht: {string.Join("; ", deviations.Take(SlotDeviationReport.MaxFiles))}.");
             DiscardAfterContentFailure(pkg, partialDir, packageFile);
             return BuildResult.Content;
         }
@@ -946,9 +945,9 @@ public sealed class SlotBuilder
     /// <summary>Indexpfade dürfen den Staging-Verzeichnisbaum nie verlassen (§9.3 Schritt 5).</summary>
     private static string TargetPath(string staging, string rel)
     {
-        var base_ = Path.GetFullPath(staging) + Path.DirectorySeparatorChar;
+        var stagingRoot = Path.GetFullPath(staging) + Path.DirectorySeparatorChar;
         var path = Path.GetFullPath(Path.Combine(staging, rel));
-        if (!path.StartsWith(base_, StringComparison.Ordinal))
+        if (!path.StartsWith(stagingRoot, StringComparison.Ordinal))
         {
             throw new PackageContentException($"Index-Pfad {rel} liegt außerhalb des Slots.");
         }
@@ -1009,7 +1008,7 @@ public sealed class SlotBuilder
         foreach (var file in Directory.EnumerateFiles(partialDir))
         {
             var name = Path.GetFileName(file);
-            if (!IsPackageFile(name) && !IsJumpMemory(name))
+            if (!IsPackageFile(name) && !IsJumpMarker(name))
             {
                 // package.json, entry-N, von einem alten Lauf verbliebene Datei
                 File.Delete(file);
@@ -1017,7 +1016,7 @@ public sealed class SlotBuilder
         }
     }
 
-    private static bool IsJumpMemory(string name)
+    private static bool IsJumpMarker(string name)
     {
         return name.StartsWith(JumpFailedPrefix, StringComparison.Ordinal)
             || name.StartsWith(JumpTransportPrefix, StringComparison.Ordinal);
@@ -1086,7 +1085,7 @@ public sealed class SlotBuilder
             var name = Path.GetFileName(file);
             var keep = IsPackageFile(name)
                 ? name == PackageFileName(fullSha) || (jumpSha is not null && name == PackageFileName(jumpSha))
-                : !IsJumpMemory(name) || (jumpSha is not null
+                : !IsJumpMarker(name) || (jumpSha is not null
                     && (name == JumpFailedFileName(jumpSha) || name == JumpTransportFileName(jumpSha)));
             if (!keep)
             {

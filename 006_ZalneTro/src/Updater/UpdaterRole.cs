@@ -324,7 +324,7 @@ public static class UpdaterRole
         {
             Log(logger, "INFO",
                 $"WARNUNG: Slot {slot} weicht vom Index ab ({deviations.Count} Datei(en)): " +
-                string.Join("; ", deviations.Take(20).Select(d => d.Message)) + ".");
+                string.Join("; ", deviations.Take(SlotDeviationReport.MaxFiles).Select(d => d.Message)) + ".");
 
             var key = SlotDeviationReport.Key(slot, deviations);
             var now = DateTimeOffset.UtcNow;
@@ -335,7 +335,7 @@ public static class UpdaterRole
             }
 
             deviationReportedAt[key] = now;
-            deviationReporter?.Report("slot-abweichung",
+            deviationReporter?.Report(ReportEvents.SlotDeviation,
                 SlotDeviationReport.Details(slot, deviations));
         }
 
@@ -585,7 +585,7 @@ public static class UpdaterRole
                 case GateOutcome.RejectAndWarn:
                     pending = null;
                     LogCritical(logger, $"Updater: {gateResult.Reason}");
-                    reportingClient.Report("degraded", new Dictionary<string, string> { ["grund"] = gateResult.Reason });
+                    reportingClient.Report(ReportEvents.Degraded, new Dictionary<string, string> { ["grund"] = gateResult.Reason });
                     break;
                 case GateOutcome.Accept:
                     ProcessAcceptedOffer(gateResult.Manifest!, offer, now, activeVersion);
@@ -610,7 +610,7 @@ public static class UpdaterRole
                 LogCritical(logger, $"Updater: Update-Versorgung gestört — zuletzt akzeptiertes Manifest ist " +
                     $"älter als {site.Updates.MaxManifestAgeDays} Tage (oder es wurde seit " +
                     "Updater-Erststart noch nie eines akzeptiert), §6.1.2.");
-                reportingClient!.Report("supply-stalled",
+                reportingClient!.Report(ReportEvents.SupplyStalled,
                     new Dictionary<string, string> { ["maxManifestAgeDays"] = site.Updates.MaxManifestAgeDays.ToString() });
             }
 
@@ -712,7 +712,7 @@ public static class UpdaterRole
     private static void LogEvent(RotatingLogger logger, string message)
     {
         logger.Log("INFO", message);
-        EventLogEntry(message, critical: false);
+        WriteEventLog(message, critical: false);
     }
 
     /// <summary>
@@ -722,14 +722,14 @@ public static class UpdaterRole
     private static void LogCritical(RotatingLogger logger, string message)
     {
         logger.Log("CRITICAL", message);
-        EventLogEntry(message, critical: true);
+        WriteEventLog(message, critical: true);
     }
 
     /// <summary>
     /// Schreibt einen Eintrag ins Windows-Ereignisprotokoll (Quelle <c>Evralin</c>): Fehler bei kritischen
     /// Meldungen, sonst Information. Außerhalb von Windows und bei jedem Fehler geschieht nichts.
     /// </summary>
-    internal static void EventLogEntry(string message, bool critical)
+    internal static void WriteEventLog(string message, bool critical)
     {
         if (!OperatingSystem.IsWindows())
         {

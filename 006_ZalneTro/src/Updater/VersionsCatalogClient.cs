@@ -58,8 +58,8 @@ public sealed class VersionsCatalogClient : IDisposable
             return Failed();
         }
 
-        var candidate = _identity.Read();
-        if (candidate is null)
+        var identity = _identity.Read();
+        if (identity is null)
         {
             _log("WARNUNG: Lizenzschlüssel oder MachineGuid fehlen — kein Katalog-Abruf.");
             return Failed();
@@ -68,7 +68,7 @@ public sealed class VersionsCatalogClient : IDisposable
         try
         {
             using var request = new HttpRequestMessage(HttpMethod.Get, _url);
-            candidate.ApplyTo(request);
+            identity.ApplyTo(request);
             if (_etag is not null)
                 request.Headers.TryAddWithoutValidation("If-None-Match", _etag);
 
@@ -94,7 +94,7 @@ public sealed class VersionsCatalogClient : IDisposable
             }
 
             // Eine unbekannte Schema-Form wird verworfen (§5.1, ADR 0001 D12).
-            if (catalog is null || catalog.SchemaVersion != 1 || catalog.Versions is null
+            if (catalog is null || catalog.SchemaVersion != VersionsAvailable.CurrentSchemaVersion || catalog.Versions is null
                 || catalog.Versions.Any(v => v is null || string.IsNullOrEmpty(v.Version)))
             {
                 _log("WARNUNG: Katalog des Lizenzservers hat eine unbekannte schemaVersion oder fehlende Felder — verworfen.");
