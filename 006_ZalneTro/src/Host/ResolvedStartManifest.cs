@@ -1,5 +1,3 @@
-using System.Text.Json;
-
 namespace Host;
 
 /// <summary>
@@ -16,8 +14,8 @@ public sealed record ResolvedStartManifest(
 
 /// <summary>
 /// Platzhalter-Kontext für <c>start.json</c>: Werte für
-/// <c>{DATA}</c>/<c>{WORK}</c>/<c>{CONFIG}</c>/<c>{SLOT}</c>/<c>{PORT}</c>/
-/// <c>{MONGO_URI}</c>/<c>{LOCAL_ENV_FILE}</c>/<c>{SERVER_ENV_FILE}</c>.
+/// <c>{slot}</c>/<c>{dataRoot}</c>/<c>{workDir}</c>/<c>{configDir}</c>/<c>{port}</c>,
+/// dazu Mongo-URI und die Umgebungsdateien <c>local.env</c> und <c>server.env</c>.
 /// </summary>
 public sealed record PlaceholderContext(
     string Slot,

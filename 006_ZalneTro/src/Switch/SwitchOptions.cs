@@ -7,7 +7,7 @@ using System.Text.RegularExpressions;
 namespace Switch
 {
     /// <summary>
-    /// /switch-Modus (PLAN.md § 4): <c>--list</c> zeigt Ring, Slots und Pin-Stand;
+    /// /switch-Modus: <c>--list</c> zeigt Ring, Slots und Pin-Stand;
     /// <c>--to &lt;Ziel&gt;</c> setzt (mit <c>--now</c> sofort, mit <c>--pin [&lt;Dauer&gt;]</c> festgestellt,
     /// <c>--wait</c> wartet sequenziell auf die Quittung); <c>--release</c> löst die Festlegung.
     /// </summary>

@@ -6,7 +6,7 @@ using Evralin.Runtime.Common.Files;
 namespace Switch
 {
     /// <summary>
-    /// Ermittlung der INSTALL- und DATA-Roots im /switch-Betrieb (PLAN.md § 4) — als statische, reine
+    /// Ermittlung der INSTALL- und DATA-Roots im /switch-Betrieb — als statische, reine
     /// Logik statt im Programm verdrahtet:
     /// 1. InstallRoot: <c>--install-root</c>, sonst aus der Lage der eigenen Exe abgeleitet
     ///    (<c>…\current\agent\</c> bzw. in einem Slot <c>…\versions\&lt;v&gt;\agent\</c>);

@@ -7,7 +7,7 @@ using Evralin.Runtime.Common.Versions;
 namespace Switch
 {
     /// <summary>
-    /// Ziel-Auflösung des /switch (PLAN.md § 4) — als statische, reine Logik statt im Programm
+    /// Ziel-Auflösung des /switch — als statische, reine Logik statt im Programm
     /// verdrahtet: Schlüsselwort + Slot-Liste + aktiver Slot + Vorgänger + Ring-Version rein,
     /// reine Funktion raus; das Programm verdrahtet nur E/A.
     /// </summary>

@@ -2,7 +2,7 @@ using Evralin.Runtime.Common.Contracts;
 
 namespace Updater;
 
-/// <summary>Ausgang der Annahmeprüfung (Teil-C-Updater-Spezifikation §6.1.2).</summary>
+/// <summary>Ausgang der Annahmeprüfung (§6.1.2).</summary>
 public enum GateOutcome
 {
     /// <summary>Angebot angenommen — das Manifest ist signiert und ein Update ist fällig. Durcharbeitung (Index-Download) folgt.</summary>

@@ -7,7 +7,7 @@ using Evralin.Runtime.Common.Versions;
 namespace Updater;
 
 /// <summary>
-/// Hält den installierten Launcher (<c>AppRoot/launcher/EvralinLauncher.exe</c>)
+/// Hält den installierten Launcher (<c>InstallRoot/launcher/EvralinLauncher.exe</c>)
 /// mit der im Slot vormontierten, aktuelleren Fassung synchron: ist die Slot-Fassung
 /// strikt neuer, wird sie als <c>.new</c> samt <c>.sha256</c>-Sidecar bereitgestellt.
 /// </summary>
@@ -19,7 +19,7 @@ public sealed class LauncherStager
     private readonly Action<string> _log;
 
     /// <summary>
-    /// Stellt <c>AppRoot/launcher/EvralinLauncher.exe.new</c> (+ Sidecar) bereit und
+    /// Stellt <c>InstallRoot/launcher/EvralinLauncher.exe.new</c> (+ Sidecar) bereit und
     /// liefert <c>true</c>, wenn der Slot-Launcher strikt neuer als der installierte
     /// ist und seinen Hash in der slot.json trägt.
     /// </summary>

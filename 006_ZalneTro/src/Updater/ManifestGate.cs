@@ -8,7 +8,7 @@ using Evralin.Runtime.Crypto;
 namespace Updater;
 
 /// <summary>
-/// Annahmeprüfung des Manifests vom Teil-C-Updater (§6.1.2, §7.2 Rollback) — Evaluation nach dem Download
+/// Annahmeprüfung des Manifests im Updater (§6.1.2, §7.2 Rollback) — Evaluation nach dem Download
 /// des Manifests:
 /// </summary>
 /// <remarks>
@@ -28,7 +28,7 @@ public sealed class ManifestGate
 {
     public const int KnownSchemaVersion = UpdateManifest.CurrentSchemaVersion;
 
-    /// <summary>Felder, die ein Manifest nicht führen darf (Teil-C-Spec §3.2).</summary>
+    /// <summary>Felder, die ein Manifest nicht führen darf (§3.2).</summary>
     private static readonly string[] ForbiddenFields = ["ring", "zipUrl", "archive", "assets", "sha256"];
 
     private readonly SignatureKeySet _keys;
@@ -459,7 +459,7 @@ public sealed class ManifestGate
     }
 
     /// <summary>
-    /// Sucht in der Manifest-JSON nach verbotenen Feldnamen auf oberster Ebene (Teil-C-Spec §3.2); parst das
+    /// Sucht in der Manifest-JSON nach verbotenen Feldnamen auf oberster Ebene (§3.2); parst das
     /// Dokument, weil Feldnamen im rohen Text auch in Strings vorkommen können.
     /// </summary>
     /// <returns>

@@ -11,7 +11,7 @@ using Evralin.Runtime.Common.Net;
 namespace Updater;
 
 /// <summary>
-/// Ergebnis eines Festlegungsantrags-Versands (pin.(K3), §15). <c>State</c> ist gesetzt bei
+/// Ergebnis eines Festlegungsantrags-Versands (§15). <c>State</c> ist gesetzt bei
 /// <see cref="PinSendOutcome.Applied"/> (der Server hat die Festlegung übernommen) und
 /// <see cref="PinSendOutcome.Superseded"/> (der Server hat einen anderen, überholten oder gleichen Stand —
 /// seinen Stand (§7.3, §13a), nicht den des Antrags). <c>Reason</c> ist gesetzt bei
@@ -28,13 +28,13 @@ public enum PinSendOutcome
 }
 
 /// <summary>
-/// Festlegungsantrag-HTTP-Client (pin.(K3)): sendet <c>POST /api/update/pin</c> mit den Headern des Lizenzindex 2B
-/// (<c>X-License-Key</c> + <c>X-Machine-Id</c>, update.(K3)) und Content-Type application/json.
-/// Eigener HttpClient statt UpdateClient — Festlegung ist kontextneutral (pin.(K3)).
+/// Festlegungsantrag-HTTP-Client: sendet <c>POST /api/update/pin</c> mit den Headern
+/// <c>X-License-Key</c> + <c>X-Machine-Id</c> und Content-Type application/json.
+/// Eigener HttpClient statt ManifestClient — Festlegung ist kontextneutral.
 /// </summary>
 public sealed class PinClient : IDisposable
 {
-    /// <summary>Obergrenze für die Antwortgröße (pin.(K3): Serveranwort ist klein; ~2×16 KiB).</summary>
+    /// <summary>Obergrenze für die Antwortgröße (die Serverantwort ist klein; ~2×16 KiB).</summary>
     private const int MaxAnswerBytes = 65536;
     private readonly HttpClient _http;
     private readonly string _url;
@@ -99,7 +99,7 @@ public sealed class PinClient : IDisposable
                 case HttpStatusCode.OK:
                 case HttpStatusCode.Conflict:
                     // Beide tragen den Serverstand (§7.3, §13a); 409 heißt: der Antrag war überholt — an den
-                    // Aufrufer, nicht hier verdreht (pin.(K3)).
+                    // Aufrufer, nicht hier verdreht.
                     if (!PinWire.TryParse(json, out var state, out var error))
                     {
                         _log($"WARNUNG: Antwort auf den Festlegungsantrag ist ungültig ({error}) — Antrag bleibt offen.");
@@ -109,7 +109,7 @@ public sealed class PinClient : IDisposable
                         response.StatusCode == HttpStatusCode.OK ? PinSendOutcome.Applied : PinSendOutcome.Superseded,
                         state, null);
                 case HttpStatusCode.BadRequest:
-                    // Der Server lehnt den Antrag selbst ab (update.(K3)): Antrag verwerfen, Meldung des Aufrufers.
+                    // Der Server lehnt den Antrag selbst ab: Antrag verwerfen, Meldung des Aufrufers.
                     return new PinSendResult(PinSendOutcome.Rejected, null, ReasonOf(json));
                 default:
                     _log($"Festlegungsantrag fehlgeschlagen ({_url}): Status {(int)response.StatusCode} — Antrag bleibt offen.");
@@ -132,7 +132,7 @@ public sealed class PinClient : IDisposable
 
     private static PinSendResult Failed() => new(PinSendOutcome.Failed, null, null);
 
-    /// <summary>Der <c>reason</c>-Wortlaut der Serverantwort für die Meldung d. Aufrufers (update.(K3)).</summary>
+    /// <summary>Der <c>reason</c>-Wortlaut der Serverantwort für die Meldung d. Aufrufers.</summary>
     private static string ReasonOf(string body)
     {
         try

@@ -6,12 +6,12 @@ namespace Updater;
 
 /// <summary>
 /// Versand offener Festlegungsanträge zum Server + Serverstand-Spiegel auf die Maschine + Anzeige-Ableitung
-/// (pin.(K3), §13.B.2, §13.D). Alle Pfad-Parameter sind <see cref="UpdaterPaths"/>; alle Zugriffe auf den Antrag
+/// (§13.B.2, §13.D). Alle Pfad-Parameter sind <see cref="UpdaterPaths"/>; alle Zugriffe auf den Antrag
 /// über <see cref="AtomicFile"/> (§13.D.3).
 /// </summary>
 public static class PinSync
 {
-    /// <summary>Schickt einen lokal vorliegenden Antrag (pin.(K3)) einmalig an den Server.</summary>
+    /// <summary>Schickt einen lokal vorliegenden Antrag einmalig an den Server.</summary>
     /// <param name="hostname">Rechnername für das Festlegungsprotokoll des Servers; null ⇒ der eigene Rechnername.</param>
     public static void SendPending(UpdaterPaths paths, PinClient client, Reporting.IReporter reports, Action<string> log, string? hostname = null)
         => SendPending(paths, client, reports, log, hostname, afterSend: null);
@@ -39,7 +39,7 @@ public static class PinSync
                     log($"Festlegungsantrag ({Describe(req)}) vom Lizenzserver übernommen (Stand Nr. {outcome.State.Seq}).");
                     break;
                 case PinSendOutcome.Superseded:
-                    // Ein anderer Stand ist bereits da (Serverseite per 409 — update.(K3)): der Antrag ist überholt.
+                    // Ein anderer Stand ist bereits da (Serverseite per 409): der Antrag ist überholt.
                     DeleteRequestIfSame(paths, req.RequestId, log);
                     Mirror(paths, outcome.State!, log);
                     log($"Antrag überholt (Server-Stand Nr. {outcome.State!.Seq}) — Festlegungsantrag ({Describe(req)}) "
@@ -54,7 +54,7 @@ public static class PinSync
                         ["grund"] = outcome.Reason ?? "ohne Begründung",
                     });
                     break;
-                // Failed: Antrag bleibt liegen, vollständiger Lauf mit nächstem Zyklus (pin.(K3), §10.4).
+                // Failed: Antrag bleibt liegen, vollständiger Lauf mit nächstem Zyklus (§10.4).
                 case PinSendOutcome.Failed:
                     break;
             }
@@ -66,7 +66,7 @@ public static class PinSync
         }
     }
 
-    /// <summary>Schreibt den Serverstand (pin.(K3)); nur bei tatsächlichem Inhaltswechsel — sonst UpdatedUtc-Geflatter (§13.B.2).</summary>
+    /// <summary>Schreibt den Serverstand; nur bei tatsächlichem Inhaltswechsel — sonst UpdatedUtc-Geflatter (§13.B.2).</summary>
     public static void Mirror(UpdaterPaths paths, PinState fromServer, Action<string> log)
     {
         if (fromServer is null) return;
@@ -95,7 +95,7 @@ public static class PinSync
     }
 
     /// <summary>
-    /// Wirksame Festlegung lokal (pin.(K3)): offener Antrag vor Vollzug (im Besitz des Updaters — eigenes
+    /// Wirksame Festlegung lokal: offener Antrag vor Vollzug (im Besitz des Updaters — eigenes
     /// Invalidieren, §13.B.3), sonst der zuletzt vom Server gespiegelte Stand. Antrag-„release" ⇒ Ringlauf.
     /// </summary>
     public static PinInfo? Effective(UpdaterPaths paths)
@@ -111,8 +111,8 @@ public static class PinSync
     }
 
     /// <summary>
-    /// Meldet „nicht umsetzbar" (K4) einmal je Festlegung (Version+Serverstand, vermerkt in
-    /// <see cref="UpdaterPaths.PinStateFile"/>). Liegt ein offener Antrag vor (K3) oder passt die gespiegelte
+    /// Meldet „nicht umsetzbar" einmal je Festlegung (Version+Serverstand, vermerkt in
+    /// <see cref="UpdaterPaths.PinStateFile"/>). Liegt ein offener Antrag vor oder passt die gespiegelte
     /// Festlegung nicht zur Version, wird nichts gemeldet.
     /// Rückgabe: hat dieser Aufruf neu gemeldet (für Protokoll/Tray).
     /// </summary>
@@ -120,7 +120,7 @@ public static class PinSync
     {
         try
         {
-            // Ein offener Antrag liegt noch nicht im Serverstand (pin.(K3)).
+            // Ein offener Antrag liegt noch nicht im Serverstand.
             if (HasOpenRequest(paths)) return false;
 
             var mirror = ReadMirror(paths);
@@ -148,17 +148,17 @@ public static class PinSync
         }
     }
 
-    /// <summary>Ein offener Festlegungsantrag liegt vor (pin.(K3)).</summary>
+    /// <summary>Ein offener Festlegungsantrag liegt vor.</summary>
     public static bool HasOpenRequest(UpdaterPaths paths)
         => AtomicFile.TryReadJson<PinRequest>(paths.PinRequestFile, out var request) && request is not null;
 
-    /// <summary>Liest die Serverstand-Spiegelung (pin.(K3)); fehlt die Datei, <c>null</c>.</summary>
+    /// <summary>Liest die Serverstand-Spiegelung; fehlt die Datei, <c>null</c>.</summary>
     public static PinState? ReadMirror(UpdaterPaths paths)
     {
         return AtomicFile.TryReadJson<PinState>(paths.PinStateFile, out var state) ? state : null;
     }
 
-    /// <summary>Festlegungs-Schlüssel Version+Serverstand (K4-Entprellung, pin.(K3)).</summary>
+    /// <summary>Festlegungs-Schlüssel Version+Serverstand (Entprellung der Meldung „nicht umsetzbar“).</summary>
     public static string Key(string version, int seq) => $"{version}@{seq}";
 
     private static bool SameContent(PinState a, PinState b)
@@ -182,7 +182,7 @@ public static class PinSync
         return false;
     }
 
-    /// <summary>Löscht den Antrag nur solange er noch derselbe ist (pin.(K3)).</summary>
+    /// <summary>Löscht den Antrag nur solange er noch derselbe ist.</summary>
     private static void DeleteRequestIfSame(UpdaterPaths paths, string requestId, Action<string> log)
     {
         if (AtomicFile.TryReadJson<PinRequest>(paths.PinRequestFile, out var current) && current is not null
@@ -197,7 +197,7 @@ public static class PinSync
     /// <summary>
     /// Zieht das BasedOnSeq eines inzwischen neu abgelegten Folgeantrags, der auf demselben Stand wie der eben
     /// übernommene Antrag aufbaute, auf den neuen Serverstand nach — nur solange die Datei beim erneuten Lesen
-    /// unverändert ist (pin.(K3)).
+    /// unverändert ist.
     /// </summary>
     private static void RebaseFollowUp(UpdaterPaths paths, PinRequest sent, int newSeq, Action<string> log)
     {

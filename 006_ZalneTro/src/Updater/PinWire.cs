@@ -8,7 +8,7 @@ namespace Updater;
 
 /// <summary>
 /// Kanonisches pin.json-Wire-Format: Parser, Validierung und base64url-Header-Codec
-/// (64.15.2.20 §2, §3.3, §3.5, §5.1) — reine Logik.
+/// (§2, §3.3, §3.5, §5.1) — reine Logik.
 /// </summary>
 public static class PinWire
 {
@@ -45,7 +45,7 @@ public static class PinWire
     }
 
     /// <summary>
-    /// Eine pin.json gegen das kanonische Format parsen (64.15.2.20 §5.1): <c>seq</c> ist
+    /// Eine pin.json gegen das kanonische Format parsen (§5.1): <c>seq</c> ist
     /// Pflicht — eine Datei ohne <c>seq</c> wird abgelehnt, ebenso eine ungültige
     /// <c>pin.version</c>.
     /// </summary>

@@ -5,7 +5,7 @@ using Evralin.Runtime.Common.Files;
 namespace Updater;
 
 /// <summary>
-/// Schlaf-Intervall des <c>updater --watch</c> (64.11.14): statt blind die volle
+/// Schlaf-Intervall des <c>updater --watch</c>: statt blind die volle
 /// Durchlaufzeit des Zyklus zu warten, fragt das Warten in kurzen Scheiben, ob eine
 /// Sofortprüfung angefordert wurde. Die Datei ist advisory: Prüffrequenz bestimmt
 /// allein der Dienst, die Anfrage darf das Warten nur abkürzen.

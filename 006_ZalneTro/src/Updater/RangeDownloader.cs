@@ -85,7 +85,7 @@ public sealed class RangeDownloader
                 {
                     // Eine 206, deren Content-Range nicht am angeforderten Teildatei-Ende
                     // beginnt, ist keine Fortsetzung: verworfen und neu geladen statt an den
-                    // Bestand angehängt (64.15.2.25 Q4).
+                    // Bestand angehängt.
                     ContentRangeHeaderValue? contentRange = resp.Content.Headers.ContentRange;
                     if (contentRange?.From != offset)
                     {

@@ -4,7 +4,7 @@ using Evralin.Runtime.Common.Files;
 namespace Updater;
 
 /// <summary>
-/// Schreibt <c>staging\slot-ready.json</c> (8.6). <c>Rollback</c> und <c>Immediate</c> entfallen, wenn sie
+/// Schreibt <c>state\slot-ready.json</c> (8.6). <c>Rollback</c> und <c>Immediate</c> entfallen, wenn sie
 /// <c>false</c> sind, <c>Source</c>, wenn keine Quelle angegeben ist.
 /// </summary>
 public static class SlotReadyWriter

@@ -5,8 +5,7 @@ namespace Updater;
 
 /// <summary>
 /// Die genau <b>eine</b> Antwort des Update-Endpunkts
-/// (<c>docs/rust-updates.md</c> §9.3, Result-Union <c>HostStatusResult</c>,
-/// <c>IUpdateService</c>): entweder diese Datei oder eine strukturierte Fehlermeldung,
+/// (<c>GET /api/update/manifest</c>, §9.3): entweder diese Datei oder eine strukturierte Fehlermeldung,
 /// ohne Zwischenform — das ersetzt das alte
 /// <c>"update_available": "true"</c>-als-Textfeld (§3.3 Punkt 3).
 ///
@@ -16,14 +15,12 @@ namespace Updater;
 /// jede verlinkte Datei ist HTTPS (http nur für Loopback, §10.1), das Ablaufdatum ist
 /// ein Zeitstempel.
 ///
-/// Der <b>Agent</b> ist die Grenze zu <c>Updater/Program.cs</c> (§9.3): nur
-/// <c>ManifestRaw</c> geht dort hinein — gegen den genau diese Bytes die eingebaute
-/// PEM-Kette prüft, bevor <i>irgendetwas aus ihnen</i> verwendet wird (§10.2); jedes
-/// andere Feld dieser Antwort gilt einem Prüfer als nicht geprüfter Text (§10.2).
+/// Vertraut wird nur <c>ManifestRaw</c>, und erst nachdem <see cref="ManifestGate"/> genau diese Bytes
+/// gegen die gepinnten Schlüssel geprüft hat (§10.2); jedes andere Feld dieser Antwort gilt als
+/// nicht geprüfter Text (§10.2).
 ///
-/// Der Antworttext kommt aus <c>ServiceTransport</c> (Pipe) bzw. <c>ApiClient</c> (HTTPS).
-/// Das Ergebnis dieser beiden Wege ist genau diese Gestalt
-/// (<see cref="TryParse"/>); sie gilt auf beiden Wegen gleichermaßen.
+/// Der Antworttext kommt von <see cref="ManifestClient"/> (HTTPS); <see cref="TryParse"/> macht daraus
+/// genau diese Gestalt.
 /// </summary>
 /// <remarks>
 /// <c>record</c> (Datencontainer ohne Ganzheitsanspruch); sealed von der Konvention.
@@ -179,7 +176,7 @@ public sealed partial record UpdateOffer(
 /// </remarks>
 public sealed record OfferFile(string Url, string Sha256, long Size);
 
-/// <summary>Sprungpaket (§9.3.1, AK-37) — nur gültig aus <see cref="UpdateOffer.TryParse"/>.</summary>
+/// <summary>Sprungpaket (§9.3.1) — nur gültig aus <see cref="UpdateOffer.TryParse"/>.</summary>
 /// <remarks>
 /// <c>record</c> (Datencontainer ohne Ganzheitsanspruch); sealed von der Konvention.
 /// </remarks>

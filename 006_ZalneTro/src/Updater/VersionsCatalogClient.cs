@@ -19,7 +19,7 @@ public enum CatalogFetchStatus
 public sealed record CatalogFetchResult(CatalogFetchStatus Status, VersionsAvailable? Catalog);
 
 /// <summary>
-/// Lädt den Release-Katalog des Lizenzservers (<c>GET /api/update/versions</c>, ADR 0001 D2.3) mit der
+/// Lädt den Release-Katalog des Lizenzservers (<c>GET /api/update/versions</c>) mit der
 /// zuletzt gemerkten ETag. Jede andere Antwort als 200 oder 304 gilt als fehlgeschlagener Abruf.
 /// </summary>
 public sealed class VersionsCatalogClient : IDisposable
@@ -93,7 +93,7 @@ public sealed class VersionsCatalogClient : IDisposable
                 return Failed();
             }
 
-            // Eine unbekannte Schema-Form wird verworfen (§5.1, ADR 0001 D12).
+            // Eine unbekannte Schema-Form wird verworfen (§5.1).
             if (catalog is null || catalog.SchemaVersion != VersionsAvailable.CurrentSchemaVersion || catalog.Versions is null
                 || catalog.Versions.Any(v => v is null || string.IsNullOrEmpty(v.Version)))
             {
