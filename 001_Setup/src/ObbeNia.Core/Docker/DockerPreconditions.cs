@@ -107,15 +107,15 @@ public sealed class DockerPreconditions
         if (File.Exists(envPath))
         {
             var d = DockerEnvFile.Parse(File.ReadAllText(envPath));
-            if (d.TryGetValue("MONGO_INITDB_ROOT_USERNAME", out var u)
-                && d.TryGetValue("MONGO_INITDB_ROOT_PASSWORD", out var p) && u.Length > 0 && p.Length > 0)
-                return new DockerSecrets(u, p);
+            if (d.TryGetValue("MONGO_INITDB_ROOT_USERNAME", out var fileUser)
+                && d.TryGetValue("MONGO_INITDB_ROOT_PASSWORD", out var filePassword) && fileUser.Length > 0 && filePassword.Length > 0)
+                return new DockerSecrets(fileUser, filePassword);
         }
 
         var env = await ops.EnvAsync(DockerNames.DbContainer, ct);
-        return env.TryGetValue("MONGO_INITDB_ROOT_USERNAME", out var u2)
-            && env.TryGetValue("MONGO_INITDB_ROOT_PASSWORD", out var p2) && u2.Length > 0 && p2.Length > 0
-            ? new DockerSecrets(u2, p2) : null;
+        return env.TryGetValue("MONGO_INITDB_ROOT_USERNAME", out var envUser)
+            && env.TryGetValue("MONGO_INITDB_ROOT_PASSWORD", out var envPassword) && envUser.Length > 0 && envPassword.Length > 0
+            ? new DockerSecrets(envUser, envPassword) : null;
     }
 
     private DockerPreconditionResult Fail(DockerMigrationResult r, string message)
