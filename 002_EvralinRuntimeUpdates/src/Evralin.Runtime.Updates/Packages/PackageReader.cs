@@ -29,8 +29,8 @@ public enum PackageKind
 }
 
 /// <summary>
-/// Prüf- und Leseroutinen für <c>package.tzst</c> (spec/PACKAGE.md): Stream-Lesezugriff auf
-/// Tar-Zstandard-Paketen für die Client-Anschlusstests.
+/// Prüf- und Leseroutinen für Update-Pakete <c>*.tar.zst</c> (spec/PACKAGE.md): Stream-Lesezugriff auf
+/// Tar-Zstandard-Pakete.
 /// </summary>
 public static class PackageReader
 {
