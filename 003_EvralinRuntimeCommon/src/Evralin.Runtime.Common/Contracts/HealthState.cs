@@ -1,36 +1,36 @@
 namespace Evralin.Runtime.Common.Contracts;
 
 /// <summary>
-/// Container health: <see cref="Healthy"/>, <see cref="Unhealthy"/>, or <see cref="Starting"/>
-/// (container present, no healthy verdict yet).
+/// The host's health in <c>state\health.json</c>: <see cref="Healthy"/>, <see cref="Unhealthy"/>, or <see cref="Starting"/>
+/// (running, no healthy verdict yet).
 /// </summary>
 public enum HealthState
 {
     /// <summary>
-    /// The container is present, no healthy verdict yet.
+    /// Running, no healthy verdict yet.
     /// </summary>
     Starting,
     /// <summary>
-    /// The container reports healthy.
+    /// Healthy.
     /// </summary>
     Healthy,
     /// <summary>
-    /// The container reports unhealthy.
+    /// Unhealthy.
     /// </summary>
     Unhealthy,
 }
 
 /// <summary>
-/// The declared containers' Docker restore state, as one value.
+/// The state of the Docker database restore in <c>state\docker-restore.json</c>.
 /// </summary>
 public enum DockerRestoreState
 {
     /// <summary>
-    /// Restore still running.
+    /// Restore not done yet.
     /// </summary>
     Pending,
     /// <summary>
-    /// Restored and running.
+    /// Restored.
     /// </summary>
     Done,
     /// <summary>

@@ -47,7 +47,7 @@ public static class ReportEvents
     public const string LicenseExpiring = "license-expiring";
 
     /// <summary>
-    /// Provisioned capacity differs from the license facts.
+    /// A slot's files differ from its index.
     /// </summary>
     public const string SlotDeviation = "slot-abweichung";
 
